@@ -1,0 +1,9 @@
+using IStorageRestService;
+
+namespace AllaZa
+{
+
+    public partial class Storage : IWebApiConfig
+    {
+    }
+}
