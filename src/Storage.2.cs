@@ -19,24 +19,15 @@ using System.IO.Compression;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
-using Dalriren.Backup.Manager;
-using Dalriren.Sql.Manager;
-using Dalriren.Storage.Manager;
-using Dalriren.MergeStorage.Manager;
 
 using ContentManager;
 using DigitalStorage.SQL.QM;
 
-using SQLParameter = Dalriren.Sql.Manager.Parameters.ParameterD;
-using GenericParameters = Dalriren.Sql.Manager.Parameters;
 
 using AllaZa.CommonDC;
 using AllaZa.CommonDC.ErrorHandling;
-using ConnectionString = Dalriren.Sql.Manager.Parameters.ConnectionString;
 using System.Data;
 using System.Text;
-using DalrirenLog.Entities;
-using Dalriren.MergeStorage.Manager.Entities;
 using DSLCommon.Parameters;
 using DSLCommon.SQLStorage;
 using AllaZa.SQLQM;
@@ -46,7 +37,6 @@ using AllaZa.Repository;
 using AllaZa.Repository.Parameters;
 using ContentManager.Entities;
 using Newtonsoft.Json.Linq;
-using DalrirenLog;
 
 namespace AllaZa
 {
@@ -414,13 +404,13 @@ namespace AllaZa
                         requestContent.Add(_document);
                     }
                     
-                    DalrirenLog.Logger.Write(new DalrirenLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener un listado de documentos", "Trace", 2, 1, DalrirenLog.TraceEventType.Stop, "Storage", null));
+                    SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener un listado de documentos", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
                     WebOperationContext.Current.OutgoingResponse.ContentType = "multipart/mixed";
                     WebOperationContext.Current.OutgoingResponse.ContentLength = (long)requestContent.Headers.ContentLength;
                     return await requestContent.ReadAsStreamAsync();
                 }
 
-                DalrirenLog.Logger.Write(new DalrirenLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener un listado de documentos", "Trace", 2, 1, DalrirenLog.TraceEventType.Stop, "Storage", null));
+                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener un listado de documentos", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NoContent;
                 WebOperationContext.Current.OutgoingResponse.StatusDescription = "No se encontraron registros";
 
@@ -428,7 +418,7 @@ namespace AllaZa
             }
             catch (StorageException ex)
             {
-                DalrirenLog.Logger.Write(new DalrirenLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + ex.Message, "Trace", 0, 1, DalrirenLog.TraceEventType.Critical, "Storage", null));
+                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + ex.Message, "Trace", 0, 1, SaciLog.TraceEventType.Critical, "Storage", null));
 
                 Task<MemoryStream> errorTask = Task.Factory.StartNew(() =>
                 {

@@ -376,7 +376,7 @@ namespace AllaZa
             catch (StorageException e)
             {
                 LoggerMessage<Storage>.loggerError(MethodBase.GetCurrentMethod().Name, e.Message, this);
-                ProviderDictionary.setValueDictionaryProcess(guidempresa, data + e.Message, ProviderProcess.UpdateSchema, guidProcess);
+                ProviderDictionary.setValueDictionaryProcess(guidempresa, "0|0|0|||" + e.Message, ProviderProcess.UpdateSchema, guidProcess);
                 result = JsonConvert.SerializeObject(e.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
@@ -386,7 +386,7 @@ namespace AllaZa
             catch (Exception e)
             {
                 StorageExceptionMsg typeException = ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, e.Message, this);
-                ProviderDictionary.setValueDictionaryProcess(guidempresa, data + e.Message, ProviderProcess.UpdateSchema, guidProcess);
+                ProviderDictionary.setValueDictionaryProcess(guidempresa, "0|0|0|||" + e.Message, ProviderProcess.UpdateSchema, guidProcess);
                 result = JsonConvert.SerializeObject(typeException);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;

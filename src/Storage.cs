@@ -28,7 +28,6 @@ using Ionic.Zip;
 using AllaZa.CommonDC;
 using System.Reflection;
 using AllaZa.CommonDC.ErrorHandling;
-using AllaZa.CommonDC.Contants;
 using System.Net;
 
 namespace AllaZa

@@ -17,8 +17,6 @@ namespace AllaZa
     using DSLCommon.semaphore;
     using DSLCommon.semaphore.Entities;
 
-    using ContentManager;
-    using Migrador;
 
     using SaciLog;
     using SaciReferences.ConfigurationServices;
@@ -481,7 +479,7 @@ namespace AllaZa
             try
             {
                 //Insertar en la base de datros los documetos guardados
-                IEnumerable<string> files = System.IO.Directory.EnumerateFiles(@"C:\Velrilor\Index\0e4bbf93-3b5e-4ec5-aeeb-aa3fa86b75a5\docs", "*.XML", System.IO.SearchOption.AllDirectories);
+                IEnumerable<string> files = System.IO.Directory.EnumerateFiles(Path.Combine((string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath"), guidempresa, "docs"), "*.XML", System.IO.SearchOption.AllDirectories);
 
                 List<string> attrs = new List<string>();
                 List<string> attrsDoc = new List<string>();
@@ -531,7 +529,7 @@ namespace AllaZa
                             // spelled that way. An unknown name throws and is handled by the
                             // per-file catch. A missing GuidDocument or a Document element without
                             // Type also ends up in that catch.
-                            DocumentType tipo = (DocumentType)Enum.Parse(typeof(DocumentType), match.Value.Trim().ToUpper());
+                            ContentManager.DocumentType tipo = (ContentManager.DocumentType)Enum.Parse(typeof(ContentManager.DocumentType), match.Value.Trim().ToUpper());
 
                             //Obtener la fecha actual Y UTC.
                             string sendDateCreate = DateTime.Now.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss");

@@ -9,12 +9,9 @@ using System.Reflection;
 
 using DSLCommon.ErrorHandling;
 using DSLCommon.SQLStorage;
-using DSLCommon.SQLStorage.Connection;
 using DSLCommon.SQLStorage.Entities;
 
 using DigitalStorage.SQL.QM.Execution;
-using DigitalStorage.SQL.QM.Paramerters;
-using DigitalStorage.SQL.QM.Crypter;
 
 namespace AllaZa.Repository
 {

@@ -11,7 +11,6 @@ namespace AllaZa.Repository
     using AllaZa.Repository.Parameters;
     using System.Data.SqlClient;
     using System.Configuration;
-    using DigitalStorage.SQL.QM.Paramerters;
     using DigitalStorage.SQL.QM.ADD.Interface;
     using DSLCommon.Base;
     using DSLCommon.ErrorHandling;

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using DSLCommon.semaphore;
 using AllaZa.SQLQM;
-using ContentManager.Common;
 
 namespace AllaZa.Repository
 {

@@ -385,9 +385,9 @@ namespace AllaZa.SQLQM
             var dbconnection = ProviderConnectionString.getConnectionStringCompany(_guidEmpresa);
             switch (dbType)
             {
-                case DatabaseType.Metadata:
+                case DatabaseType.DOCUMENT:
                     return dbconnection.documentMetadata;
-                case DatabaseType.AssociatedEntityMetadata:
+                case DatabaseType.OTHER:
                     return dbconnection.otherMetadata;
                 default:
                     return dbconnection.otherMetadata;
