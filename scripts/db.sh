@@ -42,7 +42,7 @@ start()
         --bind-address=127.0.0.1 --port="$port" --skip-name-resolve \
         --lower-case-table-names=1 --log-bin-trust-function-creators=1 \
         --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci \
-        --max-allowed-packet=256M </dev/null >/dev/null 2>&1 &
+        --max-allowed-packet=256M --max-connections=1000 </dev/null >/dev/null 2>&1 &
     i=0
     until answers; do
         i=$((i + 1))

@@ -196,3 +196,167 @@ BEGIN
     SET totalReg = @rowCount;
 END
 GO
+
+-- == Metadata and references (issue 5) ==
+-- Changes a document's application fields (Documents columns named like the dictionary's
+-- CampoADD): only the fields sent (non-NULL) change, a blank value clears one. `Values`, when
+-- sent, is a JSON object of CampoADD and value for the fields not sent one by one. Resultado:
+-- 2 updated; 3 nothing to change (no field sent, or the fields already hold those values);
+-- 1 the document is in neither metadata database of its company; 4 no GuidDocument or a
+-- `Values` that is not a JSON object. It runs on both metadata databases, so the one that lacks
+-- a document its sibling holds answers no row.
+CREATE OR REPLACE PROCEDURE Document_Update(IN GuidDocument VARCHAR(64), IN `Values` LONGTEXT,
+    IN MetadataEstatusApp VARCHAR(255), IN UserResponsibleApp VARCHAR(255), IN ReferenceApp VARCHAR(255),
+    IN NotesApp TEXT, IN ProcessApp VARCHAR(255), IN NoPaymentStatusapp VARCHAR(255),
+    IN StartPeriodDate VARCHAR(50), IN EndPeriodDate VARCHAR(50), IN Period VARCHAR(50), IN Year VARCHAR(50),
+    IN TotalPayRoll VARCHAR(50), IN SalaryType VARCHAR(255), IN ClaveDescripcion VARCHAR(255),
+    IN Validez VARCHAR(255), IN CancelDate VARCHAR(50), IN CancelStatus VARCHAR(255))
+proc: BEGIN
+    DECLARE g VARCHAR(64) DEFAULT TRIM(GuidDocument);
+    DECLARE sibling VARCHAR(64);
+    DECLARE oldValues, newValues LONGTEXT;
+    IF COALESCE(g, '') = '' OR (`Values` IS NOT NULL AND COALESCE(JSON_TYPE(`Values`), '') <> 'OBJECT') THEN
+        SELECT 4 AS Resultado;
+        LEAVE proc;
+    END IF;
+    IF `Values` IS NOT NULL THEN
+        SET MetadataEstatusApp = COALESCE(MetadataEstatusApp, JSON_VALUE(`Values`, '$.MetadataEstatusApp')),
+            UserResponsibleApp = COALESCE(UserResponsibleApp, JSON_VALUE(`Values`, '$.UserResponsibleApp')),
+            ReferenceApp = COALESCE(ReferenceApp, JSON_VALUE(`Values`, '$.ReferenceApp')),
+            NotesApp = COALESCE(NotesApp, JSON_VALUE(`Values`, '$.NotesApp')),
+            ProcessApp = COALESCE(ProcessApp, JSON_VALUE(`Values`, '$.ProcessApp')),
+            NoPaymentStatusapp = COALESCE(NoPaymentStatusapp, JSON_VALUE(`Values`, '$.NoPaymentStatusapp')),
+            StartPeriodDate = COALESCE(StartPeriodDate, JSON_VALUE(`Values`, '$.StartPeriodDate')),
+            EndPeriodDate = COALESCE(EndPeriodDate, JSON_VALUE(`Values`, '$.EndPeriodDate')),
+            Period = COALESCE(Period, JSON_VALUE(`Values`, '$.Period')),
+            Year = COALESCE(Year, JSON_VALUE(`Values`, '$.Year')),
+            TotalPayRoll = COALESCE(TotalPayRoll, JSON_VALUE(`Values`, '$.TotalPayRoll')),
+            SalaryType = COALESCE(SalaryType, JSON_VALUE(`Values`, '$.SalaryType')),
+            ClaveDescripcion = COALESCE(ClaveDescripcion, JSON_VALUE(`Values`, '$.ClaveDescripcion')),
+            Validez = COALESCE(Validez, JSON_VALUE(`Values`, '$.Validez')),
+            CancelDate = COALESCE(CancelDate, JSON_VALUE(`Values`, '$.CancelDate')),
+            CancelStatus = COALESCE(CancelStatus, JSON_VALUE(`Values`, '$.CancelStatus'));
+    END IF;
+    IF NOT EXISTS (SELECT 1 FROM Documents d WHERE d.GuidDocument = g) THEN
+        SET sibling = (SELECT IF(i.DB_DocumentsMetadata = DATABASE(), i.DB_OthersMetadata, i.DB_DocumentsMetadata)
+            FROM DB_Directory.IndexMetadata i WHERE DATABASE() IN (i.DB_DocumentsMetadata, i.DB_OthersMetadata) LIMIT 1);
+        SET @docUpdateFound = 0;
+        IF sibling IS NOT NULL THEN
+            SET @docUpdateSql = CONCAT('SELECT COUNT(*) INTO @docUpdateFound FROM `', REPLACE(sibling, '`', '``'),
+                '`.Documents d WHERE d.GuidDocument = ', QUOTE(g));
+            PREPARE docUpdate FROM @docUpdateSql;
+            EXECUTE docUpdate;
+            DEALLOCATE PREPARE docUpdate;
+        END IF;
+        IF @docUpdateFound = 0 THEN
+            SELECT 1 AS Resultado;
+        END IF;
+        LEAVE proc;
+    END IF;
+    SET oldValues = (SELECT JSON_ARRAY(d.MetadataEstatusApp, d.UserResponsibleApp, d.ReferenceApp, d.NotesApp, d.ProcessApp,
+        d.NoPaymentStatusapp, d.StartPeriodDate, d.EndPeriodDate, d.Period, d.Year, d.TotalPayRoll, d.SalaryType,
+        d.ClaveDescripcion, d.Validez, d.CancelDate, d.CancelStatus) FROM Documents d WHERE d.GuidDocument = g);
+    UPDATE Documents d SET d.MetadataEstatusApp = COALESCE(MetadataEstatusApp, d.MetadataEstatusApp),
+        d.UserResponsibleApp = COALESCE(UserResponsibleApp, d.UserResponsibleApp),
+        d.ReferenceApp = COALESCE(ReferenceApp, d.ReferenceApp),
+        d.NotesApp = COALESCE(NotesApp, d.NotesApp),
+        d.ProcessApp = COALESCE(ProcessApp, d.ProcessApp),
+        d.NoPaymentStatusapp = COALESCE(NoPaymentStatusapp, d.NoPaymentStatusapp),
+        d.StartPeriodDate = COALESCE(StartPeriodDate, d.StartPeriodDate),
+        d.EndPeriodDate = COALESCE(EndPeriodDate, d.EndPeriodDate),
+        d.Period = COALESCE(Period, d.Period),
+        d.Year = COALESCE(Year, d.Year),
+        d.TotalPayRoll = COALESCE(TotalPayRoll, d.TotalPayRoll),
+        d.SalaryType = COALESCE(SalaryType, d.SalaryType),
+        d.ClaveDescripcion = COALESCE(ClaveDescripcion, d.ClaveDescripcion),
+        d.Validez = COALESCE(Validez, d.Validez),
+        d.CancelDate = COALESCE(CancelDate, d.CancelDate),
+        d.CancelStatus = COALESCE(CancelStatus, d.CancelStatus)
+    WHERE d.GuidDocument = g;
+    SET newValues = (SELECT JSON_ARRAY(d.MetadataEstatusApp, d.UserResponsibleApp, d.ReferenceApp, d.NotesApp, d.ProcessApp,
+        d.NoPaymentStatusapp, d.StartPeriodDate, d.EndPeriodDate, d.Period, d.Year, d.TotalPayRoll, d.SalaryType,
+        d.ClaveDescripcion, d.Validez, d.CancelDate, d.CancelStatus) FROM Documents d WHERE d.GuidDocument = g);
+    SELECT IF(oldValues = newValues, 3, 2) AS Resultado;
+END
+GO
+
+-- Relates document GuidRel to each guid of RelatedGuidDocuments (comma-separated): one
+-- DocumentReferences row each (Guid_Exp = GuidRel, Guid_Rel = the related guid), replacing the
+-- values of a pair already there. result 1: stored; 0: a guid is missing or malformed.
+CREATE OR REPLACE PROCEDURE Reference_Create(IN GuidRel VARCHAR(64), IN RelatedGuidDocuments LONGTEXT,
+    IN ApplicationType VARCHAR(64), IN TipoDoc VARCHAR(64), IN Fecha VARCHAR(50), IN Comment VARCHAR(1000),
+    IN Tipo VARCHAR(255), IN Subtipo VARCHAR(255), IN Ejercicio VARCHAR(255), IN Periodo VARCHAR(255),
+    IN Numero VARCHAR(255), IN Subtiponumero VARCHAR(255), IN Cuenta VARCHAR(255), IN Folio VARCHAR(255),
+    IN Responsable VARCHAR(255))
+proc: BEGIN
+    DECLARE guidPattern VARCHAR(60) DEFAULT '[0-9a-fA-F]{8}(-[0-9a-fA-F]{4}){3}-[0-9a-fA-F]{12}';
+    DECLARE g VARCHAR(64) DEFAULT TRIM(GuidRel);
+    DECLARE related LONGTEXT DEFAULT REPLACE(TRIM(RelatedGuidDocuments), ' ', '');
+    IF COALESCE(g REGEXP CONCAT('^', guidPattern, '$'), 0) = 0
+        OR COALESCE(related REGEXP CONCAT('^', guidPattern, '(,', guidPattern, ')*$'), 0) = 0 THEN
+        SELECT 0 AS result;
+        LEAVE proc;
+    END IF;
+    INSERT INTO DocumentReferences (Guid_Exp, Guid_Rel, Type_Exp, ApplicationType_Exp, TimeStamp_Exp, Comment_Exp, Fecha_Exp,
+        Tipo, Subtipo, Ejercicio, Periodo, Numero, Subtiponumero, Cuenta, Folio, Responsable)
+    SELECT g, j.rel, TipoDoc, ApplicationType, NOW(), Comment, Fecha,
+        Tipo, Subtipo, Ejercicio, Periodo, Numero, Subtiponumero, Cuenta, Folio, Responsable
+    FROM JSON_TABLE(CONCAT('["', REPLACE(related, ',', '","'), '"]'), '$[*]' COLUMNS (rel VARCHAR(36) PATH '$')) j
+    ON DUPLICATE KEY UPDATE Type_Exp = VALUES(Type_Exp), ApplicationType_Exp = VALUES(ApplicationType_Exp),
+        TimeStamp_Exp = VALUES(TimeStamp_Exp), Comment_Exp = VALUES(Comment_Exp), Fecha_Exp = VALUES(Fecha_Exp),
+        Tipo = VALUES(Tipo), Subtipo = VALUES(Subtipo), Ejercicio = VALUES(Ejercicio), Periodo = VALUES(Periodo),
+        Numero = VALUES(Numero), Subtiponumero = VALUES(Subtiponumero), Cuenta = VALUES(Cuenta),
+        Folio = VALUES(Folio), Responsable = VALUES(Responsable);
+    SELECT 1 AS result;
+END
+GO
+
+-- Removes the references of document pGuidDocument to the guids of RelatedGuidDocuments
+-- (comma-separated). result 1: at least one removed; 0: none.
+CREATE OR REPLACE PROCEDURE Reference_Delete(IN pGuidDocument VARCHAR(64), IN RelatedGuidDocuments LONGTEXT)
+BEGIN
+    DELETE r FROM DocumentReferences r
+    WHERE r.Guid_Exp = TRIM(pGuidDocument) AND FIND_IN_SET(r.Guid_Rel, REPLACE(RelatedGuidDocuments, ' ', '')) > 0;
+    SELECT IF(ROW_COUNT() > 0, 1, 0) AS result;
+END
+GO
+
+-- The paged search of the documents related to guidAssociated (DataContext.GetDataQuery with
+-- guidAssociated): the rows of queryMain ([HHHH].dbo. = this database) whose GuidDocument is
+-- referred to by guidAssociated or refers to it (DocumentReferences of the company's
+-- DB_OthersMetadata, where Reference_Create writes), as the columns fieldsQuery of A numbered
+-- by sortQuery; the page rowStart..rowEnd in row-number order, and the count of all in totalReg.
+CREATE OR REPLACE PROCEDURE GetDatasAssociated(IN guidCompany VARCHAR(64), IN guidAssociated VARCHAR(64),
+    IN queryMain LONGTEXT, IN fieldsQuery LONGTEXT, IN rowStart INT, IN rowEnd INT, IN sortQuery LONGTEXT,
+    OUT totalReg INT)
+BEGIN
+    DECLARE refs, related, fromRelated LONGTEXT;
+    SET refs = CONCAT('`', REPLACE(COALESCE((SELECT i.DB_OthersMetadata FROM DB_Directory.IndexMetadata i
+        WHERE i.GuidCompany = TRIM(guidCompany) LIMIT 1), DATABASE()), '`', '``'), '`.DocumentReferences');
+    SET related = CONCAT('SELECT r.Guid_Rel FROM ', refs, ' r WHERE r.Guid_Exp = ', QUOTE(TRIM(guidAssociated)),
+        ' UNION SELECT r.Guid_Exp FROM ', refs, ' r WHERE r.Guid_Rel = ', QUOTE(TRIM(guidAssociated)));
+    SET fromRelated = CONCAT(' FROM (', fnAdaptTSql(REPLACE(queryMain, '[HHHH].dbo.', '')), ') A WHERE A.GuidDocument IN (', related, ')');
+    SET @getAssociatedSql = CONCAT('SELECT * FROM (SELECT ', fnAdaptTSql(fieldsQuery), ', ', fnAdaptTSql(sortQuery), fromRelated,
+        ') x WHERE x.rownumber BETWEEN ', rowStart, ' AND ', rowEnd, ' ORDER BY x.rownumber');
+    PREPARE getAssociated FROM @getAssociatedSql;
+    EXECUTE getAssociated;
+    DEALLOCATE PREPARE getAssociated;
+    SET @rowCount = 0;
+    SET @getAssociatedSql = CONCAT('SELECT COUNT(*) INTO @rowCount', fromRelated);
+    PREPARE getAssociated FROM @getAssociatedSql;
+    EXECUTE getAssociated;
+    DEALLOCATE PREPARE getAssociated;
+    SET totalReg = @rowCount;
+END
+GO
+
+-- == Backup and restore (issue 6) ==
+-- The documents of this database as a backup keeps them (BackupStorage): the Metadata XML
+-- whole, which spAddDocumento reads back on restore.
+CREATE OR REPLACE PROCEDURE spGetBackupDocuments()
+BEGIN
+    SELECT d.GuidDocument, d.Type, DATE_FORMAT(d.TimeStamp, '%Y-%m-%d %H:%i:%s') AS TimeStamp, d.MetadataXml
+    FROM Documents d
+    ORDER BY d.GuidDocument;
+END
+GO

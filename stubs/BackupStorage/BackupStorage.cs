@@ -1,13 +1,128 @@
-// Stand-in for the BackupStorage library: backs up a company's databases into one file.
+// Stand-in for the BackupStorage library: backs up a company's documents into one zip.
 using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Text;
+using ContentManager;
+using ContentManager.Entities;
+using DigitalStorage.SQL.QM.Execution;
+using DSLCommon.semaphore;
+using DSLCommon.SQLStorage.Entities;
+using Ionic.Zip;
+using Newtonsoft.Json;
 
 namespace BackupStorage
 {
     public class BackupStorage
     {
+        /// <summary>
+        /// Writes &lt;indexLocationPath&gt;/respaldos/&lt;backupName&gt;.zip with the documents of the company's
+        /// document_ databases (backupFSD) and other_ databases (backupFSO): per document its Metadata
+        /// XML and its file, and controlDocument.json listing them. The progress goes under guidProcess;
+        /// the run ends at 100 or with the error.
+        /// </summary>
         public void backupProcess(string guidCompany, string guidProcess, string backupName, bool backupFSD, bool backupFSO)
         {
-            throw new NotImplementedException("issue 6: backup and restore");
+            int done = 0;
+            int total = 0;
+            string partial = null;
+            try
+            {
+                string zipPath = BackupSupport.ZipPath(backupName);
+                if (zipPath == null)
+                {
+                    throw new ArgumentException("El nombre del respaldo es invalido");
+                }
+                DbConnectionString connections = BackupSupport.Connections(guidCompany);
+                BackupSupport.Progress(guidCompany, guidProcess, ProviderProcess.Backup, "Backup", 0, 0, false);
+
+                List<KeyValuePair<DBDocumentType, DataRow>> rows = new List<KeyValuePair<DBDocumentType, DataRow>>();
+                if (backupFSD)
+                {
+                    rows.AddRange(Documents(connections.documentMetadata).Select(r => new KeyValuePair<DBDocumentType, DataRow>(DBDocumentType.DOCUMENT, r)));
+                }
+                if (backupFSO)
+                {
+                    rows.AddRange(Documents(connections.otherMetadata).Select(r => new KeyValuePair<DBDocumentType, DataRow>(DBDocumentType.OTHER, r)));
+                }
+                total = rows.Count;
+
+                ControlDocument control = new ControlDocument
+                {
+                    GuidCompany = guidCompany,
+                    StorageType = "SQL",
+                    BackupName = backupName,
+                    Date = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
+                    BackupFSD = backupFSD,
+                    BackupFSO = backupFSO
+                };
+                IContentManager content = new ContentManager.ContentManager();
+                Directory.CreateDirectory(Path.GetDirectoryName(zipPath));
+                partial = zipPath + "." + guidProcess + ".tmp";
+                using (ZipOutputStream zip = new ZipOutputStream(File.Create(partial)))
+                {
+                    zip.AlternateEncoding = Encoding.UTF8;
+                    zip.AlternateEncodingUsage = ZipOption.AsNecessary;
+                    zip.EnableZip64 = Zip64Option.AsNecessary;
+                    foreach (KeyValuePair<DBDocumentType, DataRow> row in rows)
+                    {
+                        BackupEntry entry = new BackupEntry
+                        {
+                            GuidDocument = row.Value["GuidDocument"].ToString(),
+                            DataBase = row.Key.ToString(),
+                            Type = row.Value["Type"].ToString(),
+                            TimeStamp = row.Value["TimeStamp"].ToString()
+                        };
+                        entry.Metadata = "docs/" + entry.GuidDocument + ".xml";
+                        Write(zip, entry.Metadata, new MemoryStream(Encoding.UTF8.GetBytes(row.Value["MetadataXml"].ToString())));
+
+                        ContentDocument file = content.getContentDocs(guidCompany, new List<DocumentSearch>
+                        {
+                            new DocumentSearch { guidDocument = entry.GuidDocument, dbDocumentType = row.Key }
+                        }).FirstOrDefault();
+                        if (file != null)
+                        {
+                            entry.FileName = Path.GetFileName(file.filename);
+                            entry.File = "files/" + entry.GuidDocument + "/" + entry.FileName;
+                            Write(zip, entry.File, file.content);
+                        }
+                        control.Documents.Add(entry);
+                        done++;
+                        BackupSupport.Progress(guidCompany, guidProcess, ProviderProcess.Backup, "Backup", done, total, false);
+                    }
+                    Write(zip, BackupSupport.ControlDocumentName, new MemoryStream(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(control, Formatting.Indented))));
+                }
+                if (File.Exists(zipPath))
+                {
+                    File.Delete(zipPath);
+                }
+                File.Move(partial, zipPath);
+                BackupSupport.Progress(guidCompany, guidProcess, ProviderProcess.Backup, "Backup", done, total, true);
+            }
+            catch (Exception e)
+            {
+                BackupSupport.Fail(guidCompany, guidProcess, ProviderProcess.Backup, done, total, e.Message);
+                if (partial != null)
+                {
+                    File.Delete(partial);
+                }
+            }
+        }
+
+        /// <summary>
+        /// GuidDocument, Type, TimeStamp and MetadataXml of every document of a metadata database.
+        /// </summary>
+        private static IEnumerable<DataRow> Documents(string connection)
+        {
+            return SqlExecuter.Instance.ExecuteStoredProcWithResults("spGetBackupDocuments", new List<IDataParameter>(), connection).Rows.Cast<DataRow>();
+        }
+
+        private static void Write(ZipOutputStream zip, string name, Stream data)
+        {
+            zip.PutNextEntry(name);
+            data.CopyTo(zip);
         }
     }
 }

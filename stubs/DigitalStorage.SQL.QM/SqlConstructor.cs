@@ -48,7 +48,7 @@ namespace DigitalStorage.SQL.QM
 
         private static string BuildSelect(DictionaryMap map, SqlQuery q, bool subQuery)
         {
-            List<IDiccionarioElement> fields = (q.Attributes ?? new List<string>()).Select(map.Find).Where(e => e != null).ToList();
+            List<IDiccionarioElement> fields = (q.Attributes ?? new List<string>()).Select(map.Find).Where(e => e != null).Distinct().ToList();
             List<IDiccionarioElement> conditions = (q.Conditions ?? new List<SqlQueryCondition>()).Select(c => Require(map, c.Campo)).ToList();
             List<IDiccionarioElement> sorts = (q.Sort ?? new List<SqlQuerySort>()).Select(s => Require(map, s.Tag)).ToList();
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using Ionic.Zip;
 using Newtonsoft.Json.Linq;
@@ -84,10 +85,12 @@ namespace AllaZa.Tests
         }
 
         [Fact]
-        public void AddDocumentWithAnEmptyBodyAnswers400()
+        public void AddDocumentWithAnEmptyMultipartBodyAnswers400()
         {
             string company = _service.CreateCompany();
-            HttpResponseMessage response = Post("AddDocument/" + company + "/FACTURA", new ByteArrayContent(new byte[0]));
+            HttpContent noParts = new StringContent("--b--\r\n");
+            noParts.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data; boundary=b");
+            HttpResponseMessage response = Post("AddDocument/" + company + "/FACTURA", noParts);
 
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         }
@@ -186,6 +189,7 @@ namespace AllaZa.Tests
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("multipart/mixed", response.Content.Headers.ContentType.MediaType);
+            Assert.Contains(response.Content.Headers.ContentType.Parameters, p => p.Name == "boundary");
             string body = response.Content.ReadAsStringAsync().Result;
             Assert.Contains(CfdiA, body);
             Assert.Contains(CfdiB, body);
@@ -247,7 +251,7 @@ namespace AllaZa.Tests
                 File.WriteAllText(Path.Combine(docs, Guid.NewGuid() + ".XML"),
                     "<Metadata GuidDocument=\"" + Guid.NewGuid() + "\" Type=\"FACTURA\"><Document><Document Type=\"XML\">" + xml + "</Document></Document></Metadata>");
             }
-            HttpResponseMessage response = Post("InsertContent/" + company, new ByteArrayContent(new byte[0]));
+            HttpResponseMessage response = _service.Send(HttpMethod.Post, "InsertContent/" + company);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal(2, (int)ServiceFixture.Json(response)["goodInserts"]);
