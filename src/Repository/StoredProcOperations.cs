@@ -762,7 +762,7 @@ namespace AllaZa.Repository
                 else
                 {
                     DetailOther detailOther = new DetailOther();
-                    // Keeps only the name after the last backslash. A path with no backslash is
+                    // Keeps only the name after the last backslash or slash. A path with neither is
                     // used whole.
                     string[] fileSplitForName = resultDetailRow["FileName"].ToString().Split('\\', '/');
                     detailOther.nombreArchivo = fileSplitForName[fileSplitForName.Length - 1];
