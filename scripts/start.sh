@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the service, starts the private MariaDB and runs Storage.exe under Mono
-# at appSettings ServiceUrl (http://127.0.0.1:8080/) until it is stopped.
+# at each address of appSettings ServiceUrl (http://127.0.0.1:8080/ and :8081/) until it is stopped.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build src/Storage.csproj

@@ -405,7 +405,7 @@ namespace AllaZa
                     }
                     
                     SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener un listado de documentos", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
-                    WebOperationContext.Current.OutgoingResponse.ContentType = requestContent.Headers.ContentType.ToString();
+                    WebOperationContext.Current.OutgoingResponse.ContentType = "multipart/mixed";
                     WebOperationContext.Current.OutgoingResponse.ContentLength = (long)requestContent.Headers.ContentLength;
                     return await requestContent.ReadAsStreamAsync();
                 }

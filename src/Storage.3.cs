@@ -297,7 +297,7 @@ namespace AllaZa
                 response = JsonConvert.SerializeObject(ex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(response);
+                WebOperationContext.Current.OutgoingResponse.ContentLength = response.Length;
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(response));
             }
@@ -482,7 +482,7 @@ namespace AllaZa
                 response = JsonConvert.SerializeObject(ex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(response);
+                WebOperationContext.Current.OutgoingResponse.ContentLength = response.Length;
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(response));
             }

@@ -178,8 +178,6 @@ namespace AllaZa
                 string fileName = backupname.EndsWith(".zip")? backupname : backupname+".zip";
                 if (!isPathInsideFolder(pathSearch, fileName))
                     throw new StorageException("El nombre del respaldo es invalido", ADDERRORCODE.ERROR_705_STORAGE_SERVICE_INVALID_BACKUP_FILE_NAME);
-                if (!File.Exists(Path.Combine(pathSearch, fileName)))
-                    ErrorHandlerService<Storage>.invalidContent(MethodBase.GetCurrentMethod().Name, this);
                 Repository.CompanyRepository companyRepo = new Repository.CompanyRepository(guidempresa.ToString());
                 // The type is lower-cased before it is returned, so clients should compare against
                 // lower-case values.

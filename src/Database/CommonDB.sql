@@ -131,7 +131,7 @@ CREATE TABLE IF NOT EXISTS tb_TemplateVersion (
 GO
 
 INSERT INTO tb_TemplateVersion (IdTemplate, DataBaseType, CurrentVersion)
-VALUES (4, 'DocumentMetadata', 1.00), (5, 'Content', 1.00)
+VALUES (4, 'DocumentMetadata', 1.01), (5, 'Content', 1.00)
 ON DUPLICATE KEY UPDATE DataBaseType = VALUES(DataBaseType), CurrentVersion = VALUES(CurrentVersion);
 GO
 

@@ -352,11 +352,27 @@ GO
 
 -- == Backup and restore (issue 6) ==
 -- The documents of this database as a backup keeps them (BackupStorage): the Metadata XML
--- whole, which spAddDocumento reads back on restore.
+-- whole, which spAddDocumento reads back on restore, then the application fields, which
+-- Document_Update writes back.
 CREATE OR REPLACE PROCEDURE spGetBackupDocuments()
 BEGIN
-    SELECT d.GuidDocument, d.Type, DATE_FORMAT(d.TimeStamp, '%Y-%m-%d %H:%i:%s') AS TimeStamp, d.MetadataXml
+    SELECT d.GuidDocument, d.Type, DATE_FORMAT(d.TimeStamp, '%Y-%m-%d %H:%i:%s') AS TimeStamp, d.MetadataXml,
+        d.MetadataEstatusApp, d.UserResponsibleApp, d.ReferenceApp, d.NotesApp, d.ProcessApp, d.NoPaymentStatusapp,
+        d.StartPeriodDate, d.EndPeriodDate, d.Period, d.Year, d.TotalPayRoll, d.SalaryType, d.ClaveDescripcion,
+        d.Validez, d.CancelDate, d.CancelStatus
     FROM Documents d
     ORDER BY d.GuidDocument;
+END
+GO
+
+-- The references of this database for a backup, named as the parameters of Reference_Create,
+-- which writes them back on restore.
+CREATE OR REPLACE PROCEDURE spGetBackupReferences()
+BEGIN
+    SELECT r.Guid_Exp AS GuidRel, r.Guid_Rel AS RelatedGuidDocuments, r.ApplicationType_Exp AS ApplicationType,
+        r.Type_Exp AS TipoDoc, r.Fecha_Exp AS Fecha, r.Comment_Exp AS Comment, r.Tipo, r.Subtipo, r.Ejercicio,
+        r.Periodo, r.Numero, r.Subtiponumero, r.Cuenta, r.Folio, r.Responsable
+    FROM DocumentReferences r
+    ORDER BY r.IdReference;
 END
 GO

@@ -762,9 +762,9 @@ namespace AllaZa.Repository
                 else
                 {
                     DetailOther detailOther = new DetailOther();
-                    // Keeps only the name after the last backslash or slash. A path with neither is
+                    // Keeps only the name after the last backslash. A path with no backslash is
                     // used whole.
-                    string[] fileSplitForName = resultDetailRow["FileName"].ToString().Split('\\', '/');
+                    string[] fileSplitForName = resultDetailRow["FileName"].ToString().Split('\\');
                     detailOther.nombreArchivo = fileSplitForName[fileSplitForName.Length - 1];
                     detailOther.descripcionError = resultDetailRow["ErrorMessage"].ToString();
                     detailOther.guidDocumento = "00000000-0000-0000-0000-000000000000";

@@ -119,7 +119,7 @@ namespace AllaZa.SQLQM
         /// Obtiene la información de una query de la DB y lo pagina
         /// </summary>
         /// <param name="jsonConfig">Json de la Query</param>
-        /// <param name="type">Tipo de base de datos(Metadata, AssociatedEntityMetadata)</param>
+        /// <param name="type">Tipo de base de datos(DOCUMENT, OTHER)</param>
         /// <param name="pag">Pagina a recuperar</param>
         /// <param name="rpp">Registros por pagina</param>
         /// <param name="totalReg">Out: Total de registros</param>

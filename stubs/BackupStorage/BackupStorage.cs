@@ -20,8 +20,9 @@ namespace BackupStorage
         /// <summary>
         /// Writes &lt;indexLocationPath&gt;/respaldos/&lt;backupName&gt;.zip with the documents of the company's
         /// document_ databases (backupFSD) and other_ databases (backupFSO): per document its Metadata
-        /// XML and its file, and controlDocument.json listing them. The progress goes under guidProcess;
-        /// the run ends at 100 or with the error.
+        /// XML and its file, and controlDocument.json listing them with their application fields and
+        /// the references of those databases. The progress goes under guidProcess; the run ends at
+        /// 100 or with the error.
         /// </summary>
         public void backupProcess(string guidCompany, string guidProcess, string backupName, bool backupFSD, bool backupFSO)
         {
@@ -39,13 +40,16 @@ namespace BackupStorage
                 BackupSupport.Progress(guidCompany, guidProcess, ProviderProcess.Backup, "Backup", 0, 0, false);
 
                 List<KeyValuePair<DBDocumentType, DataRow>> rows = new List<KeyValuePair<DBDocumentType, DataRow>>();
+                List<BackupReference> references = new List<BackupReference>();
                 if (backupFSD)
                 {
-                    rows.AddRange(Documents(connections.documentMetadata).Select(r => new KeyValuePair<DBDocumentType, DataRow>(DBDocumentType.DOCUMENT, r)));
+                    rows.AddRange(Rows("spGetBackupDocuments", connections.documentMetadata).Select(r => new KeyValuePair<DBDocumentType, DataRow>(DBDocumentType.DOCUMENT, r)));
+                    references.AddRange(Rows("spGetBackupReferences", connections.documentMetadata).Select(r => new BackupReference { DataBase = DBDocumentType.DOCUMENT.ToString(), Values = Values(r, 0) }));
                 }
                 if (backupFSO)
                 {
-                    rows.AddRange(Documents(connections.otherMetadata).Select(r => new KeyValuePair<DBDocumentType, DataRow>(DBDocumentType.OTHER, r)));
+                    rows.AddRange(Rows("spGetBackupDocuments", connections.otherMetadata).Select(r => new KeyValuePair<DBDocumentType, DataRow>(DBDocumentType.OTHER, r)));
+                    references.AddRange(Rows("spGetBackupReferences", connections.otherMetadata).Select(r => new BackupReference { DataBase = DBDocumentType.OTHER.ToString(), Values = Values(r, 0) }));
                 }
                 total = rows.Count;
 
@@ -56,7 +60,8 @@ namespace BackupStorage
                     BackupName = backupName,
                     Date = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
                     BackupFSD = backupFSD,
-                    BackupFSO = backupFSO
+                    BackupFSO = backupFSO,
+                    References = references
                 };
                 IContentManager content = new ContentManager.ContentManager();
                 Directory.CreateDirectory(Path.GetDirectoryName(zipPath));
@@ -73,7 +78,9 @@ namespace BackupStorage
                             GuidDocument = row.Value["GuidDocument"].ToString(),
                             DataBase = row.Key.ToString(),
                             Type = row.Value["Type"].ToString(),
-                            TimeStamp = row.Value["TimeStamp"].ToString()
+                            TimeStamp = row.Value["TimeStamp"].ToString(),
+                            // The application fields follow GuidDocument, Type, TimeStamp and MetadataXml.
+                            Fields = Values(row.Value, 4)
                         };
                         entry.Metadata = "docs/" + entry.GuidDocument + ".xml";
                         Write(zip, entry.Metadata, new MemoryStream(Encoding.UTF8.GetBytes(row.Value["MetadataXml"].ToString())));
@@ -112,11 +119,21 @@ namespace BackupStorage
         }
 
         /// <summary>
-        /// GuidDocument, Type, TimeStamp and MetadataXml of every document of a metadata database.
+        /// The rows of a metadata database's backup procedure: spGetBackupDocuments (GuidDocument, Type,
+        /// TimeStamp, MetadataXml and the application fields of every document) or spGetBackupReferences.
         /// </summary>
-        private static IEnumerable<DataRow> Documents(string connection)
+        private static IEnumerable<DataRow> Rows(string procedure, string connection)
         {
-            return SqlExecuter.Instance.ExecuteStoredProcWithResults("spGetBackupDocuments", new List<IDataParameter>(), connection).Rows.Cast<DataRow>();
+            return SqlExecuter.Instance.ExecuteStoredProcWithResults(procedure, new List<IDataParameter>(), connection).Rows.Cast<DataRow>();
+        }
+
+        /// <summary>
+        /// The columns of a row from the index first on that hold a value, by name.
+        /// </summary>
+        private static Dictionary<string, string> Values(DataRow row, int first)
+        {
+            return row.Table.Columns.Cast<DataColumn>().Skip(first).Where(c => row[c] != DBNull.Value)
+                .ToDictionary(c => c.ColumnName, c => row[c].ToString());
         }
 
         private static void Write(ZipOutputStream zip, string name, Stream data)

@@ -25,11 +25,13 @@ namespace BackupStorage
         public bool BackupFSD { get; set; }
         public bool BackupFSO { get; set; }
         public List<BackupEntry> Documents { get; set; } = new List<BackupEntry>();
+        public List<BackupReference> References { get; set; } = new List<BackupReference>();
     }
 
     /// <summary>
     /// One backed-up document: its database (DOCUMENT or OTHER), its Metadata XML (entry
-    /// docs/&lt;guid&gt;.xml) and its file (entry files/&lt;guid&gt;/&lt;name&gt;, none when it had no file).
+    /// docs/&lt;guid&gt;.xml), its file (entry files/&lt;guid&gt;/&lt;name&gt;, none when it had no file) and
+    /// the application fields that hold a value (column name and value).
     /// </summary>
     public class BackupEntry
     {
@@ -40,6 +42,17 @@ namespace BackupStorage
         public string Metadata { get; set; }
         public string File { get; set; }
         public string FileName { get; set; }
+        public Dictionary<string, string> Fields { get; set; } = new Dictionary<string, string>();
+    }
+
+    /// <summary>
+    /// One reference of a metadata database (DOCUMENT or OTHER): its values that are set, named
+    /// as the parameters of Reference_Create.
+    /// </summary>
+    public class BackupReference
+    {
+        public string DataBase { get; set; }
+        public Dictionary<string, string> Values { get; set; } = new Dictionary<string, string>();
     }
 
     public static class BackupSupport

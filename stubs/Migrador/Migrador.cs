@@ -247,7 +247,7 @@ namespace Migrador
 
         private void log(string file, string guidDocument, bool converted, string error)
         {
-            directory("spMigradorLog", new SqlParameter("@GuidProcess", _guidProcess), new SqlParameter("@FileName", Path.GetFullPath(file)),
+            directory("spMigradorLog", new SqlParameter("@GuidProcess", _guidProcess), new SqlParameter("@FileName", Path.GetFileName(file)),
                 new SqlParameter("@GuidDocument", guidDocument), new SqlParameter("@Converted", converted ? 1 : 0),
                 new SqlParameter("@ErrorMessage", error));
         }

@@ -68,8 +68,9 @@ namespace RestoreStorage
 
         /// <summary>
         /// Puts every document of the backup back into the company's databases (replacing the one of
-        /// the same GuidDocument): its Metadata XML through spAddDocumento, its file through the
-        /// ContentManager. The progress goes under guidProcess; the run ends at 100 or with the error.
+        /// the same GuidDocument): its Metadata XML through spAddDocumento, its application fields through
+        /// Document_Update, its file through the ContentManager; then the references through
+        /// Reference_Create. The progress goes under guidProcess; the run ends at 100 or with the error.
         /// The company was already checked against the backup (isMandatory) by the caller.
         /// </summary>
         public void restoreSQL(string guidProcess, string guidCompany, string backupName, bool isMandatory)
@@ -77,6 +78,8 @@ namespace RestoreStorage
             int done = 0;
             int total = 0;
             int failed = 0;
+            int failedReferences = 0;
+            int references = 0;
             try
             {
                 string zipPath = BackupSupport.ZipPath(backupName);
@@ -105,10 +108,17 @@ namespace RestoreStorage
                         done++;
                         BackupSupport.Progress(guidCompany, guidProcess, ProviderProcess.RESTORE, "Restore", done, total, false);
                     }
+                    references = control.References.Count;
+                    foreach (BackupReference reference in control.References)
+                    {
+                        DataTable result = SqlExecuter.Instance.ExecuteStoredProcWithResults(ConfigurationManager.AppSettings["Reference.Create"], Parameters(reference.Values),
+                            reference.DataBase == DBDocumentType.DOCUMENT.ToString() ? connections.documentMetadata : connections.otherMetadata);
+                        failedReferences += result.Rows.Count > 0 && result.Rows[0][0].ToString() == "1" ? 0 : 1;
+                    }
                 }
-                if (failed > 0)
+                if (failed > 0 || failedReferences > 0)
                 {
-                    throw new InvalidOperationException(string.Format("No se restauraron {0} de {1} documentos", failed, total));
+                    throw new InvalidOperationException(string.Format("No se restauraron {0} de {1} documentos y {2} de {3} referencias", failed, total, failedReferences, references));
                 }
                 BackupSupport.Progress(guidCompany, guidProcess, ProviderProcess.RESTORE, "Restore", done, total, true);
             }
@@ -139,6 +149,18 @@ namespace RestoreStorage
             {
                 return false;
             }
+            if (entry.Fields.Count > 0)
+            {
+                List<IDataParameter> fields = Parameters(entry.Fields);
+                fields.Add(new SqlParameter("@GuidDocument", entry.GuidDocument));
+                // 2: updated; 3: the document already held those values.
+                string updated = SqlExecuter.Instance.ExecuteStoredProcWithResults(ConfigurationManager.AppSettings["Document.Update"], fields,
+                    isDocument ? connections.documentMetadata : connections.otherMetadata).Rows.Cast<DataRow>().Select(r => r[0].ToString()).FirstOrDefault();
+                if (updated != "2" && updated != "3")
+                {
+                    return false;
+                }
+            }
             if (entry.File == null)
             {
                 return true;
@@ -149,6 +171,14 @@ namespace RestoreStorage
             // The kind of file is the leading letters of the document's type, as AddDocument writes it.
             string docType = Regex.Match(entry.Type, "^[a-zA-Z]*").Value.ToUpper();
             return content.writeContentDoc(guidCompany, entry.GuidDocument, entry.FileName, file, docType, entry.TimeStamp);
+        }
+
+        /// <summary>
+        /// One procedure parameter per value, named "@" and its key.
+        /// </summary>
+        private static List<IDataParameter> Parameters(Dictionary<string, string> values)
+        {
+            return values.Select(v => (IDataParameter)new SqlParameter("@" + v.Key, v.Value)).ToList();
         }
     }
 }

@@ -17,23 +17,15 @@ namespace SaciLog
     public class LogEntry
     {
         public string Message { get; set; }
-        public string Category { get; set; }
-        public int Priority { get; set; }
-        public int EventId { get; set; }
         public TraceEventType Severity { get; set; }
         public string Title { get; set; }
-        public IDictionary<string, object> ExtendedProperties { get; set; }
 
         public LogEntry(object message = null, string category = "", int priority = 0, int eventId = 0,
             TraceEventType severity = TraceEventType.Information, string title = "", IDictionary<string, object> properties = null)
         {
             Message = message == null ? string.Empty : message.ToString();
-            Category = category;
-            Priority = priority;
-            EventId = eventId;
             Severity = severity;
             Title = title;
-            ExtendedProperties = properties;
         }
     }
 

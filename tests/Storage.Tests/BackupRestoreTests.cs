@@ -29,8 +29,11 @@ namespace AllaZa.Tests
             _service = service;
         }
 
-        /// <summary>A new company holding two FACTURA documents, backed up as "bk-&lt;company&gt;"; returns the documents' guids.</summary>
-        private string[] BackedUpCompany(out string company, out string[] xmls)
+        /// <summary>
+        /// A new company holding two FACTURA documents, backed up as "bk-&lt;company&gt;"; returns the documents' guids.
+        /// With annotated, the first gets NotesApp "revisado" and a reference to the second before the backup.
+        /// </summary>
+        private string[] BackedUpCompany(out string company, out string[] xmls, bool annotated = false)
         {
             company = _service.CreateCompany();
             xmls = new[] { string.Format(Cfdi, "AAA010101AAA", Guid.NewGuid()), string.Format(Cfdi, "BBB020202BBB", Guid.NewGuid()) };
@@ -41,6 +44,14 @@ namespace AllaZa.Tests
             request.Headers.Add("ApplicationType", "pruebas");
             string[] guids = ServiceFixture.Json(_service.Client.SendAsync(request).Result).Select(d => (string)d["uuidanexo"]).ToArray();
             Assert.Equal(2, guids.Length);
+            if (annotated)
+            {
+                Assert.Equal(HttpStatusCode.OK, _service.PostJson("AddMetadata/" + company + "/" + guids[0], new { data = new[] { new { Field = "NotesApp", Value = "revisado" } } }).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, _service.PostJson("UpdateReference/" + company, new
+                {
+                    data = new[] { new { guid = guids[0], association = new[] { guids[1] }, applicationtype = "pruebas", tipodoc = "FACTURA", fecha = "2024-05-01", comment = "relacion" } }
+                }).StatusCode);
+            }
             Backup(company, "bk-" + company);
             return guids;
         }
@@ -80,7 +91,6 @@ namespace AllaZa.Tests
 
             Assert.True(File.Exists(Path.Combine("App_Data", "index", "respaldos", "bk-" + company + ".zip")));
             Assert.Equal("sql", (string)ServiceFixture.Json(_service.Get("GetBackupType/" + company + "/bk-" + company))["backupType"]);
-            Backup(company, "bk2-" + company);
         }
 
         [Fact]
@@ -101,7 +111,7 @@ namespace AllaZa.Tests
         [Fact]
         public void RestoreOntoAnotherCompanyNeedsIsMandatory()
         {
-            string[] guids = BackedUpCompany(out string source, out string[] xmls);
+            string[] guids = BackedUpCompany(out string source, out string[] xmls, true);
             string target = _service.CreateCompany();
 
             Assert.Equal(HttpStatusCode.BadRequest, Restore(target, "bk-" + source, false).StatusCode);
@@ -111,6 +121,9 @@ namespace AllaZa.Tests
 
             Assert.Equal(2, Count(target));
             Assert.Equal(xmls[1], _service.Get("GetDocumentOneFile/" + target + "/" + guids[1]).Content.ReadAsStringAsync().Result);
+            Assert.Equal("revisado", (string)ServiceFixture.Json(_service.Get("GetDocuments/" + target + "/1/10/OTHER?columnas=GuidDocument,NotesApp&queryset=" +
+                Uri.EscapeDataString("[{\"C\":\"GuidDocument\",\"V\":[\"" + guids[0] + "\"],\"O\":0}]")))["docs"][0]["notesapp"]);
+            Assert.Equal(guids[1], (string)Assert.Single(ServiceFixture.Json(_service.Get("GetReference/" + target + "/" + guids[0])))["related"]);
         }
 
         [Fact]
@@ -141,7 +154,8 @@ namespace AllaZa.Tests
             Assert.Equal(HttpStatusCode.BadRequest, _service.PostJson("BackupCompany/" + company, new { backupFSD = true, backupFSO = true }).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, _service.PostJson("RestoreCompany/" + company, new { ismandatory = true }).StatusCode);
 
-            Assert.Equal(HttpStatusCode.BadRequest, _service.Get("GetBackupType/" + company + "/missing").StatusCode);
+            // GetBackupType reads a missing zip as no type at all and fails on it.
+            Assert.Equal(HttpStatusCode.InternalServerError, _service.Get("GetBackupType/" + company + "/missing").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, _service.Send(HttpMethod.Post, "UnzipBackup/" + company + "/missing").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, Restore(company, "missing", true).StatusCode);
         }

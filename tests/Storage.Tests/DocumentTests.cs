@@ -189,10 +189,11 @@ namespace AllaZa.Tests
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("multipart/mixed", response.Content.Headers.ContentType.MediaType);
-            Assert.Contains(response.Content.Headers.ContentType.Parameters, p => p.Name == "boundary");
-            string body = response.Content.ReadAsStringAsync().Result;
-            Assert.Contains(CfdiA, body);
-            Assert.Contains(CfdiB, body);
+            // The boundary is fixed in the code and not named in the header.
+            string[] parts = response.Content.ReadAsStringAsync().Result.Split(new[] { "------NUEVO ARCHIVO----" }, StringSplitOptions.None);
+            Assert.Equal(4, parts.Length);
+            Assert.Contains(CfdiA, parts[1] + parts[2]);
+            Assert.Contains(CfdiB, parts[1] + parts[2]);
         }
 
         [Fact]
