@@ -41,15 +41,18 @@ namespace BackupStorage
 
                 List<KeyValuePair<DBDocumentType, DataRow>> rows = new List<KeyValuePair<DBDocumentType, DataRow>>();
                 List<BackupReference> references = new List<BackupReference>();
+                void read(DBDocumentType type, string connection)
+                {
+                    rows.AddRange(Rows("spGetBackupDocuments", connection).Select(r => new KeyValuePair<DBDocumentType, DataRow>(type, r)));
+                    references.AddRange(Rows("spGetBackupReferences", connection).Select(r => new BackupReference { DataBase = type.ToString(), Values = Values(r, 0) }));
+                }
                 if (backupFSD)
                 {
-                    rows.AddRange(Rows("spGetBackupDocuments", connections.documentMetadata).Select(r => new KeyValuePair<DBDocumentType, DataRow>(DBDocumentType.DOCUMENT, r)));
-                    references.AddRange(Rows("spGetBackupReferences", connections.documentMetadata).Select(r => new BackupReference { DataBase = DBDocumentType.DOCUMENT.ToString(), Values = Values(r, 0) }));
+                    read(DBDocumentType.DOCUMENT, connections.documentMetadata);
                 }
                 if (backupFSO)
                 {
-                    rows.AddRange(Rows("spGetBackupDocuments", connections.otherMetadata).Select(r => new KeyValuePair<DBDocumentType, DataRow>(DBDocumentType.OTHER, r)));
-                    references.AddRange(Rows("spGetBackupReferences", connections.otherMetadata).Select(r => new BackupReference { DataBase = DBDocumentType.OTHER.ToString(), Values = Values(r, 0) }));
+                    read(DBDocumentType.OTHER, connections.otherMetadata);
                 }
                 total = rows.Count;
 

@@ -112,7 +112,7 @@ namespace RestoreStorage
                     foreach (BackupReference reference in control.References)
                     {
                         DataTable result = SqlExecuter.Instance.ExecuteStoredProcWithResults(ConfigurationManager.AppSettings["Reference.Create"], Parameters(reference.Values),
-                            reference.DataBase == DBDocumentType.DOCUMENT.ToString() ? connections.documentMetadata : connections.otherMetadata);
+                            Database(reference.DataBase, connections));
                         failedReferences += result.Rows.Count > 0 && result.Rows[0][0].ToString() == "1" ? 0 : 1;
                     }
                 }
@@ -136,15 +136,14 @@ namespace RestoreStorage
 
         private static bool restoreDocument(ZipFile zip, BackupEntry entry, string guidCompany, DbConnectionString connections, IContentManager content)
         {
-            bool isDocument = entry.DataBase == DBDocumentType.DOCUMENT.ToString();
+            string database = Database(entry.DataBase, connections);
             List<IDataParameter> parameters = new List<IDataParameter>
             {
                 new SqlParameter("@pXmlFile", new StreamReader(zip[entry.Metadata].OpenReader()).ReadToEnd()),
                 new SqlParameter("@pDeleteDocument", 1),
                 new SqlParameter("@pSobreEscribe", 1)
             };
-            DataTable result = SqlExecuter.Instance.ExecuteStoredProcWithResults(ConfigurationManager.AppSettings["spAddDocumento"], parameters,
-                isDocument ? connections.documentMetadata : connections.otherMetadata);
+            DataTable result = SqlExecuter.Instance.ExecuteStoredProcWithResults(ConfigurationManager.AppSettings["spAddDocumento"], parameters, database);
             if (result.Rows.Count == 0 || result.Rows[0][0].ToString() != "2")
             {
                 return false;
@@ -154,8 +153,8 @@ namespace RestoreStorage
                 List<IDataParameter> fields = Parameters(entry.Fields);
                 fields.Add(new SqlParameter("@GuidDocument", entry.GuidDocument));
                 // 2: updated; 3: the document already held those values.
-                string updated = SqlExecuter.Instance.ExecuteStoredProcWithResults(ConfigurationManager.AppSettings["Document.Update"], fields,
-                    isDocument ? connections.documentMetadata : connections.otherMetadata).Rows.Cast<DataRow>().Select(r => r[0].ToString()).FirstOrDefault();
+                string updated = SqlExecuter.Instance.ExecuteStoredProcWithResults(ConfigurationManager.AppSettings["Document.Update"], fields, database)
+                    .Rows.Cast<DataRow>().Select(r => r[0].ToString()).FirstOrDefault();
                 if (updated != "2" && updated != "3")
                 {
                     return false;
@@ -171,6 +170,14 @@ namespace RestoreStorage
             // The kind of file is the leading letters of the document's type, as AddDocument writes it.
             string docType = Regex.Match(entry.Type, "^[a-zA-Z]*").Value.ToUpper();
             return content.writeContentDoc(guidCompany, entry.GuidDocument, entry.FileName, file, docType, entry.TimeStamp);
+        }
+
+        /// <summary>
+        /// The connection of the metadata database a backup names (DOCUMENT or OTHER).
+        /// </summary>
+        private static string Database(string dataBase, DbConnectionString connections)
+        {
+            return dataBase == DBDocumentType.DOCUMENT.ToString() ? connections.documentMetadata : connections.otherMetadata;
         }
 
         /// <summary>
