@@ -98,7 +98,7 @@ namespace AllaZa
                         if (DictionaryMapContext.Instance.GetDictionaryElement(col) != null && listDocs.Columns.Contains(col))
                         {
                             object valueC = !row.IsNull(col) ? row[col] : "";
-                            (dataDoc as IDictionary<string, object>).Add(col.ToLower(), valueC);
+                            (dataDoc as IDictionary<string, object>)[col.ToLower()] = valueC;
                         }
                     }
 
@@ -183,7 +183,7 @@ namespace AllaZa
                         if (DictionaryMapContext.Instance.GetDictionaryElement(col) != null && listDocs.Columns.Contains(col))
                         {
                             object valueC = !row.IsNull(col) ? row[col] : "";
-                            (dataDoc as IDictionary<string, object>).Add(col.ToLower(), valueC);
+                            (dataDoc as IDictionary<string, object>)[col.ToLower()] = valueC;
                         }
                     }
 
@@ -280,7 +280,7 @@ namespace AllaZa
                         if (DictionaryMapContext.Instance.GetDictionaryElement(col) != null && listDocs.Columns.Contains(col))
                         {
                             object valueC = !row.IsNull(col) ? row[col] : "";
-                            (dataDoc as IDictionary<string, object>).Add(col.ToLower(), valueC);
+                            (dataDoc as IDictionary<string, object>)[col.ToLower()] = valueC;
                         }
                     }
 

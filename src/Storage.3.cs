@@ -297,7 +297,7 @@ namespace AllaZa
                 response = JsonConvert.SerializeObject(ex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = response.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(response);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(response));
             }
@@ -306,7 +306,7 @@ namespace AllaZa
                 response = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = response.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(response);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(response));
             }
@@ -314,7 +314,7 @@ namespace AllaZa
            
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para obtener los tipos de documento", this);
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = response.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(response);
 
             return new MemoryStream(Encoding.UTF8.GetBytes(response));
         }
@@ -482,7 +482,7 @@ namespace AllaZa
                 response = JsonConvert.SerializeObject(ex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = response.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(response);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(response));
             }
@@ -491,14 +491,14 @@ namespace AllaZa
                 response = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = response.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(response);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(response));
             }
 
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para actualizar un documento", this);
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = response.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(response);
 
             return new MemoryStream(Encoding.UTF8.GetBytes(response));
         }

@@ -91,7 +91,7 @@ namespace AllaZa
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, "0|0|0|||" + e.Message, ProviderProcess.Backup, guidProcess.ToString());
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception e)
@@ -100,13 +100,13 @@ namespace AllaZa
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, "0|0|0|||" + e.Message, ProviderProcess.Backup, guidProcess.ToString());
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             // Only the success path leaves the status code at its default. Both error paths set it
             // explicitly before returning.
             WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
             return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
 
@@ -140,7 +140,7 @@ namespace AllaZa
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, "0|0|0|||" + e.Message, ProviderProcess.Merge, guidProcess);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception e)
@@ -149,12 +149,12 @@ namespace AllaZa
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, "0|0|0|||" + e.Message, ProviderProcess.Merge, guidProcess);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Termina el servicio de MergeCompanies", this);
             WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
             return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
 
@@ -189,7 +189,7 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(e.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception e)
@@ -197,11 +197,11 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, e.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
             return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
 
@@ -251,7 +251,7 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(e.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception e)
@@ -259,11 +259,11 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, e.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
             return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
 
@@ -313,7 +313,7 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(e.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception e)
@@ -321,11 +321,11 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, e.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
             return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
 
@@ -380,7 +380,7 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(e.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception e)
@@ -390,11 +390,11 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(typeException);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
             return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
 
@@ -455,7 +455,7 @@ namespace AllaZa
                 result = JsonConvert.SerializeObject(e.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception e)
@@ -467,11 +467,11 @@ namespace AllaZa
                 // input share the same status code.
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
                 return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = result.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
             return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
     }

@@ -53,6 +53,7 @@ namespace AllaZa
             // lands on the entry this call created.
             Guid process = Guid.NewGuid();
             string guidProcessReview = string.Empty;
+            bool exclusive = false;
             try
             {
                 string indexLocationPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
@@ -86,6 +87,7 @@ namespace AllaZa
                 ProviderDictionary.canProcessProviderException(guidempresa, ProviderProcess.cancelMigrate,
                     process.ToString(), ProviderADD.validate, null);
                 ProviderLock.canProcessExclusive(guidempresa, ProviderProcess.cancelMigrate);
+                exclusive = true;
                 Migrador.Migrador migrator = new Migrador.Migrador();
                 bool response = migrator.cancelMigrate(guidempresa, guidprocess);
                 // A false result from the migrator is reported as an invalid parameter rather than
@@ -114,10 +116,16 @@ namespace AllaZa
                 // anyone polling the migration process sees why it stopped.
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, validProcess + "Error al cancelar la migracion", ProviderProcess.cancelMigrate, process.ToString());
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, validProcess + "Error al cancelar la migracion", ProviderProcess.migration, guidprocess);
+                // A lock taken by this call is released and its flag removed, as on success.
+                if (exclusive)
+                {
+                    ProviderLock.setExclusiveProcess(guidempresa, ProviderProcess.cancelMigrate);
+                    CancellationHelper.removeCancellation(guidprocess);
+                }
                 json = JsonConvert.SerializeObject(exception.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
             }
             catch (Exception ex)
@@ -125,14 +133,19 @@ namespace AllaZa
                 var exception = ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this);
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, validProcess + "Error al cancelar la migracion", ProviderProcess.cancelMigrate, process.ToString());
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, validProcess + "Error al cancelar la migracion", ProviderProcess.migration, guidprocess);
+                if (exclusive)
+                {
+                    ProviderLock.setExclusiveProcess(guidempresa, ProviderProcess.cancelMigrate);
+                    CancellationHelper.removeCancellation(guidprocess);
+                }
                 json = JsonConvert.SerializeObject(exception);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
             return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
 
         }
@@ -202,11 +215,11 @@ namespace AllaZa
                     WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 }
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = items.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(items);
                 return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(items));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = items.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(items);
             return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(items));
         }
 
@@ -289,7 +302,7 @@ namespace AllaZa
                 items = JsonConvert.SerializeObject(exception.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = items.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(items);
                 return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(items));
             }
             catch (Exception e)
@@ -297,7 +310,7 @@ namespace AllaZa
                 items = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, e.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = items.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(items);
                 return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(items));
             }
             return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));

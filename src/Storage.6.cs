@@ -53,13 +53,13 @@ namespace AllaZa
                 json = JsonConvert.SerializeObject(defaultException(MethodBase.GetCurrentMethod().Name, _ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
 
             Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para crear empresa", "Trace", 2, 1, TraceEventType.Stop, "Storage", null));
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
             return new MemoryStream(Encoding.UTF8.GetBytes(json));
 
         }
@@ -96,7 +96,7 @@ namespace AllaZa
                 json = JsonConvert.SerializeObject(x.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
             catch (Exception x)
@@ -104,12 +104,12 @@ namespace AllaZa
                 json = JsonConvert.SerializeObject(defaultException(MethodBase.GetCurrentMethod().Name, x.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
             Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para eliminar empresa", "Trace", 2, 1, TraceEventType.Stop, "Storage", null));
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
             return new MemoryStream(Encoding.UTF8.GetBytes(json));
         }
 
@@ -200,7 +200,7 @@ namespace AllaZa
                     _error.clientMessage = "La restauracion que se desea realizar es invalida";
                     _error.type = StorageErrors.getDescription(AddErrorType.CLIENT);
                     _error.category = StorageErrors.getDescription(AddErrorCategory.RESTORE);
-                    throw new StorageException(_msg, ADDERRORCODE.RESTORE_INVALID_COMPANY);
+                    throw new StorageException(_msg, _error);
                 }
 
                 ProviderDictionary.canProcessProviderException(guidempresa, ProviderProcess.RESTORE, _guidProcess.ToString());
@@ -222,7 +222,7 @@ namespace AllaZa
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, "0|0|0|||" + _ex.Message, ProviderProcess.RESTORE, _guidProcess.ToString());
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = _json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(_json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(_json));
             }
             catch (Exception _ex)
@@ -231,11 +231,11 @@ namespace AllaZa
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, "0|0|0|||" + _ex.Message, ProviderProcess.RESTORE, _guidProcess.ToString());
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = _json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(_json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(_json));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = _json.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(_json);
             return new MemoryStream(Encoding.UTF8.GetBytes(_json));
         }
 
@@ -313,7 +313,7 @@ namespace AllaZa
                 json = JsonConvert.SerializeObject(x.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
             catch (Exception x)
@@ -321,12 +321,12 @@ namespace AllaZa
                 json = JsonConvert.SerializeObject(defaultException(MethodBase.GetCurrentMethod().Name, x.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
             Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para agregar metadata", "Trace", 2, 1, TraceEventType.Stop, "Storage", null));
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = json.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
             return new MemoryStream(Encoding.UTF8.GetBytes(json));
         }
     }

@@ -232,9 +232,8 @@ namespace AllaZa
                                 case MetadataType.GTMMBL:
                                 case MetadataType.GTMMSV:
                                 case MetadataType.METADATADOCUMENTOSSOPORTE:
-                                    // A parse or validation failure here is only logged, leaving
-                                    // mdo.Document unset; the hash step below then fails for this
-                                    // part and the per-part catch skips it.
+                                    // A parse or validation failure here is logged and passed on:
+                                    // the per-part catch skips this part with its message.
                                     try
                                     {
                                         XmlDocument xmlDocCae = new XmlDocument();
@@ -249,6 +248,7 @@ namespace AllaZa
                                     catch (Exception e)
                                     {
                                         LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, e.Message, this);
+                                        throw;
                                     }
                                     break;
                                 default:

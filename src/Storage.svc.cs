@@ -98,7 +98,7 @@ namespace AllaZa
                 // The content type is set on the WCF response because the method returns a raw
                 // Stream, not a serialized object.
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 // The body is encoded as UTF-8 to match the JSON content type.
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
@@ -115,7 +115,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -128,7 +128,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -183,7 +183,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -195,14 +195,14 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
 
             // This is reached only on success; both catch blocks and the 204 path return earlier.
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
             return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
         }
@@ -249,7 +249,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -260,7 +260,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -270,7 +270,7 @@ namespace AllaZa
                 "Termina el proceso para consultar el estado de la base de datos", this);
 
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
             return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
         }
@@ -311,7 +311,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -322,7 +322,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -332,7 +332,7 @@ namespace AllaZa
                 "Termina el proceso de mantenimiento de la base de datos", this);
 
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
             return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
         }
@@ -388,7 +388,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -399,7 +399,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -409,7 +409,7 @@ namespace AllaZa
                 "Termina el proceso para recuperar los documentos duplicados", this);
 
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
             return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
         }
@@ -435,7 +435,7 @@ namespace AllaZa
                 respuesta = JsonConvert.SerializeObject(new { code = status, message = message });
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -460,7 +460,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }  
@@ -494,7 +494,7 @@ namespace AllaZa
                 DateTime date = DateTime.Now;
                 // The start stamp is local time, while each document gets a UTC stamp inside the
                 // loop, so the two are not on the same clock.
-                string createDate = date.ToString("yyyy-MM-dd hh:mm:ss");
+                string createDate = date.ToString("yyyy-MM-dd HH:mm:ss");
 
                 Dictionary<string, bool> insertResults = new Dictionary<string, bool>();
                 //Metodo en paralelo para insertar
@@ -583,7 +583,7 @@ namespace AllaZa
                 DateTime dateTwo = DateTime.Now;
                 // Taken after Parallel.ForEach returns, which happens only once every file has
                 // been processed, so the span covers the whole batch.
-                string finalDate = dateTwo.ToString("yyyy-MM-dd hh:mm:ss");
+                string finalDate = dateTwo.ToString("yyyy-MM-dd HH:mm:ss");
 
 
                 // Only entries whose write returned true are counted. Failed writes and skipped or
@@ -598,7 +598,7 @@ namespace AllaZa
                                                              });
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
@@ -623,7 +623,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = respuesta.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(respuesta);
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }

@@ -160,7 +160,7 @@ namespace AllaZa
                 string messageStorageException = JsonConvert.SerializeObject(sex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = messageStorageException.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(messageStorageException);
                 return new MemoryStream(Encoding.UTF8.GetBytes(messageStorageException));
             }
             catch (Exception ex)
@@ -168,14 +168,14 @@ namespace AllaZa
                 string messageException = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = messageException.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(messageException);
                 return new MemoryStream(Encoding.UTF8.GetBytes(messageException));
             }
             // This point is reached only on success; every early return and catch block exits
             // before the Stop trace.
             SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para actualizar metadata", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = messageStatus.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(messageStatus);
             return new MemoryStream(Encoding.UTF8.GetBytes(messageStatus));
         }
         #endregion
@@ -240,7 +240,7 @@ namespace AllaZa
                 jsonRef = JsonConvert.SerializeObject(sex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = jsonRef.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonRef);
                 return new MemoryStream(Encoding.UTF8.GetBytes(jsonRef));
             }
             catch (Exception ex)
@@ -248,13 +248,13 @@ namespace AllaZa
                 jsonRef = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = jsonRef.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonRef);
                 return new MemoryStream(Encoding.UTF8.GetBytes(jsonRef));
             }
             SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener referencias del documento", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
 
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = jsonRef.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonRef);
             return new MemoryStream(Encoding.UTF8.GetBytes(jsonRef));
         }
 
@@ -317,7 +317,7 @@ namespace AllaZa
                 jsonRef = JsonConvert.SerializeObject(sex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = jsonRef.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonRef);
                 return new MemoryStream(Encoding.UTF8.GetBytes(jsonRef));
             }
             catch (Exception ex)
@@ -325,12 +325,12 @@ namespace AllaZa
                 jsonRef = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = jsonRef.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonRef);
                 return new MemoryStream(Encoding.UTF8.GetBytes(jsonRef));
             }
             SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para actualizar referencias del documento", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = jsonRef.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonRef);
             return new MemoryStream(Encoding.UTF8.GetBytes(jsonRef));
         }
 
@@ -375,7 +375,7 @@ namespace AllaZa
                 jsonref = JsonConvert.SerializeObject(sex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = jsonref.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonref);
                 return new MemoryStream(Encoding.UTF8.GetBytes(jsonref));
             }
             catch (Exception ex)
@@ -383,12 +383,12 @@ namespace AllaZa
                 jsonref = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = jsonref.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonref);
                 return new MemoryStream(Encoding.UTF8.GetBytes(jsonref));
             }
             SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para eliminar referencias del documento", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = jsonref.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonref);
             return new MemoryStream(Encoding.UTF8.GetBytes(jsonref));
         }
         #endregion
@@ -525,12 +525,12 @@ namespace AllaZa
 
                 }
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                WebOperationContext.Current.OutgoingResponse.ContentLength = strObj.Length;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(strObj);
                 return new MemoryStream(Encoding.UTF8.GetBytes(strObj));
             }
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para datos del storage actual", this);
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-            WebOperationContext.Current.OutgoingResponse.ContentLength = strObj.Length;
+            WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(strObj);
             return new MemoryStream(Encoding.UTF8.GetBytes(strObj));
         }
         #endregion

@@ -44,6 +44,7 @@ namespace AllaZa.CommonDC
             }
             catch (Exception)
             {
+                Rs.isValid = false;
                 return Rs;
             }
         }

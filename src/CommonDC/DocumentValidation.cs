@@ -31,12 +31,12 @@ namespace AllaZa.CommonDC
                 
                 StorageExceptionMsg exceptionMsg = new StorageExceptionMsg()
                 {
-                    code = ADDERRORCODE.LACK_PASSWORD,
+                    code = ADDERRORCODE.NOT_VALID_XML,
                     message = errorMessage,
-                    cause = "La empresa aún no está registrada en el directorio de base de datos",
-                    clientMessage = "La empresa aún no se encuentra registrada en el ADD",
-                    type = StorageErrors.getDescription(AddErrorType.LACK_PASSWORD),
-                    category = StorageErrors.getDescription(AddErrorCategory.USER)
+                    cause = "El documento no es válido con su esquema",
+                    clientMessage = "El documento no cumple con su esquema",
+                    type = StorageErrors.getDescription(AddErrorType.BADREQUEST),
+                    category = StorageErrors.getDescription(AddErrorCategory.Document)
                 };
                 throw new StorageException(errorMessage, exceptionMsg);
             }

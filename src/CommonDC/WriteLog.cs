@@ -125,6 +125,8 @@ namespace AllaZa.CommonDC
             catch (Exception e)
             {
                 SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + e.Message + "Trace: Trace"));
+                if (_logProcess != null)
+                    closeLog();
                 return "";
             }
         }

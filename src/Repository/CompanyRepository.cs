@@ -94,6 +94,7 @@ namespace AllaZa.Repository
             catch (Exception ex)
             {
                 Logger.Write(new SaciLog.LogEntry(String.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, ex.Message), "Trace", 0, 1, SaciLog.TraceEventType.Error, "DataContext", null));
+                throw;
             }
         }
 
@@ -171,9 +172,12 @@ namespace AllaZa.Repository
             var dtDatabase = fu.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
 
             datosOut.guidCompany = _guidEmpresa;
-            datosOut.addVersion = dtDatabase.Rows[0]["Version"].ToString();
-            datosOut.providerVersion = dtDatabase.Rows[0]["ProductVersion"].ToString();
-            datosOut.lastEngineUpdate = dtDatabase.Rows[0]["LastUpdate"].ToString();
+            if (dtDatabase.Rows.Count > 0)
+            {
+                datosOut.addVersion = dtDatabase.Rows[0]["Version"].ToString();
+                datosOut.providerVersion = dtDatabase.Rows[0]["ProductVersion"].ToString();
+                datosOut.lastEngineUpdate = dtDatabase.Rows[0]["LastUpdate"].ToString();
+            }
 
 
             foreach (DataRow row in dtDatabase.Rows)
@@ -334,6 +338,8 @@ namespace AllaZa.Repository
             {
 
                 LoggerMessage<CompanyRepository>.loggerCritical(MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                // -1 tells the pollers of the process that the extraction failed.
+                updateProgress(guidProcess, -1, ex.Message);
             }
         }
 
@@ -384,7 +390,7 @@ namespace AllaZa.Repository
             var nombreSinGuid = System.Text.RegularExpressions.Regex.Replace(path, @"^([0-9A-Fa-f]{8}[-][0-9A-Fa-f]{4}[-][0-9A-Fa-f]{4}[-][0-9A-Fa-f]{4}[-][0-9A-Fa-f]{12})", "");
 
             //Quitar la \ al inicio
-            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(@"[\\]+");
+            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(@"^[\\/]");
             if (rgx.Match(nombreSinGuid).Success)
                 return nombreSinGuid.Remove(0, 1);
             return nombreSinGuid;

@@ -142,6 +142,10 @@ namespace AllaZa.Repository
                     result = true;
                 }
             }
+            else
+            {
+                result = true;
+            }
             return result;
         }
     }

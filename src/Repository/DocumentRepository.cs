@@ -57,7 +57,7 @@ namespace AllaZa.Repository
             List<OutPutParameter> result = new List<OutPutParameter>();
             DataTable dtDocumentInfo = new DataTable();
             string json = @"{'ATTR':['GuidDocument','UUID','Type'],
-                                'COND':[{'C':'GuidDocument','V':['" + guidDoc + @"'],'O':0}]}";
+                                'COND':[{'C':'GuidDocument','V':[" + JsonConvert.SerializeObject(guidDoc) + @"],'O':0}]}";
 
             dtDocumentInfo = fu.GetDataQuery(json, "");
             if (dtDocumentInfo.Rows.Count > 0)
@@ -78,7 +78,7 @@ namespace AllaZa.Repository
         {
             DataTable dtReferences = new DataTable();
             string json = @"{'ATTR':['Guid_Rel','Guid_Exp','Type_Exp','ApplicationType_Exp','TimeStamp_Exp','Comment_Exp'],
-                                'COND':[{'C':'Guid_Exp','V':['" + guiddoc + @"'],'O':0}]}";
+                                'COND':[{'C':'Guid_Exp','V':[" + JsonConvert.SerializeObject(guiddoc) + @"],'O':0}]}";
 
             dtReferences = fu.GetDataQuery(json, "");
             return dtReferences;
@@ -96,7 +96,7 @@ namespace AllaZa.Repository
             OutPutParameter result = new OutPutParameter();
             DataTable dtDocumentInfo = new DataTable();
             string json = @"{'ATTR':['GuidDocument','Type'],
-                                'COND':[{'C':'GuidDocument','V':['" + guidDoc + @"'],'O':0}]}";
+                                'COND':[{'C':'GuidDocument','V':[" + JsonConvert.SerializeObject(guidDoc) + @"],'O':0}]}";
 
 
             dtDocumentInfo = fu.GetDataQuery(json, "");

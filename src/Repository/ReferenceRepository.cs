@@ -82,9 +82,9 @@ namespace AllaZa.Repository
             // The order matters. The file is written and its path recorded before the rows are
             // deleted. Once the rows are gone the report can only come from the file.
             var content = JsonConvert.SerializeObject(list);
-            // saveJson logs and swallows its own errors, so the steps after it run even if the
-            // write failed.
-            saveJson(content, pathJson);
+            // A failed write keeps the rows, so a later call builds the report again.
+            if (!saveJson(content, pathJson))
+                return list;
             savePathJson(guidProcess, process, pathJson);
             // Its boolean result is ignored. A failed delete only leaves the rows for a later
             // rebuild.
@@ -321,7 +321,7 @@ namespace AllaZa.Repository
             return content;
         }
 
-        private void saveJson(string content, string pathJson)
+        private bool saveJson(string content, string pathJson)
         {
             try
             {
@@ -337,10 +337,12 @@ namespace AllaZa.Repository
                     // WriteLine adds a trailing newline, which the deserializer tolerates.
                     sw.WriteLine(content);
                 }
+                return true;
             }
             catch (Exception e)
             {
                 LoggerMessage<ReferenceRepository>.loggerCritical(MethodBase.GetCurrentMethod().Name, e.Message, this);
+                return false;
             }
         }
 

@@ -492,9 +492,8 @@ namespace AllaZa.Repository
                 //Sacar el detalle hay que ejecutar uno por uno
                 spName = ConfigurationManager.AppSettings["SPGETMIGRADORLOG"].ToString();
                 spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidProcess", resultLog.idProcess));
-                // This overload of SqlParameter takes the SqlDbType.BigInt enum as the value. The
-                // procedure receives that enum's numeric value, not 0.
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@IsVr", SqlDbType.BigInt));
+                // First run with IsVr 0: the detail rows.
+                spParams.Add(new System.Data.SqlClient.SqlParameter("@IsVr", SqlDbType.BigInt) { Value = 0 });
                 resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
                 if (resultados.Rows.Count > 0)

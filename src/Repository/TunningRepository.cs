@@ -89,9 +89,9 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@GuidCompany", _guidEmpresa));
             //Ejecutar SP consurlta para conocer el estado de base de datos
             DataTable tablaRetorno = fu.ExecuteStoredProcWithResults("spTunningGetCompanyStorageState", spParams, "DB_Directory");
-            // Only the first row is read. Without a "Result" column the value is empty, which is
-            // not "0", so the run continues.
-            var result = (tablaRetorno.Columns.Contains("Result") ? tablaRetorno.Rows[0]["Result"].ToString() : string.Empty).ToString();
+            // Only the first row is read. Without a "Result" column or a row the value is empty,
+            // which is not "0", so the run continues.
+            var result = (tablaRetorno.Columns.Contains("Result") && tablaRetorno.Rows.Count > 0 ? tablaRetorno.Rows[0]["Result"].ToString() : string.Empty).ToString();
 
             // A result of "0" means the state could not be validated. The entry is closed with the
             // base string before throwing, so pollers do not wait on a run that never starts.
@@ -104,6 +104,8 @@ namespace AllaZa.Repository
 
             //solo se ejecutará en caso de que el proceso arroge la necesidad de aplicar el tunning
             spParams.Add(new SqlParameter("@GuidProcess", _guidProcess));
+            // The task keeps this run's id: a later call on the same instance replaces the field.
+            string guidProcess = _guidProcess;
 
             //Realizar tunning en bases de datos de la mano con un hilo 
             Task.Factory.StartNew(() =>
@@ -115,14 +117,14 @@ namespace AllaZa.Repository
                     // @GuidProcess, and the entry is written only after the call ends, whether it
                     // succeeds or fails.
                     fu.ExecuteStoredProc("spTunningApplyActions", spParams, "DB_Directory");
-                    ProviderDictionary.setValueDictionaryProcess(_guidEmpresa, data, ProviderProcess.TunningDBProgress, _guidProcess);
+                    ProviderDictionary.setValueDictionaryProcess(_guidEmpresa, data, ProviderProcess.TunningDBProgress, guidProcess);
                 }
                 catch (Exception ex)
                 {
                     // Exceptions are caught here because nothing observes the task. The message is
                     // appended to the progress string so the poller sees it.
                     LoggerMessage<TunningRepository>.loggerCritical(MethodBase.GetCurrentMethod().Name, ex.Message, this);
-                    ProviderDictionary.setValueDictionaryProcess(_guidEmpresa, data + ex.Message, ProviderProcess.TunningDBProgress, _guidProcess);
+                    ProviderDictionary.setValueDictionaryProcess(_guidEmpresa, data + ex.Message, ProviderProcess.TunningDBProgress, guidProcess);
                 }
                 LoggerMessage<TunningRepository>.loggerInfo(MethodBase.GetCurrentMethod().Name, "Termina el hilo para dar mantenimiento a la base de datos: " + GuidEmpresa, this);
             });

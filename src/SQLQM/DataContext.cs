@@ -254,7 +254,8 @@ namespace AllaZa.SQLQM
 
             string columns = string.Join(", ", fieldsQueries.Select(x => "A." + quoteIdentifier(x.Trim())));
 
-            string fromSegment = getSubStrings(queryMainWithoutOrder, "FROM", "WHERE").FirstOrDefault();
+            // A query without WHERE gives the text after FROM.
+            string fromSegment = getSubStrings(queryMainWithoutOrder + " WHERE", "FROM", "WHERE").FirstOrDefault();
 
             string[] join = splitWords(fromSegment, "LEFT JOIN");
 
@@ -346,8 +347,12 @@ namespace AllaZa.SQLQM
                     {
                         res = _sqlExecuter.ExecuteNonQuery(storedProcName, parameters, bd);
                     }
-                    catch (Exception)
+                    catch (Exception exc)
                     {
+                        LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodInfo.GetCurrentMethod().Name,
+                            exc.Message,
+                            this);
+                        throw;
                     }
                 }
             }
@@ -383,6 +388,8 @@ namespace AllaZa.SQLQM
         private string getDatabaseByType(DatabaseType dbType)
         {
             var dbconnection = ProviderConnectionString.getConnectionStringCompany(_guidEmpresa);
+            if (dbconnection == null)
+                return string.Empty;
             switch (dbType)
             {
                 case DatabaseType.DOCUMENT:
@@ -455,9 +462,12 @@ namespace AllaZa.SQLQM
                             res.Merge(_sqlExecuter.ExecuteStoredProcWithResults(storedProcName, parameters, bd));
                     }
                 }
-                catch (Exception)
+                catch (Exception exc)
                 {
-
+                    LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodInfo.GetCurrentMethod().Name,
+                        exc.Message,
+                        this);
+                    throw;
                 }
             }
 
@@ -518,7 +528,8 @@ namespace AllaZa.SQLQM
             Parameters.Add(new SqlParameter("@GuidCompany", _guidEmpresa));
 
             string spGetCurrentStorage = ConfigurationManager.AppSettings["spGetCurrentStorage"];
-            if (ExecuteStoredProcWithResults(spGetCurrentStorage, Parameters, "DB_Directory").Rows[0]["Result"].ToString() == "1")
+            DataTable currentStorage = ExecuteStoredProcWithResults(spGetCurrentStorage, Parameters, "DB_Directory");
+            if (currentStorage.Rows.Count > 0 && currentStorage.Rows[0]["Result"].ToString() == "1")
             {
                 return true;
             }
@@ -554,7 +565,9 @@ namespace AllaZa.SQLQM
 
             string customOrderBy = getSubStrings(query, "ORDER BY", "DESC").FirstOrDefault();
 
-            if (customOrderBy != null && !customOrderBy.Equals(string.Empty))
+            // Only a DESC that ends the order and follows all its columns is taken for the whole
+            // order; otherwise each column keeps its own DESC.
+            if (customOrderBy != null && !customOrderBy.Equals(string.Empty) && rawOrderBy.Trim().Equals(customOrderBy.Trim() + " DESC"))
             {
                 rawOrderBy = customOrderBy.Trim();
                 isDesc = true;
@@ -564,12 +577,13 @@ namespace AllaZa.SQLQM
 
             foreach (var item in rawOrderBy.Split(','))
             {
-                var orderByItem = Regex.Replace(item, @"\w+\.", string.Empty);
+                var field = Regex.Replace(item, @"\s+DESC\s*$", string.Empty);
+                var orderByItem = Regex.Replace(field, @"\w+\.", string.Empty);
                 var match2 = Regex.Match(query, String.Format(@"{0}\s+({1})", orderByItem, @"\w+"));
 
                 if (match2.Success)
                 {
-                    rawOrderBy = rawOrderBy.Replace(item, match2.Groups[1].Value);
+                    rawOrderBy = rawOrderBy.Replace(field, match2.Groups[1].Value);
                 }
             }
 

@@ -63,15 +63,15 @@ namespace AllaZa.Tests
             WaitDone((string)ServiceFixture.Json(response)["GUIDPROCESS"]);
         }
 
-        /// <summary>Polls GetPercentage until the process reaches 100 and returns its last answer.</summary>
-        private JToken WaitDone(string guidProcess)
+        /// <summary>Polls GetPercentage until the process reaches 100 (or <paramref name="end"/>) and returns its last answer.</summary>
+        private JToken WaitDone(string guidProcess, int end = 100)
         {
             for (int i = 0; i < 120; i++)
             {
                 HttpResponseMessage response = _service.Get("GetPercentage/" + guidProcess);
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 JToken progress = ServiceFixture.Json(response);
-                if ((int)progress["progress"] == 100)
+                if ((int)progress["progress"] == end)
                     return progress;
                 Thread.Sleep(500);
             }
@@ -138,6 +138,11 @@ namespace AllaZa.Tests
             Assert.True(File.Exists(Path.Combine(folder, "controlDocument.json")));
             Assert.Contains(guids[0], File.ReadAllText(Path.Combine(folder, "docs", guids[0] + ".xml")));
             Assert.Equal(xmls[0], File.ReadAllText(Path.Combine(folder, "files", guids[0], guids[0] + ".xml")));
+
+            // A zip that can't be read ends its process at -1.
+            File.WriteAllText(Path.Combine("App_Data", "index", "respaldos", "broken-" + company + ".zip"), "not a zip");
+            HttpResponseMessage broken = _service.Send(HttpMethod.Post, "UnzipBackup/" + company + "/broken-" + company);
+            WaitDone((string)ServiceFixture.Json(broken)["guidproceso"], -1);
         }
 
         [Fact]

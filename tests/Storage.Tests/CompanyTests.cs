@@ -18,7 +18,7 @@ namespace AllaZa.Tests
             _service = service;
         }
 
-        private static object Scalar(string sql, string guid)
+        internal static object Scalar(string sql, string guid)
         {
             using (MySqlConnection connection = new MySqlConnection("Server=127.0.0.1;Port=13306;User ID=storage;Password=storage"))
             {
@@ -61,6 +61,10 @@ namespace AllaZa.Tests
 
             Assert.Equal(4, CompanyDatabases(guid));
             Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DB_Directory.IndexMetadata WHERE GuidCompany = @guid", guid)));
+
+            // A registration that the directory refuses (two RFCs in one) creates no company.
+            HttpResponseMessage refused = _service.PostJson("CreateCompany", new { version = "1.0", nombreempresa = "Empresa", alias = "e", rfc = "AAA010101AAA, BBB020202BBB" });
+            Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
         }
 
         [Fact]

@@ -179,6 +179,10 @@ namespace AllaZa.Tests
                 zip[guids[0] + ".xml"].Extract(a);
                 Assert.Equal(CfdiA, Encoding.UTF8.GetString(a.ToArray()));
             }
+            // A listed name that is not a guid, quote included, is left out like an unknown guid.
+            HttpResponseMessage named = _service.Get("GetDocumentsZipFile/" + company + "?guids=" + string.Join(",", guids) + "," + Uri.EscapeDataString("it's"));
+            Assert.Equal(HttpStatusCode.OK, named.StatusCode);
+            Assert.Equal(2, ZipFile.Read(new MemoryStream(named.Content.ReadAsByteArrayAsync().Result)).Count);
         }
 
         [Fact]
@@ -226,8 +230,16 @@ namespace AllaZa.Tests
                 "<xs:element name=\"Diot\"><xs:complexType><xs:attribute name=\"Rfc\" type=\"xs:string\" use=\"required\"/></xs:complexType></xs:element></xs:schema>");
             string diot = "<Diot xmlns=\"urn:diot-test\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"urn:diot-test diot-test.xsd\" {0}/>";
 
-            Assert.Equal(HttpStatusCode.BadRequest, Post("UpdateDocument/" + company + "/" + guids[0] + "/DIOT", Parts(string.Format(diot, ""))).StatusCode);
+            HttpResponseMessage invalid = Post("UpdateDocument/" + company + "/" + guids[0] + "/DIOT", Parts(string.Format(diot, "")));
+            Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
+            Assert.Equal(8, (int)ServiceFixture.Json(invalid)["code"]);
             Assert.Equal(HttpStatusCode.OK, Post("UpdateDocument/" + company + "/" + guids[0] + "/DIOT", Parts(string.Format(diot, "Rfc=\"AAA010101AAA\""))).StatusCode);
+
+            // A schema whose prefix is not xs validates the same way.
+            File.WriteAllText(Path.Combine("App_Data", "xsd", "diot-prefix.xsd"),
+                "<xsd:schema xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"urn:diot-prefix\" elementFormDefault=\"qualified\">" +
+                "<xsd:element name=\"Diot\"><xsd:complexType><xsd:attribute name=\"Rfc\" type=\"xsd:string\" use=\"required\"/></xsd:complexType></xsd:element></xsd:schema>");
+            Assert.Equal(HttpStatusCode.OK, Post("UpdateDocument/" + company + "/" + guids[0] + "/DIOT", Parts(string.Format(diot.Replace("diot-test", "diot-prefix"), "Rfc=\"AAA010101AAA\""))).StatusCode);
         }
 
         [Fact]

@@ -126,6 +126,13 @@ namespace AllaZa.Tests
 
             Assert.Equal(2, (int)found["cant"]);
             Assert.Equal(new[] { guids[1], guids[2] }.OrderBy(g => g), found["docs"].Select(d => (string)d["guiddocument"]).OrderBy(g => g));
+
+            // Descending on two columns: the dates are equal, so the guids decide, highest first.
+            JToken sorted = ServiceFixture.Json(_service.PostJson("GetDatasAssociated/" + company, new
+            {
+                guidAssociated = guids[0], tipodoc = "OTHER", columnas = "GuidDocument,Fecha", queryset = "[{\"C\":[\"Fecha\",\"GuidDocument\"],\"S\":\"D\"}]", pag = 1, rpp = 10
+            }));
+            Assert.Equal(new[] { guids[1], guids[2] }.OrderByDescending(g => g, StringComparer.Ordinal), sorted["docs"].Select(d => (string)d["guiddocument"]));
         }
 
         [Fact]

@@ -155,6 +155,12 @@ namespace AllaZa.Tests
         public void GetLostReferencesListsTheDuplicateAndKeepsItsFile()
         {
             Migrated(out string company, out string[] guids);
+            // While the report can't be written (a folder holds its name) the rows stay for a later call.
+            DateTime start = (DateTime)CompanyTests.Scalar("SELECT FechaHoraInicio FROM DB_Directory.tb_ProcessControl WHERE GuidCompany = @guid", company);
+            string blocked = Path.Combine("App_Data", "index", "DuplicadosADD", "AAA010101AAA_" + company + "_" + start.ToString("yyyyMMddTHH-mm-ss") + ".json");
+            Directory.CreateDirectory(blocked);
+            Assert.Single(ServiceFixture.Json(_service.Get("GetLostReferences/" + company + "/Migration")));
+            Directory.Delete(blocked);
 
             HttpResponseMessage first = _service.Get("GetLostReferences/" + company + "/Migration");
             Assert.Equal(HttpStatusCode.OK, first.StatusCode);

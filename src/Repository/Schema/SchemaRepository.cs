@@ -263,8 +263,8 @@ namespace AllaZa.Repository.Schema
         }
 
         /// <summary>
-        /// Missing columns fall back to 0 or an empty name. On an error, the rows read so far are
-        /// returned.
+        /// Missing columns fall back to 0 or an empty name. An error is logged and passed on:
+        /// an empty list would pass for schemas in their last version.
         /// </summary>
         private List<SchemaDBCompany> getSchemaDBCompany(string guidCompany)
         {
@@ -291,6 +291,7 @@ namespace AllaZa.Repository.Schema
             catch (Exception ex)
             {
                 LoggerMessage<SchemaRepository>.loggerCritical(MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                throw;
             }
             return schemaList;
         }

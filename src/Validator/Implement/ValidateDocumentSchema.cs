@@ -18,7 +18,7 @@ namespace AllaZa.Validator.Implement
     {
 
         /// <summary>
-        /// Messages collect here across calls on the same instance and are never cleared.
+        /// Messages of the last call.
         /// </summary>
         public List<String> errors;
 
@@ -35,6 +35,8 @@ namespace AllaZa.Validator.Implement
 
         public ValidateXMLResponse ValidaDocument(string xml)
         {
+            this.errors.Clear();
+            res = new ValidateXMLResponse();
             MemoryStream modifiedxml = new MemoryStream();
             XmlDocument docFixed = new XmlDocument();
             // No external resources are fetched while loading the document.
@@ -126,10 +128,9 @@ namespace AllaZa.Validator.Implement
                                         // Se adiciona validación XSD
                                         XmlDocument doc = new XmlDocument();
                                         doc.Load(xsdFilePath);
-                                        // Only a root element written literally as "xs:schema" is
-                                        // found. A schema using another prefix yields no element
-                                        // here, and the exception is caught by ValidaDocument.
-                                        string nameSpace = doc.GetElementsByTagName("xs:schema")[0].Attributes["targetNamespace"].Value;
+                                        // The root element is the schema whatever its prefix; without
+                                        // targetNamespace the schema has no namespace ("").
+                                        string nameSpace = doc.DocumentElement.GetAttribute("targetNamespace");
                                         // Only the first schema file per target namespace is
                                         // added. Later files naming the same namespace are
                                         // skipped.
