@@ -42,7 +42,6 @@ namespace AllaZa
         public Stream GetMigrationSummary(string guidempresa, string guidprocess)
         {
             string respuesta = string.Empty;
-            string filetype = string.Empty;
 
             Logger.Write(new LogEntry(string.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, "Incia el servicio " +
                  "para obtener el resumen de migracion"), "Trace", 2, 1, TraceEventType.Start, "Storage", null));
@@ -142,7 +141,6 @@ namespace AllaZa
         public Stream GetExclusiveProcess(string guidempresa)
         {
             string respuesta = string.Empty;
-            string type = string.Empty;
 
             try
             {
@@ -504,7 +502,6 @@ namespace AllaZa
                     // This is declared outside the try so the finally block can dispose it
                     // whatever path the body takes.
                     MemoryStream stream = null; //Flujo de bytes de memoria
-                    Dictionary<string, string> nodes = new Dictionary<string, string>(); //Diccionario de las propiedades de Metadata, para extencion
                     Dictionary<string, object> nodes2 = new Dictionary<string, object>(); //Diccionario de las propiedades de Document, para tipo
 
                     try
