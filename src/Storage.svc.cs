@@ -507,8 +507,8 @@ namespace AllaZa
                     try
                     {
                         Dictionary<string, string> nodes1 = getNodeAttributes(item, "Metadata", attrs); //Leer las propiedades de metadata
-                        string pContentType = nodes1.Where(x => x.Key.Equals("Type")).Select(j => (string)j.Value).FirstOrDefault();
-                        string pDocId= nodes1.Where(x => x.Key.Equals("GuidDocument")).Select(j => (string)j.Value).FirstOrDefault();
+                        string pContentType = nodes1.Where(x => x.Key.Equals("Type")).Select(j => j.Value).FirstOrDefault();
+                        string pDocId= nodes1.Where(x => x.Key.Equals("GuidDocument")).Select(j => j.Value).FirstOrDefault();
 
                         // Files whose Metadata element has no Type attribute are skipped without
                         // an entry in insertResults, so they count neither as good nor as failed.
