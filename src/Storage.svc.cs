@@ -359,7 +359,7 @@ namespace AllaZa
 
                 _connRepo.initConnStrCompany(guidempresa);
 
-                string fullIndexPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                string fullIndexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
                 ReferenceRepository repository = new ReferenceRepository(guidempresa);
                 List<OutputDuplicateEntity> jsonDuplicados = repository.getJsonDuplicate(tipoProceso, fullIndexPath);
@@ -477,7 +477,7 @@ namespace AllaZa
             try
             {
                 //Insertar en la base de datros los documetos guardados
-                IEnumerable<string> files = System.IO.Directory.EnumerateFiles(Path.Combine((string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath"), guidempresa, "docs"), "*.XML", System.IO.SearchOption.AllDirectories);
+                IEnumerable<string> files = System.IO.Directory.EnumerateFiles(Path.Combine(_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath"), guidempresa, "docs"), "*.XML", System.IO.SearchOption.AllDirectories);
 
                 List<string> attrs = new List<string>();
                 List<string> attrsDoc = new List<string>();

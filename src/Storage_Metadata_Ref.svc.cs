@@ -409,7 +409,7 @@ namespace AllaZa
                 CompanyRepository companyRepo = new CompanyRepository(guidempresa);
                 dataContext.GuidEmpresa = guidempresa;
 
-                string indexLocationPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                string indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
                 // Directory names are compared to the company GUID case-insensitively. This
                 // matters only for lucene, where a missing folder means the company is not
                 // registered.
