@@ -102,7 +102,7 @@ namespace AllaZa
                 // The body is encoded as UTF-8 to match the JSON content type.
                 return new MemoryStream(Encoding.UTF8.GetBytes(respuesta));
             }
-            catch (DSLCommon.ErrorHandling.StorageException stex)
+            catch (StorageException stex)
             {
                 Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + stex.Message,
                                 "Trace", 0, 1, TraceEventType.Critical, "Storage", null));
@@ -171,7 +171,7 @@ namespace AllaZa
                     description = exclusiveprocessEntity != null ? exclusiveprocessEntity.description : string.Empty
                 });
             }
-            catch (DSLCommon.ErrorHandling.StorageException stex)
+            catch (StorageException stex)
             {
                 Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + stex.Message,
                                 "Trace", 0, 1, TraceEventType.Critical, "Storage", null));
@@ -238,7 +238,7 @@ namespace AllaZa
                     recomendations = repository.getStorageStateDescription(estado)
                 });
             }
-            catch (DSLCommon.ErrorHandling.StorageException stex)
+            catch (StorageException stex)
             {
                 LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, stex.Message, this);
 
@@ -300,7 +300,7 @@ namespace AllaZa
                     model = "Tunning"
                 });
             }
-            catch (DSLCommon.ErrorHandling.StorageException stex)
+            catch (StorageException stex)
             {
                 LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, stex.Message, this);
 
@@ -377,7 +377,7 @@ namespace AllaZa
 
                 respuesta = JsonConvert.SerializeObject(jsonDuplicados);
             }
-            catch (DSLCommon.ErrorHandling.StorageException stex)
+            catch (StorageException stex)
             {
                 LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, stex.Message, this);
 
@@ -477,7 +477,7 @@ namespace AllaZa
             try
             {
                 //Insertar en la base de datros los documetos guardados
-                IEnumerable<string> files = System.IO.Directory.EnumerateFiles(Path.Combine(_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath"), guidempresa, "docs"), "*.XML", System.IO.SearchOption.AllDirectories);
+                IEnumerable<string> files = Directory.EnumerateFiles(Path.Combine(_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath"), guidempresa, "docs"), "*.XML", SearchOption.AllDirectories);
 
                 List<string> attrs = new List<string>();
                 List<string> attrsDoc = new List<string>();

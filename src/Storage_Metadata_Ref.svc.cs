@@ -100,8 +100,8 @@ namespace AllaZa
                         message = message,
                         cause = "El contenido o algún caracter de la petición es inválido",
                         clientMessage = "El contenido de la petición es inválido .No es posible actualizar la etiqueta: " + result.Item,
-                        type = StorageErrors.getDescription(DSLCommon.ErrorHandling.AddErrorType.SERVICE),
-                        category = StorageErrors.getDescription(DSLCommon.ErrorHandling.AddErrorCategory.CLIENT)
+                        type = StorageErrors.getDescription(AddErrorType.SERVICE),
+                        category = StorageErrors.getDescription(AddErrorCategory.CLIENT)
 
                     };
                     // This is caught by the StorageException handler below and becomes a 400
@@ -443,8 +443,8 @@ namespace AllaZa
                         message = message,
                         cause = "La empresa aún no está registrada en el directorio de base de datos",
                         clientMessage = "La empresa aún no se encuentra registrada en el ADD",
-                        type = StorageErrors.getDescription(DSLCommon.ErrorHandling.AddErrorType.SERVICE),
-                        category = StorageErrors.getDescription(DSLCommon.ErrorHandling.AddErrorCategory.CLIENT)
+                        type = StorageErrors.getDescription(AddErrorType.SERVICE),
+                        category = StorageErrors.getDescription(AddErrorCategory.CLIENT)
 
                     };
                     throw new StorageException(message, details);
