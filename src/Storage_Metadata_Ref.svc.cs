@@ -429,7 +429,7 @@ namespace AllaZa
                     }
                 }
                 string storageEngine = (dataContext.isStorageSQL()) ? "sql" :
-                    ((companyRepo.isMigrateFromBackup(indexLocationPath) == true) ? "sql" : "lucene");
+                    (companyRepo.isMigrateFromBackup(indexLocationPath) ? "sql" : "lucene");
                 dynamic storageInfo;
                 // A SQL-backed company does not need an index folder; only lucene without its
                 // folder is rejected, with a 400.
