@@ -154,10 +154,10 @@ namespace AllaZa
                     }
                     );
             }
-            catch (StorageException sex)
+            catch (StorageException stex)
             {
-                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + sex.Message));
-                string messageStorageException = JsonConvert.SerializeObject(sex.details);
+                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + stex.Message));
+                string messageStorageException = JsonConvert.SerializeObject(stex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(messageStorageException);
@@ -234,10 +234,10 @@ namespace AllaZa
                 }
 
             }
-            catch (StorageException sex)
+            catch (StorageException stex)
             {
-                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + sex.Message));
-                jsonRef = JsonConvert.SerializeObject(sex.details);
+                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + stex.Message));
+                jsonRef = JsonConvert.SerializeObject(stex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonRef);
@@ -311,10 +311,10 @@ namespace AllaZa
                 }
                 jsonRef = JsonConvert.SerializeObject(createdreference);
             }
-            catch (StorageException sex)
+            catch (StorageException stex)
             {
-                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + sex.Message));
-                jsonRef = JsonConvert.SerializeObject(sex.details);
+                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + stex.Message));
+                jsonRef = JsonConvert.SerializeObject(stex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonRef);
@@ -369,10 +369,10 @@ namespace AllaZa
 
 
             }
-            catch (StorageException sex)
+            catch (StorageException stex)
             {
-                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + sex.Message));
-                jsonref = JsonConvert.SerializeObject(sex.details);
+                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + stex.Message));
+                jsonref = JsonConvert.SerializeObject(stex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(jsonref);
