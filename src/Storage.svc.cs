@@ -502,13 +502,13 @@ namespace AllaZa
                     // This is declared outside the try so the finally block can dispose it
                     // whatever path the body takes.
                     MemoryStream stream = null; //Flujo de bytes de memoria
-                    Dictionary<string, object> nodes2 = new Dictionary<string, object>(); //Diccionario de las propiedades de Document, para tipo
+                    Dictionary<string, object> documentAttrs = new Dictionary<string, object>(); //Diccionario de las propiedades de Document, para tipo
 
                     try
                     {
-                        Dictionary<string, string> nodes1 = getNodeAttributes(item, "Metadata", attrs); //Leer las propiedades de metadata
-                        string pContentType = nodes1.Where(x => x.Key.Equals("Type")).Select(j => j.Value).FirstOrDefault();
-                        string pDocId= nodes1.Where(x => x.Key.Equals("GuidDocument")).Select(j => j.Value).FirstOrDefault();
+                        Dictionary<string, string> metadataAttrs = getNodeAttributes(item, "Metadata", attrs); //Leer las propiedades de metadata
+                        string pContentType = metadataAttrs.Where(x => x.Key.Equals("Type")).Select(j => j.Value).FirstOrDefault();
+                        string pDocId= metadataAttrs.Where(x => x.Key.Equals("GuidDocument")).Select(j => j.Value).FirstOrDefault();
 
                         // Files whose Metadata element has no Type attribute are skipped without
                         // an entry in insertResults, so they count neither as good nor as failed.
@@ -532,10 +532,10 @@ namespace AllaZa
                             string sendDateCreate = DateTime.Now.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss");
 
                             //Obtener el nodo que tiene el documento completo
-                            string content = getDocument(item, "Document", attrsDoc, out nodes2);
+                            string content = getDocument(item, "Document", attrsDoc, out documentAttrs);
 
                             //Obtener el content type del documento para construir el nombre
-                            string pContentTypeDoc = nodes2.Where(x => x.Key.Equals("Type")).Select(j => (string)j.Value).FirstOrDefault();
+                            string pContentTypeDoc = documentAttrs.Where(x => x.Key.Equals("Type")).Select(j => (string)j.Value).FirstOrDefault();
 
                             //Crear el UID unico de cada contenido que se inserte.
                             Guid uid = Guid.NewGuid();
