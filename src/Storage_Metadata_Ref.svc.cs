@@ -109,13 +109,13 @@ namespace AllaZa
                     throw new StorageException(message, details);
                 }
 
-                int result1 = _storedProcOps.UpdateDocumentMetadata(guiddoc, datatoupdate);
+                int updateResult = _storedProcOps.UpdateDocumentMetadata(guiddoc, datatoupdate);
                 var uprecords = 0;
                 // The stored procedure's return code decides the outcome. 0 and 4 are treated as
                 // an invalid parameter, 1 means the document is missing (204 with no body), and 3
                 // reports zero records. Any other code reports every submitted item as both
                 // created and updated.
-                switch (result1)
+                switch (updateResult)
                 {
                     case 0:
                     case 4:
