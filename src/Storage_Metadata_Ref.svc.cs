@@ -205,7 +205,7 @@ namespace AllaZa
                     // Column names are fixed by the DataTable that DocumentRepository returns.
                     // Renaming a column there breaks this projection at runtime, not at compile
                     // time.
-                    var item = new
+                    referenceList.Add(new
                     {
                         guid = r["Guid_Exp"],
                         type = r["Type_Exp"],
@@ -214,8 +214,7 @@ namespace AllaZa
                         comment = r["Comment_Exp"],
                         related = r["Guid_Rel"]
 
-                    };
-                    referenceList.Add(item);
+                    });
                 }
                 // The list is filled before this check, so an empty table still produces an empty
                 // list that is never sent.
@@ -290,13 +289,12 @@ namespace AllaZa
                     var uprecords = result == 1 ? reference.association.Count : 0;
                     status = result == 1 ? "Created" : "Error";
 
-                    var item = new
+                    createdreference.Add(new
                     {
                         guiddoc = reference.guid,
                         createdrref = uprecords,
                         status = status
-                    };
-                    createdreference.Add(item);
+                    });
                 }
 
                 // This is true only when datatoupdate.data is empty, because every loop pass adds
@@ -454,12 +452,11 @@ namespace AllaZa
                 if (storageEngine == "lucene")
                 {
                     List<object> sizedir = new List<object>();
-                    var itemobj = new
+                    sizedir.Add(new
                     {
                         key = "lucene",
                         value = "0"
-                    };
-                    sizedir.Add(itemobj);
+                    });
 
                     storageInfo = new
                     {
