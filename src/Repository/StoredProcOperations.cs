@@ -64,9 +64,9 @@ namespace AllaZa.Repository
             spName = ConfigurationManager.AppSettings["Document.InsUpd"].ToString();
             // spParams is inherited instance state. It is replaced on every call so parameters
             // from an earlier operation are never sent again.
-            spParams = new System.Collections.Generic.List<IDataParameter>();
+            spParams = new List<IDataParameter>();
 
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@pXmlFile", fileName));
+            spParams.Add(new SqlParameter("@pXmlFile", fileName));
             fu.ExecuteStoredProc(spName, spParams, string.Empty);
         }
 
@@ -80,10 +80,10 @@ namespace AllaZa.Repository
             // Stays 0 when the procedure returns no rows.
             var result = 0;
             spName = ConfigurationManager.AppSettings["Document.Update"].ToString();
-            spParams = new System.Collections.Generic.List<IDataParameter>();
+            spParams = new List<IDataParameter>();
 
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidDocument", guiddoc));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@Values", values));
+            spParams.Add(new SqlParameter("@GuidDocument", guiddoc));
+            spParams.Add(new SqlParameter("@Values", values));
 
             // Each row overwrites result, so the last row wins unless a row reports 2 or 4. Either
             // of those values stops the scan and is returned as is.
@@ -107,9 +107,9 @@ namespace AllaZa.Repository
         {
             int result = 0;
             spName = ConfigurationManager.AppSettings["Document.Update"].ToString();
-            spParams = new System.Collections.Generic.List<IDataParameter>();
+            spParams = new List<IDataParameter>();
 
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidDocument", guiddoc));
+            spParams.Add(new SqlParameter("@GuidDocument", guiddoc));
             foreach (DSLCommon.Parameters.MetadataParameter item in values.data)
             {
                 // A Field that has no element in the dictionary map makes the next line
@@ -118,7 +118,7 @@ namespace AllaZa.Repository
                 // Blank or whitespace values are sent as an empty string, not as null. The
                 // caller's item is also changed in place.
                 item.Value = string.IsNullOrWhiteSpace(item.Value) ? string.Empty : item.Value;
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@" + element.CampoADD, item.Value));
+                spParams.Add(new SqlParameter("@" + element.CampoADD, item.Value));
             }
 
             // Same result rule as the string overload: the last row wins, and 2 or 4 stops the
@@ -141,12 +141,12 @@ namespace AllaZa.Repository
         public void DeleteDocument(string guiddoc)
         {
             spName = ConfigurationManager.AppSettings["DocumentoCFDI.Delete"].ToString();
-            spParams = new System.Collections.Generic.List<IDataParameter>();        
+            spParams = new List<IDataParameter>();        
 
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@puGuidDocument", guiddoc));
+            spParams.Add(new SqlParameter("@puGuidDocument", guiddoc));
             // The delete flag is fixed at 1 for this call. Per the summary this is a logical
             // delete, not a row removal.
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@pbDeleteDocument", 1));
+            spParams.Add(new SqlParameter("@pbDeleteDocument", 1));
             fu.ExecuteStoredProc(spName, spParams, string.Empty);
         }
 
@@ -160,10 +160,10 @@ namespace AllaZa.Repository
             // Same procedure as UpdateDocumentMetadata, but the result set is discarded, so the
             // caller gets no status.
             spName = ConfigurationManager.AppSettings["Document.Update"].ToString();
-            spParams = new System.Collections.Generic.List<IDataParameter>();
+            spParams = new List<IDataParameter>();
 
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidDocument", guiddoc));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@Values", values));
+            spParams.Add(new SqlParameter("@GuidDocument", guiddoc));
+            spParams.Add(new SqlParameter("@Values", values));
            
 
             fu.ExecuteStoredProc(spName, spParams, string.Empty);
@@ -174,19 +174,19 @@ namespace AllaZa.Repository
         /// </summary>
         /// <param name="guiddoc">The unique identifier document.</param>
         /// <param name="datatoupdate">The datatoupdate.</param>
-        public void UpdateReference(string guiddoc, System.Collections.Generic.List<AllaZa.Repository.Parameters.InputParameter> datatoupdate)
+        public void UpdateReference(string guiddoc, List<AllaZa.Repository.Parameters.InputParameter> datatoupdate)
         {
             spName = ConfigurationManager.AppSettings["Reference.InsUpd"].ToString();
-            spParams = new System.Collections.Generic.List<IDataParameter>();
+            spParams = new List<IDataParameter>();
 
             // Each field is looked up by name. If an expected field is missing, FirstOrDefault
             // returns null and .Value throws NullReferenceException. If a name appears twice, only
             // the first entry is used.
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@Guid_Relacionado", datatoupdate.Where(d => d.Field == "Guid_Relacionado").FirstOrDefault().Value));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@Guid_Pertenece", datatoupdate.Where(d => d.Field == "Guid_Pertenece").FirstOrDefault().Value));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@ApplicationType", datatoupdate.Where(d => d.Field == "ApplicationType").FirstOrDefault().Value));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@Comment", datatoupdate.Where(d => d.Field == "Comment").FirstOrDefault().Value));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@TimeStamp", datatoupdate.Where(d => d.Field == "TimeStamp").FirstOrDefault().Value));
+            spParams.Add(new SqlParameter("@Guid_Relacionado", datatoupdate.Where(d => d.Field == "Guid_Relacionado").FirstOrDefault().Value));
+            spParams.Add(new SqlParameter("@Guid_Pertenece", datatoupdate.Where(d => d.Field == "Guid_Pertenece").FirstOrDefault().Value));
+            spParams.Add(new SqlParameter("@ApplicationType", datatoupdate.Where(d => d.Field == "ApplicationType").FirstOrDefault().Value));
+            spParams.Add(new SqlParameter("@Comment", datatoupdate.Where(d => d.Field == "Comment").FirstOrDefault().Value));
+            spParams.Add(new SqlParameter("@TimeStamp", datatoupdate.Where(d => d.Field == "TimeStamp").FirstOrDefault().Value));
 
 
             fu.ExecuteStoredProc(spName, spParams, string.Empty);
@@ -219,28 +219,28 @@ namespace AllaZa.Repository
                 // element's ToString must give the bare guid.
                 var guidslist = string.Join(",", list);
                 spName = ConfigurationManager.AppSettings["Reference.Create"].ToString();
-                spParams = new System.Collections.Generic.List<IDataParameter>();
+                spParams = new List<IDataParameter>();
 
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidRel", datatoupdate.guid));
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@RelatedGuidDocuments", guidslist));
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@ApplicationType", datatoupdate.applicationtype));
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@TipoDoc", datatoupdate.tipodoc));
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@Fecha", datatoupdate.fecha));
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@Comment", datatoupdate.comment));
+                spParams.Add(new SqlParameter("@GuidRel", datatoupdate.guid));
+                spParams.Add(new SqlParameter("@RelatedGuidDocuments", guidslist));
+                spParams.Add(new SqlParameter("@ApplicationType", datatoupdate.applicationtype));
+                spParams.Add(new SqlParameter("@TipoDoc", datatoupdate.tipodoc));
+                spParams.Add(new SqlParameter("@Fecha", datatoupdate.fecha));
+                spParams.Add(new SqlParameter("@Comment", datatoupdate.comment));
 
                 // The document application fields are sent only when docapp is present. Without it
                 // the procedure is called with fewer parameters and must supply its own defaults.
                 if (datatoupdate.docapp != null)
                 {
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Tipo", datatoupdate.docapp.tipo));
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Subtipo", datatoupdate.docapp.subtipo));
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Ejercicio", datatoupdate.docapp.ejercicio));
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Periodo", datatoupdate.docapp.periodo));
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Numero", datatoupdate.docapp.numero));
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Subtiponumero", datatoupdate.docapp.subtiponumero));
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Cuenta", datatoupdate.docapp.cuenta));
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Folio", datatoupdate.docapp.folio));
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@Responsable", datatoupdate.docapp.responsable));
+                    spParams.Add(new SqlParameter("@Tipo", datatoupdate.docapp.tipo));
+                    spParams.Add(new SqlParameter("@Subtipo", datatoupdate.docapp.subtipo));
+                    spParams.Add(new SqlParameter("@Ejercicio", datatoupdate.docapp.ejercicio));
+                    spParams.Add(new SqlParameter("@Periodo", datatoupdate.docapp.periodo));
+                    spParams.Add(new SqlParameter("@Numero", datatoupdate.docapp.numero));
+                    spParams.Add(new SqlParameter("@Subtiponumero", datatoupdate.docapp.subtiponumero));
+                    spParams.Add(new SqlParameter("@Cuenta", datatoupdate.docapp.cuenta));
+                    spParams.Add(new SqlParameter("@Folio", datatoupdate.docapp.folio));
+                    spParams.Add(new SqlParameter("@Responsable", datatoupdate.docapp.responsable));
                 }
                 var selec = fu.ExecuteStoredProcWithResults(spName, spParams, DatabaseType.OTHER);
                 foreach (DataRow row in selec.Rows)
@@ -261,14 +261,14 @@ namespace AllaZa.Repository
         public int DeleteReference(string  guiddoc, string  guiddocs)
         {
             int result = 0;
-            spParams = new System.Collections.Generic.List<IDataParameter>();
+            spParams = new List<IDataParameter>();
 
             // Local variable that hides the spName field. A missing key gives a null name here
             // rather than throwing.
             string spName = ConfigurationManager.AppSettings["Reference.Delete"];
 
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@pGuidDocument", guiddoc));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@RelatedGuidDocuments", guiddocs));
+            spParams.Add(new SqlParameter("@pGuidDocument", guiddoc));
+            spParams.Add(new SqlParameter("@RelatedGuidDocuments", guiddocs));
 
             // Runs against the OTHER database type, like the reference create procedure.
             var selec = fu.ExecuteStoredProcWithResults(spName, spParams, DatabaseType.OTHER);
@@ -312,9 +312,9 @@ namespace AllaZa.Repository
             #endregion
 
             spName = "dbo.spGetProcessMonitor";
-            spParams = new System.Collections.Generic.List<IDataParameter>();
+            spParams = new List<IDataParameter>();
 
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidControl", guidprocess));
+            spParams.Add(new SqlParameter("@GuidControl", guidprocess));
             
 
             return fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
@@ -373,9 +373,9 @@ namespace AllaZa.Repository
                     LoggerMessage<StoredProcOperations>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, string.Format("se ejecuta el procedimiento spGetProcessMonitorInt en  DB_Directory"), this);
 
                     spName = "dbo.spGetProcessMonitorInt";
-                    spParams = new System.Collections.Generic.List<IDataParameter>();
+                    spParams = new List<IDataParameter>();
 
-                    spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidControl", guidprocess));
+                    spParams.Add(new SqlParameter("@GuidControl", guidprocess));
 
                     DataTable dt = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
                     // Rows are read only when the result has an "Avance" column. Only the first
@@ -447,7 +447,7 @@ namespace AllaZa.Repository
             OutputMigratorLog resultLog = new OutputMigratorLog();
 
             spName = ConfigurationManager.AppSettings["SPGETHEADERMIGRATIONLOG"].ToString();
-            spParams = new System.Collections.Generic.List<IDataParameter>();
+            spParams = new List<IDataParameter>();
 
             Int32 integerParam;
             string processTypeString;
@@ -457,8 +457,8 @@ namespace AllaZa.Repository
             integerParam = (int)(DSLCommon.ProcessType)Enum.Parse(typeof(DSLCommon.ProcessType), processType.ToLower(), true);
             processTypeString = integerParam.ToString();
 
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@ProcessType", processTypeString));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidCompanyParam", guidCompany));
+            spParams.Add(new SqlParameter("@ProcessType", processTypeString));
+            spParams.Add(new SqlParameter("@GuidCompanyParam", guidCompany));
             DataTable resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
             //Si el resultado esta vacío.
@@ -491,9 +491,9 @@ namespace AllaZa.Repository
 
                 //Sacar el detalle hay que ejecutar uno por uno
                 spName = ConfigurationManager.AppSettings["SPGETMIGRADORLOG"].ToString();
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidProcess", resultLog.idProcess));
+                spParams.Add(new SqlParameter("@GuidProcess", resultLog.idProcess));
                 // First run with IsVr 0: the detail rows.
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@IsVr", SqlDbType.BigInt) { Value = 0 });
+                spParams.Add(new SqlParameter("@IsVr", SqlDbType.BigInt) { Value = 0 });
                 resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
                 if (resultados.Rows.Count > 0)
@@ -507,17 +507,17 @@ namespace AllaZa.Repository
                 spParams.Clear();
 
                 spName = ConfigurationManager.AppSettings["SPGETMIGRADORLOG"].ToString();
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidProcess", resultLog.idProcess));
+                spParams.Add(new SqlParameter("@GuidProcess", resultLog.idProcess));
                 // Second run of the same procedure with IsVr 1. Only the number of rows is kept,
                 // as the validation-result total.
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@IsVr", 1));
+                spParams.Add(new SqlParameter("@IsVr", 1));
                 resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
                 resultLog.totalValidationRes = resultados.Rows.Count.ToString();
 
                 resultados.Clear();
                 spParams.Clear();
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidProcess", resultLog.idProcess));
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidEmpresa", guidCompany));
+                spParams.Add(new SqlParameter("@GuidProcess", resultLog.idProcess));
+                spParams.Add(new SqlParameter("@GuidEmpresa", guidCompany));
                 spName = ConfigurationManager.AppSettings["SPGETRESUMEN"].ToString();
                 resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
@@ -532,7 +532,7 @@ namespace AllaZa.Repository
 
                 resultados.Clear();
                 spParams.Clear();
-                spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidCompany", guidCompany));
+                spParams.Add(new SqlParameter("@GuidCompany", guidCompany));
                 // Per-type document counts are per company, not per process.
                 spName = ConfigurationManager.AppSettings["spCountDocByType"].ToString();
                 resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
@@ -568,8 +568,8 @@ namespace AllaZa.Repository
             // Clears the existing list instead of creating a new one. If no earlier call created
             // spParams, this throws NullReferenceException.
             spParams.Clear();
-            spParams.Add(new System.Data.SqlClient.SqlParameter("GuidControl", GuidControl));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("LogName", LogName));
+            spParams.Add(new SqlParameter("GuidControl", GuidControl));
+            spParams.Add(new SqlParameter("LogName", LogName));
             spName = ConfigurationManager.AppSettings["SPSETLOGNAME"].ToString();
 
             var result = fu.ExecuteStoredProc(spName, spParams, "DB_Directory");
@@ -584,7 +584,7 @@ namespace AllaZa.Repository
         {
             // Same success rule as setLogName, and also relies on spParams already existing.
             spParams.Clear();
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@GuidProcess", guidProcess));
+            spParams.Add(new SqlParameter("@GuidProcess", guidProcess));
             spName = ConfigurationManager.AppSettings["SPCLEARPROCESSLOG"].ToString();
             var result = fu.ExecuteStoredProc(spName, spParams, "DB_Directory");
 
@@ -668,8 +668,8 @@ namespace AllaZa.Repository
             dParam4.Value = 0;
 
             string spName = ConfigurationManager.AppSettings["spAddDocumento"];
-            spParams = new System.Collections.Generic.List<IDataParameter>();
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@pXmlFile", XMLFile));
+            spParams = new List<IDataParameter>();
+            spParams.Add(new SqlParameter("@pXmlFile", XMLFile));
             spParams.Add(dParam3);
             spParams.Add(dParam4);
             //asignamos el valor de la empresa
@@ -693,10 +693,10 @@ namespace AllaZa.Repository
 
 
             string spName = ConfigurationManager.AppSettings["spAddDocumento"];
-            spParams = new System.Collections.Generic.List<IDataParameter>();
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@pXmlFile", XMLFile));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@pDeleteDocument", 1));
-            spParams.Add(new System.Data.SqlClient.SqlParameter("@pSobreEscribe", 1));
+            spParams = new List<IDataParameter>();
+            spParams.Add(new SqlParameter("@pXmlFile", XMLFile));
+            spParams.Add(new SqlParameter("@pDeleteDocument", 1));
+            spParams.Add(new SqlParameter("@pSobreEscribe", 1));
 
             //asignamos el valor de la empresa
             fu.GuidEmpresa = GuidCompany;
