@@ -174,7 +174,7 @@ namespace AllaZa.Repository
         /// </summary>
         /// <param name="guiddoc">The unique identifier document.</param>
         /// <param name="datatoupdate">The datatoupdate.</param>
-        public void UpdateReference(string guiddoc, List<AllaZa.Repository.Parameters.InputParameter> datatoupdate)
+        public void UpdateReference(string guiddoc, List<InputParameter> datatoupdate)
         {
             spName = ConfigurationManager.AppSettings["Reference.InsUpd"].ToString();
             spParams = new List<IDataParameter>();
@@ -454,7 +454,7 @@ namespace AllaZa.Repository
             // processType is matched to DSLCommon.ProcessType by name, ignoring case, and sent as
             // its numeric value in text form. An unknown name makes Enum.Parse throw
             // ArgumentException.
-            integerParam = (int)(DSLCommon.ProcessType)Enum.Parse(typeof(DSLCommon.ProcessType), processType.ToLower(), true);
+            integerParam = (int)(ProcessType)Enum.Parse(typeof(ProcessType), processType.ToLower(), true);
             processTypeString = integerParam.ToString();
 
             spParams.Add(new SqlParameter("@ProcessType", processTypeString));
@@ -803,7 +803,7 @@ namespace AllaZa.Repository
                     dicResult = DSLCommon.Util.getNodeAttributes(filePath, "cfdi:Comprobante", attributesNames);
                     if (dicResult.ContainsKey("fecha"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["fecha"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["fecha"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
 
                     result.fechaEmision = parsedString;
@@ -853,7 +853,7 @@ namespace AllaZa.Repository
                     dicResult = DSLCommon.Util.getNodeAttributes(filePath, "SelloD:SelloDigital", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
                     result.fechaEmision = parsedString;
 
@@ -874,7 +874,7 @@ namespace AllaZa.Repository
                     dicResult = DSLCommon.Util.getNodeAttributes(filePath, "DoctoDigital", attributesNames);
                     if (dicResult.ContainsKey("fechahorsellod"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["fechahorsellod"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["fechahorsellod"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
                     result.fechaEmision = parsedString;
 
@@ -896,7 +896,7 @@ namespace AllaZa.Repository
                     dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
                     result.fechaEmision = parsedString;
 
@@ -918,7 +918,7 @@ namespace AllaZa.Repository
                     dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
                     result.fechaEmision = parsedString;
 
@@ -940,7 +940,7 @@ namespace AllaZa.Repository
                     dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
                     result.fechaEmision = parsedString;
 
@@ -962,7 +962,7 @@ namespace AllaZa.Repository
                     dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
                     result.fechaEmision = parsedString;
 
@@ -984,7 +984,7 @@ namespace AllaZa.Repository
                     dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
                     result.fechaEmision = parsedString;
 
@@ -1019,7 +1019,7 @@ namespace AllaZa.Repository
                     result.UUID = dicResult.ContainsKey("uuid") ? dicResult["uuid"].ToString() : "";
                     if (dicResult.ContainsKey("fechatimbrado"))
                     {
-                        parsedString = System.DateTime.ParseExact(dicResult["fechatimbrado"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        parsedString = DateTime.ParseExact(dicResult["fechatimbrado"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
                     }
                     result.fechaEmision = parsedString;
 
@@ -1068,7 +1068,7 @@ namespace AllaZa.Repository
                 // Only the first 10 characters of the timestamp are used, in yyyy-MM-dd form. A
                 // shorter value throws ArgumentOutOfRangeException. For example, 2021-07-01T08:00
                 // becomes 01/07/2021.
-                parsedString = System.DateTime.ParseExact(dicResult["timestamp"].Substring(0, 10), "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                parsedString = DateTime.ParseExact(dicResult["timestamp"].Substring(0, 10), "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
             }
             result.fechaCarga = parsedString;
 
