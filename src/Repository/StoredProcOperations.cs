@@ -751,7 +751,7 @@ namespace AllaZa.Repository
                 {
                     // Reads the file's Metadata type attribute. If that comes back null, ToLower
                     // on the next line throws.
-                    metadataType = DSLCommon.Util.getAttribute(resultDetailRow["FileName"].ToString(), "Metadata", "type");
+                    metadataType = Util.getAttribute(resultDetailRow["FileName"].ToString(), "Metadata", "type");
                     
                     if (CFDTypes.Contains(metadataType.ToLower()))
                         log.detailDocs.Add(getDetailDoc(resultDetailRow["FileName"].ToString(), resultDetailRow["ErrorMessage"].ToString(), metadataType));
@@ -800,7 +800,7 @@ namespace AllaZa.Repository
                     attributesNames.Add("fecha");
                     attributesNames.Add("serie");
                     attributesNames.Add("folio");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "cfdi:Comprobante", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "cfdi:Comprobante", attributesNames);
                     if (dicResult.ContainsKey("fecha"))
                     {
                         parsedString = DateTime.ParseExact(dicResult["fecha"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
@@ -818,21 +818,21 @@ namespace AllaZa.Repository
                     dicResult.Clear();
 
                     attributesNames.Add("uuid");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "tfd:TimbreFiscalDigital", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "tfd:TimbreFiscalDigital", attributesNames);
                     result.UUID = dicResult.ContainsKey("uuid") ? dicResult["uuid"].ToString() : "";
 
                     attributesNames.Clear();
                     dicResult.Clear();
 
                     attributesNames.Add("rfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "cfdi:Emisor", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "cfdi:Emisor", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("rfc") ? dicResult["rfc"].ToString() : "";
 
                     attributesNames.Clear();
                     dicResult.Clear();
 
                     attributesNames.Add("rfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "cfdi:Receptor", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "cfdi:Receptor", attributesNames);
                     result.rfcReceptor = dicResult.ContainsKey("rfc") ? dicResult["rfc"].ToString() : "";
 
                     
@@ -844,13 +844,13 @@ namespace AllaZa.Repository
                     result.rfcReceptor = "";
 
                     attributesNames.Add("erfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "DD:Emisor", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "DD:Emisor", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("erfc") ? dicResult["erfc"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("emisiondate");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "SelloD:SelloDigital", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "SelloD:SelloDigital", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
                         parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
@@ -865,13 +865,13 @@ namespace AllaZa.Repository
                     result.rfcReceptor = "";
 
                     attributesNames.Add("erfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "DoctoDigital", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "DoctoDigital", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("erfc") ? dicResult["erfc"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("fechahorsellod");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "DoctoDigital", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "DoctoDigital", attributesNames);
                     if (dicResult.ContainsKey("fechahorsellod"))
                     {
                         parsedString = DateTime.ParseExact(dicResult["fechahorsellod"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
@@ -887,13 +887,13 @@ namespace AllaZa.Repository
                     result.rfcReceptor = "";
 
                     attributesNames.Add("rfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "RepAux:RepAuxFol", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "RepAux:RepAuxFol", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("rfc") ? dicResult["rfc"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("emisiondate");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
                         parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
@@ -909,13 +909,13 @@ namespace AllaZa.Repository
                     result.rfcReceptor = "";
 
                     attributesNames.Add("rfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AuxiliarCtas:AuxiliarCtas", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "AuxiliarCtas:AuxiliarCtas", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("rfc") ? dicResult["rfc"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("emisiondate");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
                         parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
@@ -931,13 +931,13 @@ namespace AllaZa.Repository
                     result.rfcReceptor = "";
 
                     attributesNames.Add("rfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "PLZ:Polizas", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "PLZ:Polizas", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("rfc") ? dicResult["rfc"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("emisiondate");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
                         parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
@@ -953,13 +953,13 @@ namespace AllaZa.Repository
                     result.rfcReceptor = "";
 
                     attributesNames.Add("rfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "catalogocuentas:Catalogo", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "catalogocuentas:Catalogo", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("rfc") ? dicResult["rfc"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("emisiondate");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
                         parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
@@ -975,13 +975,13 @@ namespace AllaZa.Repository
                     result.rfcReceptor = "";
 
                     attributesNames.Add("rfc");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "BCE:Balanza", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "BCE:Balanza", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("rfc") ? dicResult["rfc"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("emisiondate");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "AdditionalAccounting", attributesNames);
                     if (dicResult.ContainsKey("emisiondate"))
                     {
                         parsedString = DateTime.ParseExact(dicResult["emisiondate"].ToString(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
@@ -996,26 +996,26 @@ namespace AllaZa.Repository
                     result.serie = "";
 
                     attributesNames.Add("folioint");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "retenciones:Retenciones", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "retenciones:Retenciones", attributesNames);
                     result.folio = dicResult.ContainsKey("folioint") ? dicResult["folioint"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("rfcemisor");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "retenciones:Emisor", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "retenciones:Emisor", attributesNames);
                     result.rfcEmisor = dicResult.ContainsKey("rfcemisor") ? dicResult["rfcemisor"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("rfcrecep");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "retenciones:Nacional", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "retenciones:Nacional", attributesNames);
                     result.rfcReceptor = dicResult.ContainsKey("rfcrecep") ? dicResult["rfcrecep"].ToString() : "";
 
                     attributesNames.Clear();
 
                     attributesNames.Add("fechatimbrado");
                     attributesNames.Add("uuid");
-                    dicResult = DSLCommon.Util.getNodeAttributes(filePath, "tfd:TimbreFiscalDigital", attributesNames);
+                    dicResult = Util.getNodeAttributes(filePath, "tfd:TimbreFiscalDigital", attributesNames);
                     result.UUID = dicResult.ContainsKey("uuid") ? dicResult["uuid"].ToString() : "";
                     if (dicResult.ContainsKey("fechatimbrado"))
                     {
@@ -1031,14 +1031,14 @@ namespace AllaZa.Repository
             dicResult.Clear();
 
             attributesNames.Add("value");
-            dicResult = DSLCommon.Util.getNodeAttributes(filePath, "MetadataEstatusApp", attributesNames);
+            dicResult = Util.getNodeAttributes(filePath, "MetadataEstatusApp", attributesNames);
             result.tipoProceso = dicResult.ContainsKey("value") ? dicResult["value"].ToString() : "";
 
             attributesNames.Clear();
             dicResult.Clear();
 
             attributesNames.Add("type");
-            dicResult = DSLCommon.Util.getNodeAttributes(filePath, "Metadata", attributesNames);
+            dicResult = Util.getNodeAttributes(filePath, "Metadata", attributesNames);
             result.tipoDocumento = dicResult.ContainsKey("type") ? dicResult["type"].ToString() : "";
 
 
@@ -1062,7 +1062,7 @@ namespace AllaZa.Repository
             string parsedString = string.Empty;
 
             attributesNames.Add("timestamp");
-            dicResult = DSLCommon.Util.getNodeAttributes(filePath, "Metadata", attributesNames);
+            dicResult = Util.getNodeAttributes(filePath, "Metadata", attributesNames);
             if (dicResult.ContainsKey("timestamp"))
             {
                 // Only the first 10 characters of the timestamp are used, in yyyy-MM-dd form. A
@@ -1076,14 +1076,14 @@ namespace AllaZa.Repository
             dicResult.Clear();      
 
             attributesNames.Add("value");
-            dicResult = DSLCommon.Util.getNodeAttributes(filePath, "SourceFile", attributesNames);
+            dicResult = Util.getNodeAttributes(filePath, "SourceFile", attributesNames);
             result.nombreArchivo = dicResult.ContainsKey("value") ? dicResult["value"].ToString() : "";
 
             attributesNames.Clear();
             dicResult.Clear();
 
             attributesNames.Add("type");
-            dicResult = DSLCommon.Util.getNodeAttributes(filePath, "Document", attributesNames);
+            dicResult = Util.getNodeAttributes(filePath, "Document", attributesNames);
 
             result.tipoArchivo = dicResult.ContainsKey("type") ? dicResult["type"].ToString() : "";
 
