@@ -337,9 +337,6 @@ namespace AllaZa.Repository
             // Reset because TryGet assigns its out argument even on a miss.
             result = new ExpandoObject();
 
-            string keyPrev = string.Empty;
-            string midlePrev = string.Empty;
-
             lock (syncRoot)
             {
                 try
