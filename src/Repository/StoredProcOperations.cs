@@ -447,14 +447,12 @@ namespace AllaZa.Repository
             spParams = new List<IDataParameter>();
 
             Int32 integerParam;
-            string processTypeString;
             // processType is matched to DSLCommon.ProcessType by name, ignoring case, and sent as
             // its numeric value in text form. An unknown name makes Enum.Parse throw
             // ArgumentException.
             integerParam = (int)(ProcessType)Enum.Parse(typeof(ProcessType), processType.ToLower(), true);
-            processTypeString = integerParam.ToString();
 
-            spParams.Add(new SqlParameter("@ProcessType", processTypeString));
+            spParams.Add(new SqlParameter("@ProcessType", integerParam.ToString()));
             spParams.Add(new SqlParameter("@GuidCompanyParam", guidCompany));
             DataTable resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
