@@ -657,16 +657,16 @@ namespace AllaZa.Repository
 
 
             //parametros del SP
-            SqlParameter dParam3 = new SqlParameter("@pDeleteDocument", SqlDbType.Bit);
-            dParam3.Value = 0;
-            SqlParameter dParam4 = new SqlParameter("@pSobreEscribe", SqlDbType.Bit);
-            dParam4.Value = 0;
+            SqlParameter deleteDocumentParam = new SqlParameter("@pDeleteDocument", SqlDbType.Bit);
+            deleteDocumentParam.Value = 0;
+            SqlParameter overwriteParam = new SqlParameter("@pSobreEscribe", SqlDbType.Bit);
+            overwriteParam.Value = 0;
 
             string spName = ConfigurationManager.AppSettings["spAddDocumento"];
             spParams = new List<IDataParameter>();
             spParams.Add(new SqlParameter("@pXmlFile", XMLFile));
-            spParams.Add(dParam3);
-            spParams.Add(dParam4);
+            spParams.Add(deleteDocumentParam);
+            spParams.Add(overwriteParam);
             //asignamos el valor de la empresa
             fu.GuidEmpresa = GuidCompany;
             DataTable dt = fu.ExecuteStoredProcWithResults(spName, spParams, dBType);
