@@ -93,7 +93,7 @@ namespace AllaZa.Repository
             }
             catch (Exception ex)
             {
-                Logger.Write(new SaciLog.LogEntry(String.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, ex.Message), "Trace", 0, 1, SaciLog.TraceEventType.Error, "DataContext", null));
+                Logger.Write(new LogEntry(String.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, ex.Message), "Trace", 0, 1, TraceEventType.Error, "DataContext", null));
                 throw;
             }
         }
@@ -349,8 +349,8 @@ namespace AllaZa.Repository
         /// <param name="indexPath"></param>
         public bool isMigrateFromBackup(string indexPath)
         {
-            string directoryPath = System.IO.Path.Combine(System.IO.Path.Combine(indexPath, "respaldos"), this._guidEmpresa);
-            return System.IO.Directory.Exists(directoryPath);
+            string directoryPath = Path.Combine(Path.Combine(indexPath, "respaldos"), this._guidEmpresa);
+            return Directory.Exists(directoryPath);
         }
 
         #region Private methods
