@@ -46,10 +46,6 @@ namespace AllaZa.Repository
                 string paramDBOtherMetadata = String.Format("other_{0}_metadata", _guidEmpresa);
                 string paramDBOtherContent = String.Format("other_{0}_content", _guidEmpresa);
 
-                var dbServerName = Util.DecodeValue(ConfigurationManager.AppSettings["DBServerName"]);
-                var dbUserName = Util.DecodeValue(ConfigurationManager.AppSettings["DBUserName"]);
-                var dbPassWord = Util.DecodeValue(ConfigurationManager.AppSettings["DBPassword"]);
-
                 _spName = ConfigurationManager.AppSettings["IndexMetadata.Ins"];
 
                 spParams = new List<IDataParameter>
@@ -374,12 +370,9 @@ namespace AllaZa.Repository
         /// <returns></returns>
         private string getContentFile(string pathFile)
         {
-            string contenidoFile;
-
             using (StreamReader readFile = File.OpenText(pathFile))
             {
-                contenidoFile = readFile.ReadToEnd();
-                return contenidoFile;
+                return readFile.ReadToEnd();
             }
         }
 
