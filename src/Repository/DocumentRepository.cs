@@ -76,12 +76,10 @@ namespace AllaZa.Repository
         /// <returns></returns>
         public DataTable GetReference(string guiddoc)
         {
-            DataTable dtReferences = new DataTable();
             string json = @"{'ATTR':['Guid_Rel','Guid_Exp','Type_Exp','ApplicationType_Exp','TimeStamp_Exp','Comment_Exp'],
                                 'COND':[{'C':'Guid_Exp','V':[" + JsonConvert.SerializeObject(guiddoc) + @"],'O':0}]}";
 
-            dtReferences = fu.GetDataQuery(json, "");
-            return dtReferences;
+            return fu.GetDataQuery(json, "");
         }
 
 
