@@ -143,7 +143,7 @@ namespace AllaZa.Repository
 
             // A seventh field that is not empty is treated as the process error, so it is logged
             // and -1 is returned instead of progress.
-            if (query.Length == 7 && !query[6].ToString().Equals(""))
+            if (query.Length == 7 && !query[6].Equals(""))
             {
                 LoggerMessage<MigrateRepository>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, query[6], this);
                 return -1;
