@@ -332,7 +332,7 @@ namespace AllaZa.Repository
                     File.Delete(pathJson);
                 }
 
-                using (StreamWriter sw = new StreamWriter(pathJson, true, System.Text.Encoding.UTF8))
+                using (StreamWriter sw = new StreamWriter(pathJson, true, Encoding.UTF8))
                 {
                     // WriteLine adds a trailing newline, which the deserializer tolerates.
                     sw.WriteLine(content);

@@ -107,7 +107,7 @@ namespace AllaZa.SQLQM
             }
             catch (Exception exc)
             {
-                LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodInfo.GetCurrentMethod().Name,
+                LoggerMessage<DataContext>.loggerCritical(MethodInfo.GetCurrentMethod().Name,
                     exc.Message,
                     this);
             }
@@ -206,7 +206,7 @@ namespace AllaZa.SQLQM
             }
             catch (Exception exc)
             {
-                LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodInfo.GetCurrentMethod().Name,
+                LoggerMessage<DataContext>.loggerCritical(MethodInfo.GetCurrentMethod().Name,
                     exc.Message,
                     this);
             }
@@ -293,7 +293,7 @@ namespace AllaZa.SQLQM
             }
             catch (Exception exc)
             {
-                LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodInfo.GetCurrentMethod().Name,
+                LoggerMessage<DataContext>.loggerCritical(MethodInfo.GetCurrentMethod().Name,
                     exc.Message,
                     this);
             }
@@ -349,7 +349,7 @@ namespace AllaZa.SQLQM
                     }
                     catch (Exception exc)
                     {
-                        LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodInfo.GetCurrentMethod().Name,
+                        LoggerMessage<DataContext>.loggerCritical(MethodInfo.GetCurrentMethod().Name,
                             exc.Message,
                             this);
                         throw;
@@ -378,7 +378,7 @@ namespace AllaZa.SQLQM
             }
             catch (Exception exc)
             {
-                LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodInfo.GetCurrentMethod().Name,
+                LoggerMessage<DataContext>.loggerCritical(MethodInfo.GetCurrentMethod().Name,
                     exc.Message,
                     this);
             }
@@ -464,7 +464,7 @@ namespace AllaZa.SQLQM
                 }
                 catch (Exception exc)
                 {
-                    LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodInfo.GetCurrentMethod().Name,
+                    LoggerMessage<DataContext>.loggerCritical(MethodInfo.GetCurrentMethod().Name,
                         exc.Message,
                         this);
                     throw;
