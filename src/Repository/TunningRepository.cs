@@ -91,7 +91,7 @@ namespace AllaZa.Repository
             DataTable tablaRetorno = fu.ExecuteStoredProcWithResults("spTunningGetCompanyStorageState", spParams, "DB_Directory");
             // Only the first row is read. Without a "Result" column or a row the value is empty,
             // which is not "0", so the run continues.
-            var result = (tablaRetorno.Columns.Contains("Result") && tablaRetorno.Rows.Count > 0 ? tablaRetorno.Rows[0]["Result"].ToString() : string.Empty).ToString();
+            var result = tablaRetorno.Columns.Contains("Result") && tablaRetorno.Rows.Count > 0 ? tablaRetorno.Rows[0]["Result"].ToString() : string.Empty;
 
             // A result of "0" means the state could not be validated. The entry is closed with the
             // base string before throwing, so pollers do not wait on a run that never starts.

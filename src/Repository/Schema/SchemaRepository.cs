@@ -123,7 +123,7 @@ namespace AllaZa.Repository.Schema
                 saveProcessProgress(guidCompany, guidProcess, 25, "Actualizando esquema Metadata");
                 // Any return value other than 1 counts as failure. Later schemas are then skipped,
                 // and schemas already updated stay updated.
-                int resultUPDM = sa.ApplyFixForCompany("DocumentMetadata", dataBaseVersionDM.ToString());
+                int resultUPDM = sa.ApplyFixForCompany("DocumentMetadata", dataBaseVersionDM);
                 if (resultUPDM != 1)
                 {
                     message = "Error al aplicar los scripts en empresa esquema document metadata";
@@ -134,7 +134,7 @@ namespace AllaZa.Repository.Schema
 
                 //actualizacion other_metadata
                 saveProcessProgress(guidCompany, guidProcess, 50, "Actualizando esquema Metadata");
-                int resultUPOM = sa.ApplyFixForCompany("DocumentMetadata", dataBaseVersionOM.ToString());
+                int resultUPOM = sa.ApplyFixForCompany("DocumentMetadata", dataBaseVersionOM);
                 if (resultUPOM != 1)
                 {
                     message = "Error al aplicar los scripts en empresa esquema other metadata";
@@ -145,7 +145,7 @@ namespace AllaZa.Repository.Schema
 
                 //actualizacion document_content
                 saveProcessProgress(guidCompany, guidProcess, 50, "Actualizando esquema Metadata");
-                int resultUPDC = sa.ApplyFixForCompany("Content", dataBaseVersionDC.ToString());
+                int resultUPDC = sa.ApplyFixForCompany("Content", dataBaseVersionDC);
                 if (resultUPDC != 1)
                 {
                     message = "Error al aplicar los scripts en empresa esquema document content";
@@ -156,7 +156,7 @@ namespace AllaZa.Repository.Schema
 
                 //actualizacion other_content
                 saveProcessProgress(guidCompany, guidProcess, 75, "Actualizando esquema Content");
-                int resultUPOC = sa.ApplyFixForCompany("Content", dataBaseVersionOC.ToString());
+                int resultUPOC = sa.ApplyFixForCompany("Content", dataBaseVersionOC);
                 if (resultUPOC != 1)
                 {
                     message = "Error al aplicar los scripts en empresa esquema other content";
