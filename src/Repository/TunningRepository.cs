@@ -58,7 +58,6 @@ namespace AllaZa.Repository
             fu.GuidEmpresa = _guidEmpresa;
             List<IDataParameter> spParams = new List<IDataParameter>();
             spParams.Add(new SqlParameter("@GuidCompany", _guidEmpresa));
-            List<object> outParams = new List<object>();
 
             DataTable tablaRetorno = fu.ExecuteStoredProcWithResults("spTunningGetCompanyStorageState", spParams, "DB_Directory");
             LoggerMessage<TunningRepository>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza proceso para obtener estado de base de datos: " + GuidEmpresa, this);

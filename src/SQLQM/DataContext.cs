@@ -416,12 +416,9 @@ namespace AllaZa.SQLQM
         /// <returns>El mensaje de respuesta del SP en forma de DataTable</returns>
         public DataTable ExecuteStoredProcWithResults(string storedProcName, List<IDataParameter> parameters, DatabaseType dbType)
         {
-            DataTable res = new DataTable();
             string db = getDatabaseByType(dbType);
 
-            res = _sqlExecuter.ExecuteStoredProcWithResults(storedProcName, parameters, db);
-
-            return res;
+            return _sqlExecuter.ExecuteStoredProcWithResults(storedProcName, parameters, db);
         }
 
         /// <summary>
@@ -432,19 +429,14 @@ namespace AllaZa.SQLQM
         /// <returns>El mensaje de respuesta del SP en forma de DataTable</returns>
         public DataTable ExecuteStoredProcWithResults(string storedProcName, List<IDataParameter> parameters, string dbKey)
         {
-            DataTable res = new DataTable();
             string db = ProviderConnectionString.getConnectionStringSpecial(dbKey);
-            res = _sqlExecuter.ExecuteStoredProcWithResults(storedProcName, parameters, db);
-
-            return res;
+            return _sqlExecuter.ExecuteStoredProcWithResults(storedProcName, parameters, db);
         }
 
         public DataTable ExecuteStoredProcWithResultsDB(string storedProcName, List<IDataParameter> parameters, string dbName)
         {
-            DataTable res = new DataTable();
             string db = _sqlExecuter.CreateConnectionString(dbName);
-            res = _sqlExecuter.ExecuteStoredProcWithResults(storedProcName, parameters, db);
-            return res;
+            return _sqlExecuter.ExecuteStoredProcWithResults(storedProcName, parameters, db);
         }
 
         public DataTable ExecuteStoredProcWithResults(string storedProcName, List<IDataParameter> parameters)
@@ -492,13 +484,10 @@ namespace AllaZa.SQLQM
 
         public DataTable ExecQueryText(string QueryText, string database)
         {
-            DataTable result = new DataTable();
             _dataSource.DbConnection = _sqlExecuter.CreateConnectionString(database);
             DictionaryMapContext.Instance.ConfigDictionary(_dataSource);
 
-            result = _sqlExecuter.ExecuteQueryText(QueryText);
-
-            return result;
+            return _sqlExecuter.ExecuteQueryText(QueryText);
         }
 
         #endregion
