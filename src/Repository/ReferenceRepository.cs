@@ -165,18 +165,18 @@ namespace AllaZa.Repository
             {
                 item = new OutputDuplicateEntity();
                 List<string> guidsOld = new List<string>();
-                string guidDocuemnt = string.Empty;
+                string guidDocument = string.Empty;
                 item.uuid = row.Key;
 
                 foreach (var doc in row)
                 {
                     // Every row is overwritten, so the guidDocument of the last row in the group
                     // is kept. Every duplicate guid is collected.
-                    guidDocuemnt = doc.guidDocument;
+                    guidDocument = doc.guidDocument;
                     guidsOld.Add(doc.guidDuplicateDoc);
                 }
 
-                item.guidDocument = guidDocuemnt;
+                item.guidDocument = guidDocument;
                 item.guidsOld = guidsOld;
                 duplicateRFC.Add(item);
             }

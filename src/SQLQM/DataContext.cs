@@ -568,11 +568,11 @@ namespace AllaZa.SQLQM
             {
                 var field = Regex.Replace(item, @"\s+DESC\s*$", string.Empty);
                 var orderByItem = Regex.Replace(field, @"\w+\.", string.Empty);
-                var match2 = Regex.Match(query, String.Format(@"{0}\s+({1})", orderByItem, @"\w+"));
+                var aliasMatch = Regex.Match(query, String.Format(@"{0}\s+({1})", orderByItem, @"\w+"));
 
-                if (match2.Success)
+                if (aliasMatch.Success)
                 {
-                    rawOrderBy = rawOrderBy.Replace(field, match2.Groups[1].Value);
+                    rawOrderBy = rawOrderBy.Replace(field, aliasMatch.Groups[1].Value);
                 }
             }
 
