@@ -129,19 +129,19 @@ namespace AllaZa.CommonDC.ErrorHandling
         /// <param name="className">Nombre de la clase donde sucede el error</param>
         public static bool invalidEnum<T>(string input, string method, H className, out T enumType) where T : struct {
 
-            Boolean aux;
+            Boolean isValid;
 
             // Matching ignores case, so "document" and "DOCUMENT" parse to the same value.
             if (!Enum.TryParse(input, true, out enumType)){
                 invalidParameter(method, className);
-                aux = false;
+                isValid = false;
             }
             else
             {
-                aux = true;
+                isValid = true;
             }
 
-            return aux;
+            return isValid;
 
         }
 
@@ -152,19 +152,19 @@ namespace AllaZa.CommonDC.ErrorHandling
         public static bool invalidInt(string input, string method, H className, out int result)
         {
 
-            Boolean aux;
+            Boolean isValid;
 
             if (!int.TryParse(input, out result))
             {
                 invalidParameter(method, className);
-                aux = false;
+                isValid = false;
             }
             else
             {
-                aux = true;
+                isValid = true;
             }
 
-            return aux;
+            return isValid;
 
         }
 
@@ -173,19 +173,19 @@ namespace AllaZa.CommonDC.ErrorHandling
         /// </summary>
         public static bool invalidString(string input, string method, H className)
         {
-            bool aux = true;
+            bool isValid = true;
 
             if (input == null || input.Equals(""))
             {
                 invalidParameter(method, className);
-                aux = false;
+                isValid = false;
             }
             else
             {
-                aux = true;
+                isValid = true;
             }
 
-            return aux;
+            return isValid;
 
         }
         /// <summary>
