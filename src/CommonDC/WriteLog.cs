@@ -138,7 +138,7 @@ namespace AllaZa.CommonDC
             logLine("");
             logLine("DETALLE OTROS DOCUMENTOS CON ERROR");
             logLine(separador);
-            cadena = "Fecha de carga".PadRight(17, ' ') + "Nombre del Archivo".PadRight(migFileName, ' ') + "Tipo Archivo".PadRight(21, ' ') + "GUID del documento".PadRight(migUUID, ' ') + "Descripción Error";
+            cadena = "Fecha de carga".PadRight(migFecha, ' ') + "Nombre del Archivo".PadRight(migFileName, ' ') + "Tipo Archivo".PadRight(migFileType, ' ') + "GUID del documento".PadRight(migUUID, ' ') + "Descripción Error";
             logLine(cadena);
 
             int cont = 0;
@@ -148,7 +148,7 @@ namespace AllaZa.CommonDC
                 cadena = string.Empty;
                 // Only the file name is cut to its column width (29); longer dates, types or GUIDs
                 // push the following columns to the right.
-                cadena = doc.fechaCarga.PadRight(17, ' ') + doc.nombreArchivo.PadRight(migFileName, ' ').Substring(0, migFileName) + doc.tipoArchivo.PadRight(21, ' ') +
+                cadena = doc.fechaCarga.PadRight(migFecha, ' ') + doc.nombreArchivo.PadRight(migFileName, ' ').Substring(0, migFileName) + doc.tipoArchivo.PadRight(migFileType, ' ') +
                     doc.guidDocumento.PadRight(migUUID, ' ') + doc.descripcionError;
                 logLine(cadena);
 
@@ -166,8 +166,8 @@ namespace AllaZa.CommonDC
             logLine("");
             logLine("DETALLE DE XMLs CON ERROR");
             logLine(separador);
-            cadena = "Tipo Proceso".PadRight(17, ' ') + "Tipo Documento".PadRight(21, ' ') + "Fecha Emisión".PadRight(17, ' ') + "UUID".PadRight(migUUID, ' ') + "Serie".PadRight(7, ' ') + "Folio".PadRight(7, ' ') + "RFC Emisor".PadRight(17, ' ') +
-                        "RFC Receptor".PadRight(17, ' ') + "Descripción Error";
+            cadena = "Tipo Proceso".PadRight(migProcType, ' ') + "Tipo Documento".PadRight(migDocType, ' ') + "Fecha Emisión".PadRight(migFecha, ' ') + "UUID".PadRight(migUUID, ' ') + "Serie".PadRight(migSerie, ' ') + "Folio".PadRight(migFolio, ' ') + "RFC Emisor".PadRight(migRFC, ' ') +
+                        "RFC Receptor".PadRight(migRFC, ' ') + "Descripción Error";
             logLine(cadena);
 
             int cont = 0;
@@ -178,9 +178,9 @@ namespace AllaZa.CommonDC
                 // Serie and folio are padded and then cut to exactly 7 characters, so "ABCDEFGHI"
                 // prints as "ABCDEFG"; the other fields are only padded and can overflow their
                 // column.
-                cadena = doc.tipoProceso.PadRight(17, ' ') + doc.tipoDocumento.PadRight(21, ' ') + doc.fechaEmision.PadRight(17, ' ') +
-                        doc.UUID.PadRight(migUUID, ' ') + doc.serie.PadRight(7, ' ').Substring(0, 7) + doc.folio.PadRight(7, ' ').Substring(0, 7) + doc.rfcEmisor.PadRight(17, ' ') +
-                        doc.rfcReceptor.PadRight(17, ' ') + doc.descripcionError;
+                cadena = doc.tipoProceso.PadRight(migProcType, ' ') + doc.tipoDocumento.PadRight(migDocType, ' ') + doc.fechaEmision.PadRight(migFecha, ' ') +
+                        doc.UUID.PadRight(migUUID, ' ') + doc.serie.PadRight(migSerie, ' ').Substring(0, migSerie) + doc.folio.PadRight(migFolio, ' ').Substring(0, migFolio) + doc.rfcEmisor.PadRight(migRFC, ' ') +
+                        doc.rfcReceptor.PadRight(migRFC, ' ') + doc.descripcionError;
                 logLine(cadena);
 
                 cont++;
