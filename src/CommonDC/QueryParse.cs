@@ -47,7 +47,7 @@ namespace AllaZa.CommonDC
             IEnumerable<dynamic> cond = from dynamic p in (IEnumerable)params_qs
                                         where p.C != null && p.S == null
                                         select p;
-            var @sort = (from dynamic p in (IEnumerable)params_qs where p.C != null && p.S != null select p).FirstOrDefault();
+            var sort = (from dynamic p in (IEnumerable)params_qs where p.C != null && p.S != null select p).FirstOrDefault();
             var sub = (from dynamic p in (IEnumerable)params_qs where p.Q != null select p).FirstOrDefault();
             // String.Split never returns an empty array, so the column block below always runs; an
             // empty column string still yields 'ATTR':[''].
@@ -66,7 +66,7 @@ namespace AllaZa.CommonDC
             }
             if (sort != null)
             {
-                strParams.Add(createSort(@sort)); // Agrega el sort
+                strParams.Add(createSort(sort)); // Agrega el sort
             }
             if (sub != null)
             {
