@@ -171,18 +171,18 @@ namespace AllaZa.CommonDC
             List<string> strLst = new List<string>();
             // The caller only passes entries with Q set, so the empty-string fallback is not
             // reached from initParse.
-            dynamic between_a_sub = subquery.Q != null ? subquery.Q : String.Empty;
+            dynamic subParams = subquery.Q != null ? subquery.Q : String.Empty;
             // Unlike the top level, sub-query conditions also require a V value.
-            IEnumerable<dynamic> cond = from dynamic p in (IEnumerable)between_a_sub
+            IEnumerable<dynamic> cond = from dynamic p in (IEnumerable)subParams
                                         where p.C != null && p.V != null
                                         select p;
-            var sort = (from dynamic p in (IEnumerable)between_a_sub where p.C != null && p.S != null select p).FirstOrDefault();
+            var sort = (from dynamic p in (IEnumerable)subParams where p.C != null && p.S != null select p).FirstOrDefault();
             // N holds the sub-query's column array; only the first entry with N is used, and an
             // empty array adds no ATTR part.
-            var @new = (from dynamic p in (IEnumerable)between_a_sub where p.N != null select p.N).FirstOrDefault();
-            if (@new != null && @new.Count > 0)
+            var subColumns = (from dynamic p in (IEnumerable)subParams where p.N != null select p.N).FirstOrDefault();
+            if (subColumns != null && subColumns.Count > 0)
             {
-                strLst.Add(createColumns(@new));
+                strLst.Add(createColumns(subColumns));
             }
             if (cond.Count() > 0)
             {
