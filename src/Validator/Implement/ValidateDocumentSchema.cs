@@ -14,7 +14,7 @@ using SaciLog;
 
 namespace AllaZa.Validator.Implement
 {
-    public class ValidateDocumentSchema : global::Validator.Base.ValidatorDouments
+    public class ValidateDocumentSchema : ValidatorDouments
     {
 
         /// <summary>
@@ -46,15 +46,15 @@ namespace AllaZa.Validator.Implement
 
             try
             {
-                System.Xml.XmlReaderSettings settings = new System.Xml.XmlReaderSettings();
-                settings.ValidationType = System.Xml.ValidationType.Schema;
-                settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessInlineSchema;
-                settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;
-                settings.ValidationEventHandler += new System.Xml.Schema.ValidationEventHandler(this.configDocument_ValidationEventHandler);
+                XmlReaderSettings settings = new XmlReaderSettings();
+                settings.ValidationType = ValidationType.Schema;
+                settings.ValidationFlags |= XmlSchemaValidationFlags.ProcessInlineSchema;
+                settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
+                settings.ValidationEventHandler += new ValidationEventHandler(this.configDocument_ValidationEventHandler);
                 docFixed.LoadXml(xml);
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(xml);
+                byte[] data = Encoding.UTF8.GetBytes(xml);
                 modifiedxml.Write(data, 0, data.Length);
-                modifiedxml.Seek(0, System.IO.SeekOrigin.Begin);
+                modifiedxml.Seek(0, SeekOrigin.Begin);
                 StreamReader streamReader = new StreamReader(modifiedxml, Encoding.UTF8);
 
                 setXSDValidation(settings, docFixed);
@@ -83,14 +83,14 @@ namespace AllaZa.Validator.Implement
                 // Any failure, including malformed XML from LoadXml, reports the fixed code 12021
                 // and logs the input with the message.
                 res.AddError("12021");
-                SaciLog.Logger.Write(new LogEntry(xml +"|"+ ex.Message, "ExceptionHandling", 1, 1, SaciLog.TraceEventType.Error, "ValidaDocument", null));
+                Logger.Write(new LogEntry(xml +"|"+ ex.Message, "ExceptionHandling", 1, 1, TraceEventType.Error, "ValidaDocument", null));
             }
 
             return res;
         }
 
 
-        private void setXSDValidation(System.Xml.XmlReaderSettings settings, XmlDocument docFixed)
+        private void setXSDValidation(XmlReaderSettings settings, XmlDocument docFixed)
         {
 
             ConfigurationClient clientConfigServices = new ConfigurationClient();
@@ -123,7 +123,7 @@ namespace AllaZa.Validator.Implement
                                     // separator or the file name is joined onto the folder name.
                                     string xsdFilePath = PathXSD + xsdFileName;
 
-                                    if (System.IO.File.Exists(xsdFilePath))
+                                    if (File.Exists(xsdFilePath))
                                     {
                                         // Se adiciona validación XSD
                                         XmlDocument doc = new XmlDocument();
