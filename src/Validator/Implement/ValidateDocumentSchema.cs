@@ -55,7 +55,6 @@ namespace AllaZa.Validator.Implement
                 byte[] data = Encoding.UTF8.GetBytes(xml);
                 modifiedxml.Write(data, 0, data.Length);
                 modifiedxml.Seek(0, SeekOrigin.Begin);
-                StreamReader streamReader = new StreamReader(modifiedxml, Encoding.UTF8);
 
                 setXSDValidation(settings, docFixed);
 
