@@ -172,7 +172,7 @@ namespace AllaZa
             {
                 // Unlike the other operations, this one neither validates the company GUID nor
                 // initialises its connection string before reading the backup.
-                string pathSearch = Path.Combine((string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath"), "respaldos");
+                string pathSearch = Path.Combine(_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath"), "respaldos");
                 // ".zip" is appended only when missing, so "copia" and "copia.zip" name the same
                 // file. The test is case-sensitive, so "copia.ZIP" becomes "copia.ZIP.zip".
                 string fileName = backupname.EndsWith(".zip")? backupname : backupname+".zip";
@@ -225,7 +225,7 @@ namespace AllaZa
                 ErrorHandlerService<Storage>.validGuidCompany(StrguidProcess, MethodBase.GetCurrentMethod().Name, this);
                 this._connRepo.initConnStrCompany(StrguidProcess);
                 //obtenemos la ruta del folder de respaldos
-                string pathRoot = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                string pathRoot = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
                 string pathBackup = Path.Combine(pathRoot, "respaldos");
                 //validamos la existencia del archivo
                 string filename = backupname.EndsWith(".zip") ? backupname : backupname + ".zip";
@@ -407,7 +407,7 @@ namespace AllaZa
         {
             string result = string.Empty;
             string excepción = string.Empty;
-            string indexPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string indexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             string guidProcess = Guid.NewGuid().ToString();
             // This prefix comes before each error message saved to the process dictionary, the
             // same as the literal used in the other operations.

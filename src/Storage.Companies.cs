@@ -122,7 +122,7 @@ namespace AllaZa
             bool _ismandatory = false;
             Guid _guidProcess = Guid.NewGuid();
 
-            string _indexLocationPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string _indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             string _folderName = string.Format("tmp_{0}", guidempresa);
             string _assemblyName = string.Format("{0}_SQL", guidempresa);
             string _destFolder = Path.Combine(Path.Combine(_indexLocationPath, _assemblyName), _folderName);

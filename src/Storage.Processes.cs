@@ -56,7 +56,7 @@ namespace AllaZa
             bool exclusive = false;
             try
             {
-                string indexLocationPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                string indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
                 string aliasCompany = string.Format("{0}_{1}",guidempresa,action);
                 string indexPath = Path.Combine(indexLocationPath, aliasCompany);
                 ErrorHandlerService<Storage>.validGuidCompany(guidempresa, MethodBase.GetCurrentMethod().Name, this);
@@ -237,7 +237,7 @@ namespace AllaZa
                 // The company connection string must be set before the repositories and stored
                 // procedures below use it.
                 _connRepo.initConnStrCompany(guidempresa);
-                string indexLocationPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                string indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
                 OutputMigratorLog resultLog = new OutputMigratorLog();
                 IncomingWebRequestContext requestReference = WebOperationContext.Current.IncomingRequest;
                 _storedProcOps = new StoredProcOperations(guidempresa);
