@@ -68,7 +68,7 @@ namespace AllaZa
                     // missing name.
                     backupFSO = (bool)datatorestore.backupFSO;
                 }
-                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Inicia servicio para respaldar", "Trace", 2, 1, TraceEventType.Start));
+                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Inicia servicio para respaldar", "Trace", 2, 1, TraceEventType.Start));
                 // Establecemos el flag en la tabla para
                 // que se pueda procesar el proceso de exportacion
                 // pues HABER si ya hay un proceso en ejecucion?
@@ -79,12 +79,12 @@ namespace AllaZa
                 // follow its progress.
                 Task t = new Task(() => backup.backupProcess(guidempresa, guidProcess.ToString(), backupName, backupFSD, backupFSO));
                 t.Start();
-                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza servicio para respaldar", "Trace", 2, 1, TraceEventType.Stop));
+                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza servicio para respaldar", "Trace", 2, 1, TraceEventType.Stop));
                 result = JsonConvert.SerializeObject(new { GUIDPROCESS = guidProcess.ToString(), type = "Backup company" });
             }
             catch (StorageException e)
             {
-                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + e.Message, "Trace", 0, 1, TraceEventType.Critical));
+                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + e.Message, "Trace", 0, 1, TraceEventType.Critical));
                 result = JsonConvert.SerializeObject(e.details);
                 // The failure is saved in the process dictionary as well as returned, so a client
                 // polling by GUID sees the error.
@@ -185,7 +185,7 @@ namespace AllaZa
             }
             catch (StorageException e)
             {
-                SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + e.Message, "Trace", 0, 1, TraceEventType.Critical));
+                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + e.Message, "Trace", 0, 1, TraceEventType.Critical));
                 result = JsonConvert.SerializeObject(e.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
@@ -436,7 +436,7 @@ namespace AllaZa
                 else
                 {
                     excepción = string.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, "El fuente o destino no estan definidos");
-                    SaciLog.Logger.Write(new SaciLog.LogEntry(excepción, "Trace", 1, 1, TraceEventType.Error, "Migracion"));
+                    Logger.Write(new LogEntry(excepción, "Trace", 1, 1, TraceEventType.Error, "Migracion"));
                     StorageExceptionMsg typeException = new StorageExceptionMsg()
                     {
                         code = ADDERRORCODE.ERROR_712_STORAGE_SERVICE_INVALID_MIGRATION,

@@ -111,7 +111,7 @@ namespace AllaZa
             }
             catch (StorageException exception)
             {
-                SaciLog.Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + exception.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage"));
+                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + exception.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage"));
                 // Both the cancel entry and the original migration entry carry the error, so
                 // anyone polling the migration process sees why it stopped.
                 ProviderDictionary.setValueDictionaryProcess(guidempresa, validProcess + "Error al cancelar la migracion", ProviderProcess.cancelMigrate, process.ToString());
@@ -126,7 +126,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
-                return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
+                return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
             catch (Exception ex)
             {
@@ -142,11 +142,11 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
-                return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
+                return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
             WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
-            return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
+            return new MemoryStream(Encoding.UTF8.GetBytes(json));
 
         }
 
@@ -190,7 +190,7 @@ namespace AllaZa
             {
                 if (ex is StorageException)
                 {
-                    SaciLog.Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + ex.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage"));
+                    Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + ex.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage"));
                     items = JsonConvert.SerializeObject(((StorageException)ex).details);
                     WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 }
@@ -216,16 +216,16 @@ namespace AllaZa
                 }
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(items);
-                return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(items));
+                return new MemoryStream(Encoding.UTF8.GetBytes(items));
             }
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
             WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(items);
-            return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(items));
+            return new MemoryStream(Encoding.UTF8.GetBytes(items));
         }
 
         public Stream GetProcessLog(string guidempresa, string processtype, string razonsocial, string version)
         {
-            SaciLog.Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Inicia el servicio para recuperar el log del migrador", "Trace", 2, 1, TraceEventType.Start, "Storage"));
+            Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Inicia el servicio para recuperar el log del migrador", "Trace", 2, 1, TraceEventType.Start, "Storage"));
             var json = string.Empty;
             string items = string.Empty;
             try
@@ -294,16 +294,16 @@ namespace AllaZa
                 // included.
                 WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Disposition", "attachment; filename=" + logName);
                 WebOperationContext.Current.OutgoingResponse.ContentType = "text/plain; charset=utf-8;";
-                WebOperationContext.Current.OutgoingResponse.ContentLength = System.Text.Encoding.UTF8.GetByteCount(json);
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
             }
             catch (StorageException exception)
             {
-                SaciLog.Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + exception.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage"));
+                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + exception.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage"));
                 items = JsonConvert.SerializeObject(exception.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(items);
-                return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(items));
+                return new MemoryStream(Encoding.UTF8.GetBytes(items));
             }
             catch (Exception e)
             {
@@ -311,9 +311,9 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(items);
-                return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(items));
+                return new MemoryStream(Encoding.UTF8.GetBytes(items));
             }
-            return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
+            return new MemoryStream(Encoding.UTF8.GetBytes(json));
         }
     }
 }
