@@ -46,15 +46,6 @@ namespace AllaZa
                 if (datatorestore.backupName == null)
                 {
                     LoggerMessage<Storage>.loggerError(MethodBase.GetCurrentMethod().Name, "La ruta del respaldo es invalida", this);
-                    StorageExceptionMsg typeException = new StorageExceptionMsg()
-                    {
-                        code = ADDERRORCODE.ERROR_705_STORAGE_SERVICE_INVALID_BACKUP_FILE_NAME,
-                        message = "La ruta del respaldo es invalida",
-                        cause = "La ruta del respaldo es invalida",
-                        clientMessage = "Ruta del respaldo inválido",
-                        type = StorageErrors.getDescription(AddErrorType.NOT_FOUND),
-                        category = StorageErrors.getDescription(AddErrorCategory.STORAGE_SERVICE_RESTORE_COMPANY),
-                    };
                     throw new StorageException("La ruta del respaldo es invalida", ADDERRORCODE.ERROR_705_STORAGE_SERVICE_INVALID_BACKUP_FILE_NAME);
                 }
                 else

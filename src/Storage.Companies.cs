@@ -68,7 +68,6 @@ namespace AllaZa
         {
             Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Inicia el servicio para eliminar empresa", "Trace", 2, 1, TraceEventType.Start, "Storage", null));
             string json = string.Empty;
-            string err = string.Empty;
 
             try
             {
@@ -127,7 +126,6 @@ namespace AllaZa
             string _assemblyName = string.Format("{0}_SQL", guidempresa);
             string _destFolder = Path.Combine(Path.Combine(_indexLocationPath, _assemblyName), _folderName);
             string _formattedFileName = Path.Combine(_destFolder, "controlDocument.json");
-            string err = string.Empty;
 
             try
             {
@@ -243,7 +241,6 @@ namespace AllaZa
         {
             Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Inicia el servicio para agregar metadata", "Trace", 2, 1, TraceEventType.Start, "Storage", null));
             string json = string.Empty;
-            string err = string.Empty;
 
             try
             {

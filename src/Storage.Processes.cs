@@ -41,7 +41,6 @@ namespace AllaZa
 
         public Stream CancelMigrate(string guidempresa, string guidprocess)
         {
-            string items = string.Empty;
             string json = string.Empty;
             string action = "SQL";
             // Blank pipe-delimited status written to each process entry. The error paths append
