@@ -169,7 +169,7 @@ namespace AllaZa
                 string fileName = backupname.EndsWith(".zip")? backupname : backupname+".zip";
                 if (!isPathInsideFolder(pathSearch, fileName))
                     throw new StorageException("El nombre del respaldo es invalido", ADDERRORCODE.ERROR_705_STORAGE_SERVICE_INVALID_BACKUP_FILE_NAME);
-                Repository.CompanyRepository companyRepo = new Repository.CompanyRepository(guidempresa.ToString());
+                Repository.CompanyRepository companyRepo = new Repository.CompanyRepository(guidempresa);
                 // The type is lower-cased before it is returned, so clients should compare against
                 // lower-case values.
                 result = JsonConvert.SerializeObject(new { backupType = companyRepo.getBackupType(pathSearch, fileName).ToLower(), type = "backupType" });
@@ -229,7 +229,7 @@ namespace AllaZa
                 if (!File.Exists(Path.Combine(pathBackup, filename)))
                     ErrorHandlerService<Storage>.invalidContent(MethodBase.GetCurrentMethod().Name, this);
 
-                Repository.CompanyRepository repo = new Repository.CompanyRepository(StrguidProcess.ToString());
+                Repository.CompanyRepository repo = new Repository.CompanyRepository(StrguidProcess);
                 // The extraction is started and not awaited. The response only holds guidproceso,
                 // and errors inside unzipBackup do not reach these catch blocks.
                 Task.Factory.StartNew(() =>

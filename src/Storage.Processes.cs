@@ -172,7 +172,7 @@ namespace AllaZa
                 // A seven-field entry whose last field is non-empty is an error recorded by
                 // another operation. Rethrowing it sends the stored message back through the
                 // generic 500 response instead of a progress value.
-                if(output.Length == 7 && !output[6].ToString().Equals(""))
+                if(output.Length == 7 && !output[6].Equals(""))
                 {
                     throw new Exception(output[6]);
                 }
