@@ -167,7 +167,7 @@ namespace AllaZa
                 // This is a substring match, so the first entry containing the GUID anywhere wins.
                 // If none matches, value is null and output becomes an empty array, which skips
                 // the error check.
-                string value = statusDictionaryArray.Where(x => x.Contains(guidprocess)).Select(j => j).FirstOrDefault();
+                string value = statusDictionaryArray.Where(x => x.Contains(guidprocess)).FirstOrDefault();
                 string[] output = value?.Split('|') ?? new string[0];
                 // A seven-field entry whose last field is non-empty is an error recorded by
                 // another operation. Rethrowing it sends the stored message back through the
