@@ -206,15 +206,15 @@ namespace AllaZa
         {
             string result = string.Empty;
             Guid guidProcess = Guid.NewGuid();
-            // Despite its name, this holds the company GUID in lower case. Validation, the
+            // This holds the company GUID in lower case. Validation, the
             // connection string and the repository all use the lower-cased form.
-            string StrguidProcess = guidempresa.ToLower();
+            string guidCompanyLower = guidempresa.ToLower();
 
             try
             {
                 // validamos que la opción del addguidempresa sea correcta
-                ErrorHandlerService<Storage>.validGuidCompany(StrguidProcess, MethodBase.GetCurrentMethod().Name, this);
-                this._connRepo.initConnStrCompany(StrguidProcess);
+                ErrorHandlerService<Storage>.validGuidCompany(guidCompanyLower, MethodBase.GetCurrentMethod().Name, this);
+                this._connRepo.initConnStrCompany(guidCompanyLower);
                 //obtenemos la ruta del folder de respaldos
                 string pathRoot = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
                 string pathBackup = Path.Combine(pathRoot, "respaldos");
@@ -229,7 +229,7 @@ namespace AllaZa
                 if (!File.Exists(Path.Combine(pathBackup, filename)))
                     ErrorHandlerService<Storage>.invalidContent(MethodBase.GetCurrentMethod().Name, this);
 
-                Repository.CompanyRepository repo = new Repository.CompanyRepository(StrguidProcess);
+                Repository.CompanyRepository repo = new Repository.CompanyRepository(guidCompanyLower);
                 // The extraction is started and not awaited. The response only holds guidproceso,
                 // and errors inside unzipBackup do not reach these catch blocks.
                 Task.Factory.StartNew(() =>
@@ -397,12 +397,12 @@ namespace AllaZa
         public Stream MigrateData(InputDataMigrate optionaldata)
         {
             string result = string.Empty;
-            string excepción = string.Empty;
+            string msg = string.Empty;
             string indexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             string guidProcess = Guid.NewGuid().ToString();
             // This prefix comes before each error message saved to the process dictionary, the
             // same as the literal used in the other operations.
-            string BASE_DATOS = "0|0|0|||";
+            string errorPrefix = "0|0|0|||";
             try
             {
                 // This registers the process and then requests exclusive use for the company. If
@@ -426,23 +426,23 @@ namespace AllaZa
                 }
                 else
                 {
-                    excepción = string.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, "El fuente o destino no estan definidos");
-                    Logger.Write(new LogEntry(excepción, "Trace", 1, 1, TraceEventType.Error, "Migracion"));
+                    msg = string.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, "El fuente o destino no estan definidos");
+                    Logger.Write(new LogEntry(msg, "Trace", 1, 1, TraceEventType.Error, "Migracion"));
                     StorageExceptionMsg typeException = new StorageExceptionMsg()
                     {
                         code = ADDERRORCODE.ERROR_712_STORAGE_SERVICE_INVALID_MIGRATION,
-                        message = excepción,
+                        message = msg,
                         cause = "El fuente o destino no estan definidos",
                         clientMessage = "El origen o destino son invalidos",
                         type = StorageErrors.getDescription(AddErrorType.NOT_FOUND),
                         category = StorageErrors.getDescription(AddErrorCategory.STORAGE_SERVICE_RESTORE_COMPANY)
                     };
-                    throw new StorageException(excepción, typeException);
+                    throw new StorageException(msg, typeException);
                 }
             }
             catch (StorageException e)
             {
-                ProviderDictionary.setValueDictionaryProcess(optionaldata.guidempresa, BASE_DATOS + e.Message, ProviderProcess.Migration, guidProcess);
+                ProviderDictionary.setValueDictionaryProcess(optionaldata.guidempresa, errorPrefix + e.Message, ProviderProcess.Migration, guidProcess);
                 result = JsonConvert.SerializeObject(e.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = this._contentTypeJson;
@@ -452,7 +452,7 @@ namespace AllaZa
             catch (Exception e)
             {
                 StorageExceptionMsg typeException = ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, e.Message, this);
-                ProviderDictionary.setValueDictionaryProcess(optionaldata.guidempresa, BASE_DATOS + e.Message, ProviderProcess.Migration, guidProcess);
+                ProviderDictionary.setValueDictionaryProcess(optionaldata.guidempresa, errorPrefix + e.Message, ProviderProcess.Migration, guidProcess);
                 result = JsonConvert.SerializeObject(typeException);
                 // This path also answers 400, so in this method unexpected errors and invalid
                 // input share the same status code.
