@@ -89,18 +89,18 @@ namespace AllaZa
                     resultado = "repository deleted"
                 });
             }
-            catch (StorageException x)
+            catch (StorageException ex)
             {
-                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + x.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage", null));
-                json = JsonConvert.SerializeObject(x.details);
+                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + ex.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage", null));
+                json = JsonConvert.SerializeObject(ex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                json = JsonConvert.SerializeObject(defaultException(MethodBase.GetCurrentMethod().Name, x.Message, this));
+                json = JsonConvert.SerializeObject(defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
@@ -181,13 +181,13 @@ namespace AllaZa
                 dynamic JsonCtrlDocument = JsonConvert.DeserializeObject<Object>(restore.getContentFile(_formattedFileName));
 
                 // Validamos que el respaldo corresponda a la empresa indicada en la peticion
-                string x;
+                string backupGuidCompany;
                 if (JsonCtrlDocument.GuidCompany != null)
-                    x = ((string)JsonCtrlDocument.GuidCompany).ToLower();
+                    backupGuidCompany = ((string)JsonCtrlDocument.GuidCompany).ToLower();
                 else
-                    x = string.Empty;
+                    backupGuidCompany = string.Empty;
 
-                if (!x.Equals(guidempresa) && !_ismandatory)
+                if (!backupGuidCompany.Equals(guidempresa) && !_ismandatory)
                 {
                     _msg = string.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, "No se puede realizar una restauración a una empresa diferente del respaldo");
                     Logger.Write(new LogEntry(_msg, "Trace", 1, 1, TraceEventType.Error, "RestoreSQL", null));
@@ -248,17 +248,17 @@ namespace AllaZa
                 validGuidDocument(guiddoc, MethodBase.GetCurrentMethod().Name, this);
 
                 _connRepo.initConnStrCompany(guidempresa);
-                var _metaDataReppository = new MetadataRepository(guidempresa);
+                var _metadataRepository = new MetadataRepository(guidempresa);
 
-                List<OutPutParameter> _oParcurrentMetadat = _metaDataReppository.MetadatOutValues(guiddoc);
+                List<OutPutParameter> _currentMetadata = _metadataRepository.MetadatOutValues(guiddoc);
 
                 string _rfcEmisor = string.Empty;
                 string _fecha = string.Empty;
 
-                if (_oParcurrentMetadat.Any())
+                if (_currentMetadata.Any())
                 {
-                    _rfcEmisor = _oParcurrentMetadat.Where(f => f.Field == "RFCEmisor").FirstOrDefault().Value.ToString();
-                    _fecha = _oParcurrentMetadat.Where(f => f.Field == "Fecha").FirstOrDefault().Value.ToString();
+                    _rfcEmisor = _currentMetadata.Where(f => f.Field == "RFCEmisor").FirstOrDefault().Value.ToString();
+                    _fecha = _currentMetadata.Where(f => f.Field == "Fecha").FirstOrDefault().Value.ToString();
                 }
                 else
                 {
@@ -304,18 +304,18 @@ namespace AllaZa
                     resultado = "metadata added"
                 });
             }
-            catch (StorageException x)
+            catch (StorageException ex)
             {
-                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + x.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage", null));
-                json = JsonConvert.SerializeObject(x.details);
+                Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Error: " + ex.Message, "Trace", 0, 1, TraceEventType.Critical, "Storage", null));
+                json = JsonConvert.SerializeObject(ex.details);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
                 return new MemoryStream(Encoding.UTF8.GetBytes(json));
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                json = JsonConvert.SerializeObject(defaultException(MethodBase.GetCurrentMethod().Name, x.Message, this));
+                json = JsonConvert.SerializeObject(defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(json);
