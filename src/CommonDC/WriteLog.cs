@@ -39,7 +39,7 @@ namespace AllaZa.CommonDC
         /// </summary>
         private string getPathLog(string fileName,string type)
         {
-            string path = (string)new SaciReferences.ConfigurationServices.ConfigurationClient().GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string path = new SaciReferences.ConfigurationServices.ConfigurationClient().GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
             string tipo = type.ToUpper();
 

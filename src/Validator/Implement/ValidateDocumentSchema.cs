@@ -93,7 +93,7 @@ namespace AllaZa.Validator.Implement
         {
 
             ConfigurationClient clientConfigServices = new ConfigurationClient();
-            string PathXSD = (string)clientConfigServices.GetValue("DigitalStorage", "AppSettings", "PathXSD");
+            string PathXSD = clientConfigServices.GetValue("DigitalStorage", "AppSettings", "PathXSD");
 
             // Validation
             XmlNodeList nodeList = null;
