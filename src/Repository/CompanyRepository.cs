@@ -65,7 +65,7 @@ namespace AllaZa.Repository
                     new SqlParameter("@CompanyPath", string.Empty)
                 };
 
-                fu.ExecuteStoredProc(_spName, spParams, "DB_Directory");
+                dataContext.ExecuteStoredProc(_spName, spParams, "DB_Directory");
 
                 _spName = ConfigurationManager.AppSettings["StoredProcCreateSchema"];
                 var maxSizeDBMB = Convert.ToInt32(ConfigurationManager.AppSettings["MaxSizeDB"].ToString());
@@ -78,7 +78,7 @@ namespace AllaZa.Repository
                             new SqlParameter("@MaxSizeLogDB",maxSizeLogDB)
                         };
 
-                fu.ExecuteStoredProc(_spName, spParams, "MASTER");
+                dataContext.ExecuteStoredProc(_spName, spParams, "MASTER");
 
                 //metadata document
                 tablesConstruction(paramDBDocumentMetadata, "DocumentMetadata");
@@ -107,7 +107,7 @@ namespace AllaZa.Repository
                 new SqlParameter("@GuidCompany", _guidEmpresa)
             };
 
-            fu.ExecuteStoredProc(_spName, spParams, "DB_Directory");
+            dataContext.ExecuteStoredProc(_spName, spParams, "DB_Directory");
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace AllaZa.Repository
                 new SqlParameter("@ExistData", int.Parse("0"))
             };
 
-            var dtResults = fu.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
+            var dtResults = dataContext.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
 
             foreach (DataRow row in dtResults.Rows)
             {
@@ -165,7 +165,7 @@ namespace AllaZa.Repository
                 new SqlParameter("@GuidCompany",_guidEmpresa)
             };
 
-            var dtDatabase = fu.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
+            var dtDatabase = dataContext.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
 
             datosOut.guidCompany = _guidEmpresa;
             if (dtDatabase.Rows.Count > 0)
@@ -408,7 +408,7 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@ProcessDescription", description));
             spParams.Add(new SqlParameter("@StatusProcess", "Unzip"));
 
-            fu.ExecuteStoredProc(_spName, spParams, "DB_Directory");
+            dataContext.ExecuteStoredProc(_spName, spParams, "DB_Directory");
         }
 
         private void deleteProcessControl()
@@ -419,7 +419,7 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@GuidCompany", _guidEmpresa));
             spParams.Add(new SqlParameter("@ProcessID", 5));
 
-            fu.ExecuteStoredProc(_spName, spParams, "DB_Directory");
+            dataContext.ExecuteStoredProc(_spName, spParams, "DB_Directory");
         }
 
         /// <summary>

@@ -116,7 +116,7 @@ namespace AllaZa.Repository
                 DbConnectionString dbConn = new DbConnectionString();
 
                 spParams.Add(new SqlParameter("@pGuid", guidCompany));
-                DataTable dtCompaniesDB = fu.ExecuteStoredProcWithResultsDB("spGetDD", spParams, "DB_Directory");
+                DataTable dtCompaniesDB = dataContext.ExecuteStoredProcWithResultsDB("spGetDD", spParams, "DB_Directory");
                 // If spGetDD returns no row for the guid, the method returns false without logging
                 // anything.
                 if (dtCompaniesDB.Rows.Count > 0)

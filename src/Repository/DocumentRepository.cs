@@ -20,7 +20,7 @@ namespace AllaZa.Repository
         /// <returns></returns>
         public DataTable GetDocuments(string query)
         {
-            return fu.GetDataQuery(query, "");
+            return dataContext.GetDataQuery(query, "");
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace AllaZa.Repository
         public DataTable GetDocuments(string query, DatabaseType dbType, int pag, int rpp, out int totalReg)
         {
             totalReg = 0;
-            return fu.GetDataQuery(query, dbType, pag, rpp, out totalReg);
+            return dataContext.GetDataQuery(query, dbType, pag, rpp, out totalReg);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace AllaZa.Repository
         public DataTable GetDocuments(string query, DatabaseType dbType, string guidAssociated, int pag, int rpp, out int totalReg)
         {
             totalReg = 0;
-            return fu.GetDataQuery(query, dbType, guidAssociated, pag, rpp, out totalReg);
+            return dataContext.GetDataQuery(query, dbType, guidAssociated, pag, rpp, out totalReg);
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace AllaZa.Repository
             string json = @"{'ATTR':['GuidDocument','UUID','Type'],
                                 'COND':[{'C':'GuidDocument','V':[" + JsonConvert.SerializeObject(guidDoc) + @"],'O':0}]}";
 
-            dtDocumentInfo = fu.GetDataQuery(json, "");
+            dtDocumentInfo = dataContext.GetDataQuery(json, "");
             if (dtDocumentInfo.Rows.Count > 0)
             {
                 result.Add(new OutPutParameter() { Field = "UUID", Value = dtDocumentInfo.Rows[0]["UUID"] });
@@ -79,7 +79,7 @@ namespace AllaZa.Repository
             string json = @"{'ATTR':['Guid_Rel','Guid_Exp','Type_Exp','ApplicationType_Exp','TimeStamp_Exp','Comment_Exp'],
                                 'COND':[{'C':'Guid_Exp','V':[" + JsonConvert.SerializeObject(guiddoc) + @"],'O':0}]}";
 
-            return fu.GetDataQuery(json, "");
+            return dataContext.GetDataQuery(json, "");
         }
 
 
@@ -97,7 +97,7 @@ namespace AllaZa.Repository
                                 'COND':[{'C':'GuidDocument','V':[" + JsonConvert.SerializeObject(guidDoc) + @"],'O':0}]}";
 
 
-            dtDocumentInfo = fu.GetDataQuery(json, "");
+            dtDocumentInfo = dataContext.GetDataQuery(json, "");
             if (dtDocumentInfo.Rows.Count > 0)
             {
                 result.Field = "Type";

@@ -77,7 +77,7 @@ namespace AllaZa.Repository
                 return new DataTable();
             }
 
-            return fu.GetDataQuery(metadataVariant, "");
+            return dataContext.GetDataQuery(metadataVariant, "");
         }
 
     }

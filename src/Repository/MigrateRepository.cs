@@ -50,7 +50,7 @@ namespace AllaZa.Repository
             };
 
 
-            return fu.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
+            return dataContext.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
         }
 
         public int removeIndexDB(string guidDSL)
@@ -64,7 +64,7 @@ namespace AllaZa.Repository
 
             // The index is deleted through the Master connection, while the directory entry goes
             // through DB_Directory.
-            DataTable dt = fu.ExecuteStoredProcWithResults(_spName, spParams, "Master");
+            DataTable dt = dataContext.ExecuteStoredProcWithResults(_spName, spParams, "Master");
             int result = 0;
             // Reads only the first row, so an empty result table throws; a non-numeric Result
             // leaves 0.
@@ -80,7 +80,7 @@ namespace AllaZa.Repository
                  new System.Data.SqlClient.SqlParameter("@GuidCompany",guidDSL)
             };
 
-            fu.ExecuteStoredProc(_spName, spParams, "DB_Directory");
+            dataContext.ExecuteStoredProc(_spName, spParams, "DB_Directory");
         }
 
         /// <summary>

@@ -197,7 +197,7 @@ namespace AllaZa.Repository
                 spParams.Add(new SqlParameter("@ProcessType", process));
                 spParams.Add(new SqlParameter("@GuidCompanyParam", this._guidCompany));
 
-                var content = fu.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
+                var content = dataContext.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
 
                 if (content.Rows.Count == 0)
                 {
@@ -234,7 +234,7 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@GuidProcess", guidProcess));
             spParams.Add(new SqlParameter("@Process", (int)process));
 
-            var rows = fu.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
+            var rows = dataContext.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
 
             if (rows.Rows.Count == 0)
             {
@@ -265,7 +265,7 @@ namespace AllaZa.Repository
                 spParams.Add(new SqlParameter("@GuidProcess", guidProcess));
                 spParams.Add(new SqlParameter("@Process", (int)process));
 
-                var rows = fu.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
+                var rows = dataContext.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
                 if (rows.Rows.Count > 0)
                     return fieldOrDefault<int>(rows.Rows[0], "Result") == 1;
             }
@@ -288,7 +288,7 @@ namespace AllaZa.Repository
                 spParams.Add(new SqlParameter("@Process", (int)process));
                 spParams.Add(new SqlParameter("@PathJson", pathJson));
 
-                var rows = fu.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
+                var rows = dataContext.ExecuteStoredProcWithResults(_spName, spParams, "DB_Directory");
                 if (rows.Rows.Count > 0)
                     return fieldOrDefault<int>(rows.Rows[0], "Result") == 1;
             }

@@ -7,7 +7,7 @@ namespace AllaZa.Repository
 {
     public class RepositoryBase
     {
-        protected DataContext fu;
+        protected DataContext dataContext;
 
         protected List<IDataParameter> spParams;
 
@@ -16,15 +16,15 @@ namespace AllaZa.Repository
         /// </summary>
         public RepositoryBase(string GuidEmpresa = "")
         {
-            fu = new DataContext();
-            this.fu.GuidEmpresa = GuidEmpresa;
+            dataContext = new DataContext();
+            this.dataContext.GuidEmpresa = GuidEmpresa;
         }
 
         public bool existDBDirectory()
         {
             // The query goes to the master database, since DB_Directory itself may be missing.
             string sqlSelect = "select count(1) as Existe from sys.databases where Name = 'DB_Directory'";
-            var result = fu.ExecuteQueryText(sqlSelect, "MASTER");
+            var result = dataContext.ExecuteQueryText(sqlSelect, "MASTER");
             // count(1) always returns one row. The row check only guards against an empty result.
             return result.Rows.Count > 0 && Convert.ToInt32(result.Rows[0]["Existe"]) > 0;
         }

@@ -67,7 +67,7 @@ namespace AllaZa.Repository
             spParams = new List<IDataParameter>();
 
             spParams.Add(new SqlParameter("@pXmlFile", fileName));
-            fu.ExecuteStoredProc(spName, spParams, string.Empty);
+            dataContext.ExecuteStoredProc(spName, spParams, string.Empty);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace AllaZa.Repository
 
             // Each row overwrites result, so the last row wins unless a row reports 2 or 4. Either
             // of those values stops the scan and is returned as is.
-            foreach (var item in fu.ExecuteStoredProcWithResults(spName, spParams).Rows)
+            foreach (var item in dataContext.ExecuteStoredProcWithResults(spName, spParams).Rows)
             {
                 result = Convert.ToInt32((((DataRow)item)["Resultado"]).ToString());
                 if (result == 2)
@@ -123,7 +123,7 @@ namespace AllaZa.Repository
 
             // Same result rule as the string overload: the last row wins, and 2 or 4 stops the
             // scan early.
-            foreach (var item in fu.ExecuteStoredProcWithResults(spName, spParams).Rows)
+            foreach (var item in dataContext.ExecuteStoredProcWithResults(spName, spParams).Rows)
             {
                 result = Convert.ToInt32((((DataRow)item)["Resultado"]).ToString());
                 if (result == 2)
@@ -147,7 +147,7 @@ namespace AllaZa.Repository
             // The delete flag is fixed at 1 for this call. Per the summary this is a logical
             // delete, not a row removal.
             spParams.Add(new SqlParameter("@pbDeleteDocument", 1));
-            fu.ExecuteStoredProc(spName, spParams, string.Empty);
+            dataContext.ExecuteStoredProc(spName, spParams, string.Empty);
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@Values", values));
            
 
-            fu.ExecuteStoredProc(spName, spParams, string.Empty);
+            dataContext.ExecuteStoredProc(spName, spParams, string.Empty);
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@TimeStamp", datatoupdate.Where(d => d.Field == "TimeStamp").FirstOrDefault().Value));
 
 
-            fu.ExecuteStoredProc(spName, spParams, string.Empty);
+            dataContext.ExecuteStoredProc(spName, spParams, string.Empty);
         }
 
         /// <summary>
@@ -242,7 +242,7 @@ namespace AllaZa.Repository
                     spParams.Add(new SqlParameter("@Folio", datatoupdate.docapp.folio));
                     spParams.Add(new SqlParameter("@Responsable", datatoupdate.docapp.responsable));
                 }
-                var selec = fu.ExecuteStoredProcWithResults(spName, spParams, DatabaseType.OTHER);
+                var selec = dataContext.ExecuteStoredProcWithResults(spName, spParams, DatabaseType.OTHER);
                 foreach (DataRow row in selec.Rows)
                 {
                     // Only the last row's "result" counts. If a batch returns no rows, result
@@ -271,7 +271,7 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@RelatedGuidDocuments", guiddocs));
 
             // Runs against the OTHER database type, like the reference create procedure.
-            var selec = fu.ExecuteStoredProcWithResults(spName, spParams, DatabaseType.OTHER);
+            var selec = dataContext.ExecuteStoredProcWithResults(spName, spParams, DatabaseType.OTHER);
             foreach (DataRow row in selec.Rows)
             {
                 result = Convert.ToInt32((row["result"]).ToString());
@@ -289,7 +289,7 @@ namespace AllaZa.Repository
             int exists = 0;
 
             #region Valida existan las bases del modulos y los procedimientos de Direcotry
-            DataTable resultados = fu.ExecuteQueryText("SELECT COUNT(1) Avance FROM sys.databases WHERE name = 'DB_Directory'", "Master");
+            DataTable resultados = dataContext.ExecuteQueryText("SELECT COUNT(1) Avance FROM sys.databases WHERE name = 'DB_Directory'", "Master");
             foreach (DataRow item in resultados.Rows)
             {
                 // COUNT returns one row, so exists ends up as 0 or the match count.
@@ -302,7 +302,7 @@ namespace AllaZa.Repository
 
             // Checks for the Int procedure name even though the procedure called below is
             // dbo.spGetProcessMonitor.
-            resultados = fu.ExecuteQueryText("SELECT COUNT(1) Avance FROM sys.objects WHERE name = 'spGetProcessMonitorInt'", "DB_Directory");
+            resultados = dataContext.ExecuteQueryText("SELECT COUNT(1) Avance FROM sys.objects WHERE name = 'spGetProcessMonitorInt'", "DB_Directory");
             foreach (DataRow item in resultados.Rows)
             {
                 exists = int.Parse(item["Avance"].ToString());
@@ -317,7 +317,7 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@GuidControl", guidprocess));
             
 
-            return fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
+            return dataContext.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
         }
 
 
@@ -344,7 +344,7 @@ namespace AllaZa.Repository
                     #region Valida existan las bases del modulos y los procedimientos de Direcotry
                     int exists = 0;
                     LoggerMessage<StoredProcOperations>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, string.Format("valida si existe DB_Directory en SQL"), this);
-                    DataTable resultados = fu.ExecuteQueryText("SELECT COUNT(1) Avance FROM sys.databases WHERE name = 'DB_Directory'", "Master");
+                    DataTable resultados = dataContext.ExecuteQueryText("SELECT COUNT(1) Avance FROM sys.databases WHERE name = 'DB_Directory'", "Master");
                     foreach (DataRow item in resultados.Rows)
                     {
                         exists = int.Parse(item["Avance"].ToString());
@@ -357,7 +357,7 @@ namespace AllaZa.Repository
                     
 
                     LoggerMessage<StoredProcOperations>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, string.Format("valida si existe el procedimiento spGetProcessMonitorInt en  DB_Directory"), this);
-                    resultados = fu.ExecuteQueryText("SELECT COUNT(1) Avance FROM sys.objects WHERE name = 'spGetProcessMonitorInt'", "DB_Directory");
+                    resultados = dataContext.ExecuteQueryText("SELECT COUNT(1) Avance FROM sys.objects WHERE name = 'spGetProcessMonitorInt'", "DB_Directory");
                     foreach (DataRow item in resultados.Rows)
                     {
                         exists = int.Parse(item["Avance"].ToString());
@@ -374,7 +374,7 @@ namespace AllaZa.Repository
 
                     spParams.Add(new SqlParameter("@GuidControl", guidprocess));
 
-                    DataTable dt = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
+                    DataTable dt = dataContext.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
                     // Rows are read only when the result has an "Avance" column. Only the first
                     // row is used, and each numeric column must parse as long or the catch below
                     // applies.
@@ -454,7 +454,7 @@ namespace AllaZa.Repository
 
             spParams.Add(new SqlParameter("@ProcessType", integerParam.ToString()));
             spParams.Add(new SqlParameter("@GuidCompanyParam", guidCompany));
-            DataTable resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
+            DataTable resultados = dataContext.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
             //Si el resultado esta vacío.
             if (resultados.Rows.Count == 0)
@@ -489,7 +489,7 @@ namespace AllaZa.Repository
                 spParams.Add(new SqlParameter("@GuidProcess", resultLog.idProcess));
                 // First run with IsVr 0: the detail rows.
                 spParams.Add(new SqlParameter("@IsVr", SqlDbType.BigInt) { Value = 0 });
-                resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
+                resultados = dataContext.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
                 if (resultados.Rows.Count > 0)
                 {
@@ -506,7 +506,7 @@ namespace AllaZa.Repository
                 // Second run of the same procedure with IsVr 1. Only the number of rows is kept,
                 // as the validation-result total.
                 spParams.Add(new SqlParameter("@IsVr", 1));
-                resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
+                resultados = dataContext.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
                 resultLog.totalValidationRes = resultados.Rows.Count.ToString();
 
                 resultados.Clear();
@@ -514,7 +514,7 @@ namespace AllaZa.Repository
                 spParams.Add(new SqlParameter("@GuidProcess", resultLog.idProcess));
                 spParams.Add(new SqlParameter("@GuidEmpresa", guidCompany));
                 spName = ConfigurationManager.AppSettings["SPGETRESUMEN"].ToString();
-                resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
+                resultados = dataContext.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
                 foreach (DataRow resultRow in resultados.Rows)
                 {
@@ -530,7 +530,7 @@ namespace AllaZa.Repository
                 spParams.Add(new SqlParameter("@GuidCompany", guidCompany));
                 // Per-type document counts are per company, not per process.
                 spName = ConfigurationManager.AppSettings["spCountDocByType"].ToString();
-                resultados = fu.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
+                resultados = dataContext.ExecuteStoredProcWithResults(spName, spParams, "DB_Directory");
 
                 resultLog.detailCountDocs = new List<CountDocs>();
 
@@ -567,7 +567,7 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("LogName", LogName));
             spName = ConfigurationManager.AppSettings["SPSETLOGNAME"].ToString();
 
-            var result = fu.ExecuteStoredProc(spName, spParams, "DB_Directory");
+            var result = dataContext.ExecuteStoredProc(spName, spParams, "DB_Directory");
 
             if (result == "0")
                 return false;
@@ -581,7 +581,7 @@ namespace AllaZa.Repository
             spParams.Clear();
             spParams.Add(new SqlParameter("@GuidProcess", guidProcess));
             spName = ConfigurationManager.AppSettings["SPCLEARPROCESSLOG"].ToString();
-            var result = fu.ExecuteStoredProc(spName, spParams, "DB_Directory");
+            var result = dataContext.ExecuteStoredProc(spName, spParams, "DB_Directory");
 
             if (result == "0")
                 return false;
@@ -668,8 +668,8 @@ namespace AllaZa.Repository
             spParams.Add(deleteDocumentParam);
             spParams.Add(overwriteParam);
             //asignamos el valor de la empresa
-            fu.GuidEmpresa = GuidCompany;
-            DataTable dt = fu.ExecuteStoredProcWithResults(spName, spParams, dBType);
+            dataContext.GuidEmpresa = GuidCompany;
+            DataTable dt = dataContext.ExecuteStoredProcWithResults(spName, spParams, dBType);
             if (dt.Rows.Count > 0 && int.TryParse(dt.Rows[0][0].ToString(), out Result))
                 return Result;
             else
@@ -694,8 +694,8 @@ namespace AllaZa.Repository
             spParams.Add(new SqlParameter("@pSobreEscribe", 1));
 
             //asignamos el valor de la empresa
-            fu.GuidEmpresa = GuidCompany;
-            fu.ExecuteStoredProc(spName, spParams, dBType);
+            dataContext.GuidEmpresa = GuidCompany;
+            dataContext.ExecuteStoredProc(spName, spParams, dBType);
         }
         /// <summary>
         /// XML, PDF, TIF and COMP go to the DOCUMENT database, and every other type goes to OTHER.

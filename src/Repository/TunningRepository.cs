@@ -54,12 +54,12 @@ namespace AllaZa.Repository
         public DataTable GetCompanyStorageState()
         {
             LoggerMessage<TunningRepository>.loggerStart(MethodBase.GetCurrentMethod().Name, "Inicia proceso para obtener estado de base de datos: " + GuidEmpresa, this);
-            DataContext fu = new DataContext();
-            fu.GuidEmpresa = _guidEmpresa;
+            DataContext dataContext = new DataContext();
+            dataContext.GuidEmpresa = _guidEmpresa;
             List<IDataParameter> spParams = new List<IDataParameter>();
             spParams.Add(new SqlParameter("@GuidCompany", _guidEmpresa));
 
-            DataTable tablaRetorno = fu.ExecuteStoredProcWithResults("spTunningGetCompanyStorageState", spParams, "DB_Directory");
+            DataTable tablaRetorno = dataContext.ExecuteStoredProcWithResults("spTunningGetCompanyStorageState", spParams, "DB_Directory");
             LoggerMessage<TunningRepository>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza proceso para obtener estado de base de datos: " + GuidEmpresa, this);
 
             return tablaRetorno;
@@ -78,8 +78,8 @@ namespace AllaZa.Repository
             // A fresh id is made on every call, so two runs for one company never share a progress
             // entry.
             _guidProcess = Guid.NewGuid().ToString();
-            DataContext fu = new DataContext();
-            fu.GuidEmpresa = _guidEmpresa;
+            DataContext dataContext = new DataContext();
+            dataContext.GuidEmpresa = _guidEmpresa;
 
             //Dejar registrado en Dictionary el guidProcess
             ProviderDictionary.canProcessProviderException(_guidEmpresa, ProviderProcess.TunningDBProgress, GuidProcess, ProviderADD.AgregaDocumento, null);
@@ -87,7 +87,7 @@ namespace AllaZa.Repository
             List<IDataParameter> spParams = new List<IDataParameter>();
             spParams.Add(new SqlParameter("@GuidCompany", _guidEmpresa));
             //Ejecutar SP consurlta para conocer el estado de base de datos
-            DataTable tablaRetorno = fu.ExecuteStoredProcWithResults("spTunningGetCompanyStorageState", spParams, "DB_Directory");
+            DataTable tablaRetorno = dataContext.ExecuteStoredProcWithResults("spTunningGetCompanyStorageState", spParams, "DB_Directory");
             // Only the first row is read. Without a "Result" column or a row the value is empty,
             // which is not "0", so the run continues.
             var result = tablaRetorno.Columns.Contains("Result") && tablaRetorno.Rows.Count > 0 ? tablaRetorno.Rows[0]["Result"].ToString() : string.Empty;
@@ -115,7 +115,7 @@ namespace AllaZa.Repository
                     // Runs inside the task. The procedure receives both @GuidCompany and
                     // @GuidProcess, and the entry is written only after the call ends, whether it
                     // succeeds or fails.
-                    fu.ExecuteStoredProc("spTunningApplyActions", spParams, "DB_Directory");
+                    dataContext.ExecuteStoredProc("spTunningApplyActions", spParams, "DB_Directory");
                     ProviderDictionary.setValueDictionaryProcess(_guidEmpresa, data, ProviderProcess.TunningDBProgress, guidProcess);
                 }
                 catch (Exception ex)

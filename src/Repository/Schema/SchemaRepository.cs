@@ -238,7 +238,7 @@ namespace AllaZa.Repository.Schema
             try
             {
                 spParams = new List<IDataParameter>();
-                DataTable dtDataBaseType = fu.ExecuteStoredProcWithResults("spGetCurrentVersionSc", spParams, "DB_Directory");
+                DataTable dtDataBaseType = dataContext.ExecuteStoredProcWithResults("spGetCurrentVersionSc", spParams, "DB_Directory");
 
                 if (dtDataBaseType.Rows.Count > 0)
                 {
@@ -275,7 +275,7 @@ namespace AllaZa.Repository.Schema
             {
                 spParams = new List<IDataParameter>();
                 spParams.Add(new SqlParameter("@GuidCompany", guidCompany));
-                DataTable dt = fu.ExecuteStoredProcWithResults("spGetDataBaseVersionForBackup", spParams, "DB_Directory");
+                DataTable dt = dataContext.ExecuteStoredProcWithResults("spGetDataBaseVersionForBackup", spParams, "DB_Directory");
                 if (dt.Rows.Count > 0)
                 {
                     foreach (DataRow row in dt.Rows)
@@ -306,7 +306,7 @@ namespace AllaZa.Repository.Schema
                 // this process's rows.
                 spParams.Add(new SqlParameter("@ProcessID", 7));
 
-                fu.ExecuteStoredProc("spDelProcessControl", spParams, "DB_Directory");
+                dataContext.ExecuteStoredProc("spDelProcessControl", spParams, "DB_Directory");
 
                 return true;
             }
@@ -333,7 +333,7 @@ namespace AllaZa.Repository.Schema
                 spParams.Add(new SqlParameter("@ProcessDescription", ProcessDescription));
                 spParams.Add(new SqlParameter("@StatusProcess", "Update"));
 
-                fu.ExecuteStoredProc("spProcessMonitor", spParams, "DB_Directory");
+                dataContext.ExecuteStoredProc("spProcessMonitor", spParams, "DB_Directory");
             }
             catch (Exception ex)
             {
