@@ -86,8 +86,8 @@ namespace AllaZa
                              orden = x.Orden,
                              descripcion = x.Descripcion,
                              agrupador = x.Agrupador,
-                             visible = x.Visible.ToLower().Equals("si") ? true : false,
-                             sumatoria = x.Suma.ToLower().Equals("si") ? true : false
+                             visible = x.Visible.ToLower().Equals("si"),
+                             sumatoria = x.Suma.ToLower().Equals("si")
                          }).ToList();
 
                 lstTags.AddRange(v);
@@ -105,8 +105,8 @@ namespace AllaZa
                                  orden = x.Orden,
                                  descripcion = x.Descripcion,
                                  agrupador = x.Agrupador,
-                                 visible = x.Visible.ToLower().Equals("si") ? true : false,
-                                 sumatoria = x.Suma.ToLower().Equals("si") ? true : false
+                                 visible = x.Visible.ToLower().Equals("si"),
+                                 sumatoria = x.Suma.ToLower().Equals("si")
                              }).ToList();
 
                     lstTags.AddRange(c);
