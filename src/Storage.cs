@@ -77,7 +77,7 @@ namespace AllaZa
                     return null;
                 }
                 List<object> lstTags = new List<object>();
-                var v = (from x in dic
+                var tags = (from x in dic
                          select new
                          {
                              id = x.IdItem,
@@ -90,13 +90,13 @@ namespace AllaZa
                              sumatoria = x.Suma.ToLower().Equals("si")
                          }).ToList();
 
-                lstTags.AddRange(v);
+                lstTags.AddRange(tags);
 
                 // Generic METADATA fields are appended for every type except certificates; the
                 // METADATA filter is case-sensitive, unlike the one above.
                 if (!tipodocumento.ToLower().Contains("certificado"))
                 {
-                    var c = (from x in diccionario.Where(d => d.Documento.Contains("METADATA")).ToList()
+                    var metadataTags = (from x in diccionario.Where(d => d.Documento.Contains("METADATA")).ToList()
                              select new
                              {
                                  id = x.IdItem,
@@ -109,7 +109,7 @@ namespace AllaZa
                                  sumatoria = x.Suma.ToLower().Equals("si")
                              }).ToList();
 
-                    lstTags.AddRange(c);
+                    lstTags.AddRange(metadataTags);
                 }
 
                 // Contiene el listado de elementos de diccionario para retornar en el json
