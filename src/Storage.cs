@@ -122,24 +122,20 @@ namespace AllaZa
                 // StorageException carries client-facing details and is answered as 400; any other
                 // exception is answered as 500 with the default error payload.
                 message = JsonConvert.SerializeObject(ex.details);
-                {
-                    WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
-                    WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                    // ContentLength must be the UTF-8 byte count, not the string length, since
-                    // messages contain accented characters.
-                    WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
-                    return new MemoryStream(Encoding.UTF8.GetBytes(message));
-                }
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
+                WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
+                // ContentLength must be the UTF-8 byte count, not the string length, since
+                // messages contain accented characters.
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
+                return new MemoryStream(Encoding.UTF8.GetBytes(message));
             }
             catch (Exception ex)
             {
                 message = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
-                {
-                    WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
-                    WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                    WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
-                    return new MemoryStream(Encoding.UTF8.GetBytes(message));
-                }
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
+                WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
+                return new MemoryStream(Encoding.UTF8.GetBytes(message));
             }
 
             Logger.Write(new LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener el listado de etiquetas", "Trace", 2, 1, TraceEventType.Stop, "Storage", null));
@@ -368,22 +364,18 @@ namespace AllaZa
             {
                 LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, ex.Message, this);
                 message = JsonConvert.SerializeObject(ex.details);
-                {
-                    WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
-                    WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                    WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
-                    return new MemoryStream(Encoding.UTF8.GetBytes(message));
-                }
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
+                WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
+                return new MemoryStream(Encoding.UTF8.GetBytes(message));
             }
             catch (Exception ex)
             {
                 message = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
-                {
-                    WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
-                    WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                    WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
-                    return new MemoryStream(Encoding.UTF8.GetBytes(message));
-                }
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
+                WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
+                return new MemoryStream(Encoding.UTF8.GetBytes(message));
             }
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para agregar un nuevo documento", this);
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
@@ -458,22 +450,18 @@ namespace AllaZa
             {
                 LoggerMessage<Storage>.loggerError(MethodBase.GetCurrentMethod().Name, ex.Message, this);
                 message = JsonConvert.SerializeObject(ex.details);
-                {
-                    WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
-                    WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                    WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
-                    return new MemoryStream(Encoding.UTF8.GetBytes(message));
-                }
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
+                WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
+                return new MemoryStream(Encoding.UTF8.GetBytes(message));
             }
             catch (Exception ex)
             {
                 message = JsonConvert.SerializeObject(ErrorHandlerService<Storage>.defaultException(MethodBase.GetCurrentMethod().Name, ex.Message, this));
-                {
-                    WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
-                    WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
-                    WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
-                    return new MemoryStream(Encoding.UTF8.GetBytes(message));
-                }
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
+                WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
+                WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(message);
+                return new MemoryStream(Encoding.UTF8.GetBytes(message));
             }
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para eliminar el contenido de un documento", this);
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
