@@ -69,7 +69,7 @@ namespace AllaZa
                 List<IDiccionarioElement> dic = diccionario.Where(d => d.Documento.ToLower().Contains(tipodocumento.ToLower())).ToList();
                 if (dic.Count == 0)
                 {
-                    WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.NoContent;
+                    WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NoContent;
                     WebOperationContext.Current.OutgoingResponse.StatusDescription = "No se encontraron registros";
                     LoggerMessage<Storage>.loggerError(MethodBase.GetCurrentMethod().Name, "El Documento no se encuentra en el ADD", this);
                     // Returning null with 204 gives an empty body and skips the closing trace
@@ -156,7 +156,7 @@ namespace AllaZa
                 ErrorHandlerService<Storage>.validGuidCompany(guidempresa, MethodBase.GetCurrentMethod().Name, this);
 
                 MetadataType mdType;
-                AllaZa.CommonDC.ErrorHandling.ErrorHandlerService<Storage>.invalidEnum(tipodocumento, MethodBase.GetCurrentMethod().Name, this, out mdType);
+                ErrorHandlerService<Storage>.invalidEnum(tipodocumento, MethodBase.GetCurrentMethod().Name, this, out mdType);
 
                 _connRepo.initConnStrCompany(guidempresa);
 
@@ -201,7 +201,7 @@ namespace AllaZa
                             switch (mdType)
                             {
                                 case MetadataType.Compuestos:
-                                    string extension = System.IO.Path.GetExtension(filename);
+                                    string extension = Path.GetExtension(filename);
                                     string base64 = Convert.ToBase64String(cont.Data);
                                     Document dbase = new Document();
                                     dbase.Body = Serializer.GetXMLElement("<string>" + base64 + "</string>");
@@ -210,7 +210,7 @@ namespace AllaZa
                                     // dot, so "scan.pdf" parses as PDF; a name with no extension
                                     // gives an empty string and Substring(1, -1) throws, which the
                                     // per-part catch turns into a skipped part.
-                                    dbase.Type = (DSLCommon.DocumentType)Enum.Parse(typeof(DSLCommon.DocumentType), extension.Trim().ToUpper().Substring(1, extension.Length - 1));
+                                    dbase.Type = (DocumentType)Enum.Parse(typeof(DocumentType), extension.Trim().ToUpper().Substring(1, extension.Length - 1));
                                     mdo.Document = Serializer.GetXMLElement(Serializer.SerializeObject<Document>(dbase));
                                     break;
                                 case MetadataType.CAEBECBANG:
@@ -233,7 +233,7 @@ namespace AllaZa
                                     try
                                     {
                                         XmlDocument xmlDocCae = new XmlDocument();
-                                        var xmlcae = DSLCommon.Util.removeInvalidCharacters(cont.StringData);
+                                        var xmlcae = Util.removeInvalidCharacters(cont.StringData);
                                         xmlDocCae.LoadXml(xmlcae);
 
                                         DocumentValidation dv = new DocumentValidation(xmlDocCae);
@@ -249,7 +249,7 @@ namespace AllaZa
                                     break;
                                 default:
                                     XmlDocument xmlDocMetadata = new XmlDocument();
-                                    string xml = DSLCommon.Util.removeInvalidCharacters(cont.StringData);
+                                    string xml = Util.removeInvalidCharacters(cont.StringData);
                                     xmlDocMetadata.LoadXml(xml);
                                     var docparserdefault = new Document { Body = Serializer.GetXMLElement(xmlDocMetadata.InnerXml), Compressed = false, Type = DocumentType.XML };
                                     mdo.Document = Serializer.GetXMLElement(Serializer.SerializeObject<Document>(docparserdefault));
@@ -263,7 +263,7 @@ namespace AllaZa
                             // how Serializer writes the XmlElement and not on the raw uploaded
                             // bytes; changing the Document wrapper fields does not change the
                             // hash.
-                            hash = DSLCommon.Util.GetHashCodeFromString(Serializer.SerializeObject<XmlElement>(Serializer.DeserializeObject<Document>(Serializer.SerializeObject<XmlElement>(mdo.Document)).Body));
+                            hash = Util.GetHashCodeFromString(Serializer.SerializeObject<XmlElement>(Serializer.DeserializeObject<Document>(Serializer.SerializeObject<XmlElement>(mdo.Document)).Body));
                             mdo.Hash = hash;
                             mdo.TimeStamp = DateTime.Now;
                             mdo.Type = mdType;
@@ -422,7 +422,7 @@ namespace AllaZa
                 }
                 else
                 {
-                    WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.NoContent;
+                    WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NoContent;
                     WebOperationContext.Current.OutgoingResponse.StatusDescription = "No se encontraron registros";
                     LoggerMessage<Storage>.loggerInfo(MethodBase.GetCurrentMethod().Name, "El Documento no se encuentra en el ADD", this);
                     // An unknown document answers 204 with no body instead of an error, so clients
