@@ -146,8 +146,6 @@ namespace AllaZa
 
         public Stream AddDocument(string guidempresa, string tipodocumento, Stream documentcontent)
         {
-            Metadata md = new Metadata();
-
             LoggerMessage<Storage>.loggerInfo(MethodBase.GetCurrentMethod().Name, "Inicia el servicio para agregar un nuevo documento", this);
             string message = string.Empty;
 
@@ -257,14 +255,12 @@ namespace AllaZa
                             }
 
                             LoggerMessage<Storage>.loggerInfo(MethodBase.GetCurrentMethod().Name, string.Format("Termina parseo del documento {0}", guiddoc), this);
-                            string hash = string.Empty;
                             // The hash is taken over the Body only, after a serialize,
                             // deserialize, serialize round trip of the wrapper, so it depends on
                             // how Serializer writes the XmlElement and not on the raw uploaded
                             // bytes; changing the Document wrapper fields does not change the
                             // hash.
-                            hash = Util.GetHashCodeFromString(Serializer.SerializeObject<XmlElement>(Serializer.DeserializeObject<Document>(Serializer.SerializeObject<XmlElement>(mdo.Document)).Body));
-                            mdo.Hash = hash;
+                            mdo.Hash = Util.GetHashCodeFromString(Serializer.SerializeObject<XmlElement>(Serializer.DeserializeObject<Document>(Serializer.SerializeObject<XmlElement>(mdo.Document)).Body));
                             mdo.TimeStamp = DateTime.Now;
                             mdo.Type = mdType;
                             mdo.GuidDocument = guiddoc;
