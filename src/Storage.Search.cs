@@ -121,7 +121,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-                return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+                return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception exGral)
             {
@@ -129,14 +129,14 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-                return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+                return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
 
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para obtener un documentos", this);
 
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
             WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-            return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+            return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-                return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+                return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
             catch (Exception exGral)
             {
@@ -216,14 +216,14 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-                return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+                return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
 
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para obtener la metadata", this);
 
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
             WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-            return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+            return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
 
         /// <summary>
@@ -305,7 +305,7 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-                return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+                return new MemoryStream(Encoding.UTF8.GetBytes(result));
 
             }
             catch (Exception ex)
@@ -315,14 +315,14 @@ namespace AllaZa
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
                 WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-                return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+                return new MemoryStream(Encoding.UTF8.GetBytes(result));
             }
 
             LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para obtener metadata", this);
 
             WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
             WebOperationContext.Current.OutgoingResponse.ContentLength = Encoding.UTF8.GetByteCount(result);
-            return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(result));
+            return new MemoryStream(Encoding.UTF8.GetBytes(result));
         }
         
         /// <summary>
@@ -423,7 +423,7 @@ namespace AllaZa
                 Task<MemoryStream> errorTask = Task.Factory.StartNew(() =>
                 {
                     String exMessage = JsonConvert.SerializeObject(ex.details);
-                    return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(exMessage));
+                    return new MemoryStream(Encoding.UTF8.GetBytes(exMessage));
                 });
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
@@ -435,7 +435,7 @@ namespace AllaZa
                 Task<MemoryStream> errorTask = Task.Factory.StartNew(() =>
                 {
                     String exMessage = JsonConvert.SerializeObject(expMsg);
-                    return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(exMessage));
+                    return new MemoryStream(Encoding.UTF8.GetBytes(exMessage));
                 });
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 WebOperationContext.Current.OutgoingResponse.ContentType = _contentTypeJson;
