@@ -388,7 +388,7 @@ namespace AllaZa
                     // Solicito la obtencion de los documentos del Content Manager
                     IEnumerable<ContentDocument> documents = content.getContentDocs(guidempresa, docSearch);
 
-                    MultipartContent requestContent = new MultipartContent("mixed", "----NUEVO ARCHIVO----");
+                    MultipartContent responseContent = new MultipartContent("mixed", "----NUEVO ARCHIVO----");
                     //Pasa por cada uno de los archivos que se obtuvieron
                     foreach (ContentDocument document in documents)
                     {
@@ -401,13 +401,13 @@ namespace AllaZa
                         _document.Headers.ContentDisposition.FileName = document.filename;
                             _document.Headers.ContentType = new MediaTypeHeaderValue(document.contentType);
                         _document.Headers.ContentLength = document.content.Length;
-                        requestContent.Add(_document);
+                        responseContent.Add(_document);
                     }
                     
                     SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener un listado de documentos", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
                     WebOperationContext.Current.OutgoingResponse.ContentType = "multipart/mixed";
-                    WebOperationContext.Current.OutgoingResponse.ContentLength = (long)requestContent.Headers.ContentLength;
-                    return await requestContent.ReadAsStreamAsync();
+                    WebOperationContext.Current.OutgoingResponse.ContentLength = (long)responseContent.Headers.ContentLength;
+                    return await responseContent.ReadAsStreamAsync();
                 }
 
                 SaciLog.Logger.Write(new SaciLog.LogEntry(MethodBase.GetCurrentMethod().Name + "- Finaliza el servicio para obtener un listado de documentos", "Trace", 2, 1, SaciLog.TraceEventType.Stop, "Storage", null));
