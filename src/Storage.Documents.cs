@@ -54,7 +54,7 @@ namespace AllaZa
                 {
                     message = string.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, "El Documento no se encuentra en el ADD");
                     Logger.Write(new LogEntry(message, "Trace", 1, 1, TraceEventType.Error, "GetDocumentOneFile", null)); 
-                    StorageExceptionMsg backupDetails = new StorageExceptionMsg
+                    StorageExceptionMsg errorDetails = new StorageExceptionMsg
                     {
                         code = PropertiesGlobals.MSG_ERROR_ADD_DOCUMNETNULL,
                         message = message,
@@ -64,7 +64,7 @@ namespace AllaZa
                         category = StorageErrors.getDescription(AddErrorCategory.NegocioADD)
                     };
 
-                    throw new StorageException(message, backupDetails);
+                    throw new StorageException(message, errorDetails);
                 }
 
                 Regex rgx = new Regex("([a-zA-Z]*)"); ;
@@ -255,14 +255,14 @@ namespace AllaZa
                 //Se cambia conexion a BD tenant
                 this._connRepo.initConnStrCompany(guidempresa);
 
-                DataContext threshold = new DataContext();
-                threshold.GuidEmpresa = guidempresa;
+                DataContext dataContext = new DataContext();
+                dataContext.GuidEmpresa = guidempresa;
                 List<IDataParameter> parameters = new List<IDataParameter>();
                 parameters.Add(new SqlParameter("@GuidCompany", guidempresa));
 
                 List<object> lstObj = new List<object>();
 
-                var result = threshold.ExecuteStoredProcWithResults("spGetTypeDocuments", parameters, "DB_Directory");
+                var result = dataContext.ExecuteStoredProcWithResults("spGetTypeDocuments", parameters, "DB_Directory");
                 int counter = 1;
                 foreach (DataRow row in result.Rows)
                 {
@@ -342,14 +342,14 @@ namespace AllaZa
 
                 Regex rgx = new Regex("([a-zA-Z]*)"); ;
                 Match match = rgx.Match(tipodocumento);
-                ContentManager.DocumentType massDocumentType = (ContentManager.DocumentType)Enum.Parse(typeof(ContentManager.DocumentType), match.Value.Trim().ToUpper());
+                ContentManager.DocumentType contentDocumentType = (ContentManager.DocumentType)Enum.Parse(typeof(ContentManager.DocumentType), match.Value.Trim().ToUpper());
 
                 if (parser.Success)
                 {
                     DateTime firstTimestamp = DateTime.Now.ToUniversalTime();
                     string TimeStamp = firstTimestamp.ToString("yyyy-MM-dd HH:mm:ss");
 
-                    string fileName = massDocumentType == ContentManager.DocumentType.PDF ? parser.Filename : guiddoc + ".xml";
+                    string fileName = contentDocumentType == ContentManager.DocumentType.PDF ? parser.Filename : guiddoc + ".xml";
 
                     MetadataRepository metadataRepo = new MetadataRepository(guidempresa);
 
@@ -392,8 +392,8 @@ namespace AllaZa
 
                             XmlDocument xmlVal = new XmlDocument();
                             xmlVal.XmlResolver = null;
-                            string backupContent = Util.removeInvalidCharacters(buffer);
-                            xmlVal.LoadXml(backupContent);
+                            string xmlContent = Util.removeInvalidCharacters(buffer);
+                            xmlVal.LoadXml(xmlContent);
 
                             DocumentValidation validation = new DocumentValidation(xmlVal);
                             ValidateXMLResponse responseVal = validation.validateDocument();
@@ -436,16 +436,16 @@ namespace AllaZa
                     m.Type = documentType;
                     m.GuidDocument = guiddoc;
 
-                    string backupSerialize = Serializer.SerializeObject(m);
+                    string serializedMetadata = Serializer.SerializeObject(m);
 
                     LoggerMessage<Storage>.loggerInfo(MethodBase.GetCurrentMethod().Name, String.Format("Actualizacion del documento con el guid: {0}",guiddoc),this);
                     StoredProcOperations spOps = new StoredProcOperations(guidempresa);
-                    spOps.UpdDocument(backupSerialize, guidempresa, massDocumentType);
+                    spOps.UpdDocument(serializedMetadata, guidempresa, contentDocumentType);
 
                     LoggerMessage<Storage>.loggerInfo(MethodBase.GetCurrentMethod().Name, String.Format("Insercion del contenido con el guid: {0}",guiddoc), this);
 
                     MemoryStream dataStream = new MemoryStream(parser.FileContents);
-                    cm.writeContentDoc(guidempresa, guiddoc, fileName, dataStream, massDocumentType.ToString(), TimeStamp);
+                    cm.writeContentDoc(guidempresa, guiddoc, fileName, dataStream, contentDocumentType.ToString(), TimeStamp);
 
                     LoggerMessage<Storage>.loggerInfo(MethodBase.GetCurrentMethod().Name, String.Format("Recuperacion de datos del documento con el guid: {0}",guiddoc), this);
 
