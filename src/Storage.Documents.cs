@@ -84,7 +84,6 @@ namespace AllaZa
                     {                        
                         StreamReader reader = new StreamReader(result.FirstOrDefault().content);
 
-                        string disposition = "attachment; filename=" + result.FirstOrDefault().filename;
                         WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Disposition", "attachment; filename=" + result.FirstOrDefault().filename);
                         WebOperationContext.Current.OutgoingResponse.ContentType = result.FirstOrDefault().contentType;
                         WebOperationContext.Current.OutgoingResponse.ContentLength = result.FirstOrDefault().content.Length;
@@ -149,7 +148,6 @@ namespace AllaZa
         public Stream GetDocumentsZipFile(string guidempresa, string guids)
         {
             LoggerMessage<Storage>.loggerStart(MethodBase.GetCurrentMethod().Name, "Inicia servicio para obtener un zip de archivos", this);
-            string backupResponse = string.Empty;
             string response = string.Empty;
 
             MemoryStream res = null;            
@@ -245,7 +243,6 @@ namespace AllaZa
         {
             LoggerMessage<Storage>.loggerStart(MethodBase.GetCurrentMethod().Name, "Inicia el servicio para obtener los tipos de documento", this);
             
-            string backupResponse = string.Empty;
             string response = string.Empty;
 
             try
@@ -425,13 +422,11 @@ namespace AllaZa
                             break;
                     }
 
-                    string hashCode = string.Empty;
-                    hashCode = Util.GetHashCodeFromString(
+                    m.Hash = Util.GetHashCodeFromString(
                         Serializer.SerializeObject(
                             Serializer.DeserializeObject<Document>(   
                                 Serializer.SerializeObject(m.Document)).Body));
 
-                    m.Hash = hashCode;
                     m.TimeStamp = DateTime.Now;
                     m.Type = documentType;
                     m.GuidDocument = guiddoc;
