@@ -67,8 +67,8 @@ namespace AllaZa
                     throw new StorageException(message, errorDetails);
                 }
 
-                Regex rgx = new Regex("([a-zA-Z]*)"); ;
-                string docTypeString = SqlConnector.getBDDocumentType(rgx.Match(documentTypeDB.Value.ToString()).Value.ToString());
+                Regex rgx = new Regex("([a-zA-Z]*)");
+                string docTypeString = SqlConnector.getBDDocumentType(rgx.Match(documentTypeDB.Value.ToString()).Value);
                 var documentType = (DBDocumentType)Enum.Parse(typeof(DBDocumentType), docTypeString, true);
                 LoggerMessage<Storage>.loggerStart(MethodBase.GetCurrentMethod().Name, "Incia busqueda en el ContentManager", this);
                 IContentManager cm = new ContentManager.ContentManager();
@@ -337,7 +337,7 @@ namespace AllaZa
                 IContentManager cm = new ContentManager.ContentManager();
                 DocumentRepository documentRepo = new DocumentRepository(guidempresa);
 
-                Regex rgx = new Regex("([a-zA-Z]*)"); ;
+                Regex rgx = new Regex("([a-zA-Z]*)");
                 Match match = rgx.Match(tipodocumento);
                 ContentManager.DocumentType contentDocumentType = (ContentManager.DocumentType)Enum.Parse(typeof(ContentManager.DocumentType), match.Value.Trim().ToUpper());
 
@@ -353,7 +353,7 @@ namespace AllaZa
                     _storedProcOps = new StoredProcOperations(guidempresa);
                     OutPutParameter documentTypeDB = documentRepo.GetDocumentType(guiddoc);
 
-                    string buffer = System.Text.Encoding.UTF8.GetString(parser.FileContents);
+                    string buffer = Encoding.UTF8.GetString(parser.FileContents);
 
                     Metadata m = new Metadata();
 
