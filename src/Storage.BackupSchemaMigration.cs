@@ -206,8 +206,8 @@ namespace AllaZa
         {
             string result = string.Empty;
             Guid guidProcess = Guid.NewGuid();
-            // This holds the company GUID in lower case. Validation, the
-            // connection string and the repository all use the lower-cased form.
+            // Validation, the connection string and the repository all use the lower-cased
+            // company GUID.
             string guidCompanyLower = guidempresa.ToLower();
 
             try
